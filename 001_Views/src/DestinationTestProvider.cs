@@ -1,0 +1,14 @@
+using SQLBackupMaster.Data;
+using SQLBackupMaster.Plugin.Core;
+using SQLBackupMaster.ServiceClient;
+
+/// <summary>
+/// Sends a destination test to the backup service through ServiceManager.
+/// </summary>
+internal sealed class DestinationTestProvider : IDestinationTestProvider
+{
+    public void TestDestination(BackupDestination destination, BackupJob job)
+    {
+        ServiceManager.Instance.TestDestination(destination, job);
+    }
+}

@@ -1,0 +1,9 @@
+namespace SQLBackupMaster.Data
+{
+    public enum BackupChainValidationType
+    {
+        None,
+        Warn,
+        Error
+    }
+}

@@ -1,0 +1,11 @@
+namespace SQLBackupMaster.Data
+{
+    public enum LicenseType
+    {
+        Free,
+        Standard,
+        Professional,
+        Site,
+        Enterprise,
+    }
+}

@@ -1,0 +1,8 @@
+namespace SQLBackupMaster.Data
+{
+    public enum LogFileProcessingType
+    {
+        Archive,
+        Delete
+    }
+}

@@ -1,0 +1,6 @@
+namespace SQLBackupMaster.Data.Reporting
+{
+    public class ReportParameters
+    {
+    }
+}

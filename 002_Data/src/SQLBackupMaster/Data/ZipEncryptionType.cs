@@ -1,0 +1,9 @@
+namespace SQLBackupMaster.Data
+{    
+    public enum ZipEncryptionType
+    {
+        None,
+        AES256
+    }
+
+}
