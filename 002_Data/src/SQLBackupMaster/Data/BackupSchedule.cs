@@ -337,6 +337,7 @@ namespace SQLBackupMaster.Data {
                 } while ((!this.End.HasValue || nextFullBackupDT <= this.End) && resultsDict.Count <= 10);
 
                 //Add the one Full Backup thats >End to complete x backups
+                normalizeDateTime(ref nextFullBackupDT);
                 resultsDict.Add(
                     nextFullBackupDT,
                     new SchedulePreviewEntry {
