@@ -105,6 +105,27 @@ namespace SQLBackupMaster.Tests.Data
         }
 
         [Fact]
+        public void DestinationSettingsComeBackAsTheTypeTheCallerUses()
+        {
+            var dest = new BackupDestination();
+            dest.Settings["Host"] = "ftp.local";
+            dest.Settings["PassiveMode"] = false;
+            dest.Settings["Port"] = 2121L;
+            dest.Settings["BackupProxyType"] = 2;
+            // Kept the way the program stores them: DataContract-serialized as object.
+            dest = dest.DeepCopy();
+
+            Assert.Equal("ftp.local", dest.GetSettingOrDefault("Host", string.Empty));
+            Assert.False(dest.GetSettingOrDefault("PassiveMode", true));
+            Assert.Equal(2121, dest.GetSettingOrDefault("Port", 21));
+            Assert.Equal(DatabaseBackupType.Log, dest.GetSettingOrDefault("BackupProxyType", DatabaseBackupType.Full));
+            string host = dest.TryGetRequiredSetting("Host");
+            bool passive = dest.TryGetRequiredSetting("PassiveMode");
+            Assert.Equal("ftp.local", host);
+            Assert.False(passive);
+        }
+
+        [Fact]
         public void SourceSummaryNamesTheServerOrSaysUnspecified()
         {
             var source = new BackupSource { BackupDatabaseNames = new List<string> { "a", "b" } };

@@ -122,9 +122,11 @@ namespace SQLBackupMaster.Data
 
 		/// <summary>
 		/// Returns defaultValue both when the key is absent and when it is stored with a null
-		/// value.
+		/// value. The result has the default's type: settings come back from storage as object, so
+		/// a stored value is converted (an enum stored as its number, an int read back as long, and
+		/// so on).
 		/// </summary>
-		public object GetSettingOrDefault(string settingName, object defaultValue)
+		public T GetSettingOrDefault<T>(string settingName, T defaultValue)
 		{
 			object settingValue;
 
@@ -137,14 +139,25 @@ namespace SQLBackupMaster.Data
 				returnVal = defaultValue;
 			}
 
-			return returnVal;
+			if (returnVal == null || returnVal is T)
+			{
+				return (T)returnVal;
+			}
+
+			if (typeof(T).IsEnum)
+			{
+				return (T)System.Enum.ToObject(typeof(T), returnVal);
+			}
+
+			return (T)System.Convert.ChangeType(returnVal, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
 		/// Throws InvalidOperationException when the key is absent (naming the destination by
-		/// ConfigPreview) and also, with no message, when it is stored as null.
+		/// ConfigPreview) and also, with no message, when it is stored as null. Callers use the
+		/// value as the type they expect (string, bool, ...), so it is returned as dynamic.
 		/// </summary>
-		public object TryGetRequiredSetting(string settingName)
+		public dynamic TryGetRequiredSetting(string settingName)
 		{
 			object settingValue; 
 
