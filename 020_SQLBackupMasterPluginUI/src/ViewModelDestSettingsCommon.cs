@@ -83,23 +83,23 @@ namespace SQLBackupMaster.Plugin.UI
         {
             get
             {
-                return GetBackupTypes().Contains(DatabaseBackupType.Differential);
+                return GetBackupTypes().Contains(DatabaseBackupType.Diff);
             }
             set
             {
                 if (value)
                 {
-                    if (!GetBackupTypes().Contains(DatabaseBackupType.Differential))
+                    if (!GetBackupTypes().Contains(DatabaseBackupType.Diff))
                     {
-                        GetBackupTypes().Add(DatabaseBackupType.Differential);
+                        GetBackupTypes().Add(DatabaseBackupType.Diff);
                     }
                 }
                 else
                 {
                     // Same rule as Full: never remove the only remaining type.
-                    if (GetBackupTypes().Contains(DatabaseBackupType.Differential) && GetBackupTypes().Count > 1)
+                    if (GetBackupTypes().Contains(DatabaseBackupType.Diff) && GetBackupTypes().Count > 1)
                     {
-                        GetBackupTypes().Remove(DatabaseBackupType.Differential);
+                        GetBackupTypes().Remove(DatabaseBackupType.Diff);
                     }
                 }
 
@@ -111,23 +111,23 @@ namespace SQLBackupMaster.Plugin.UI
         {
             get
             {
-                return GetBackupTypes().Contains(DatabaseBackupType.TransactionLog);
+                return GetBackupTypes().Contains(DatabaseBackupType.Log);
             }
             set
             {
                 if (value)
                 {
-                    if (!GetBackupTypes().Contains(DatabaseBackupType.TransactionLog))
+                    if (!GetBackupTypes().Contains(DatabaseBackupType.Log))
                     {
-                        GetBackupTypes().Add(DatabaseBackupType.TransactionLog);
+                        GetBackupTypes().Add(DatabaseBackupType.Log);
                     }
                 }
                 else
                 {
                     // Same rule as Full: never remove the only remaining type.
-                    if(GetBackupTypes().Contains(DatabaseBackupType.TransactionLog) && GetBackupTypes().Count > 1)
+                    if(GetBackupTypes().Contains(DatabaseBackupType.Log) && GetBackupTypes().Count > 1)
                     {
-                        GetBackupTypes().Remove(DatabaseBackupType.TransactionLog);
+                        GetBackupTypes().Remove(DatabaseBackupType.Log);
                     }
                 }
 
