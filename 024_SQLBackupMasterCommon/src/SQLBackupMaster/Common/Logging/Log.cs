@@ -99,6 +99,17 @@ namespace SQLBackupMaster.Common.Logging
         }
 
         /// <summary>
+        /// The buffered events of one job run, one line each (the job's e-mail notification sends them).
+        /// </summary>
+        public string GetMemoryBufferText(string backupContextID)
+        {
+            lock (memoryBuffer)
+                return string.Join(Environment.NewLine, memoryBuffer.GetEvents()
+                    .Where(e => Equals(e.Properties[ContextIdKey], backupContextID ?? string.Empty))
+                    .Select(e => e.TimeStamp.ToString("G") + " " + e.Level.DisplayName + " " + e.RenderedMessage));
+        }
+
+        /// <summary>
         /// The exception's type, message and stack trace, with those of its inner exceptions.
         /// </summary>
         public static string GetExceptionString(Exception exception)
