@@ -36,7 +36,7 @@ namespace SQLBackupMaster.Data
         /// </summary>
         public static string AppFolderCommon =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            CompanyName + @"\" + ApplicationName);
+            CompanyName, ApplicationName);
 
         public static string AppFolderControlState => Path.Combine(AppFolderCommon, @"ControlState");
         public static string BackupJobFile => Path.Combine(AppFolderCommon, @"BackupJobs.dat");
@@ -48,13 +48,13 @@ namespace SQLBackupMaster.Data
         public static string BackupJobFileBackup => BackupJobFile + @".old";
         public static string GlobalSettingsFile => Path.Combine(AppFolderCommon, @"GlobalSettings.dat");
         /// <summary>
-        /// The trailing backslash marks these as folders, so callers can append a file name
+        /// The trailing separator marks these as folders, so callers can append a file name
         /// directly.
         /// </summary>
-        public static string GlobalErrorLogPath => Path.Combine(AppFolderCommon, @"ErrorLogs\");
+        public static string GlobalErrorLogPath => Path.Combine(AppFolderCommon, @"ErrorLogs") + Path.DirectorySeparatorChar;
         public static string GlobalSettingsFileBackup => GlobalSettingsFile + @".old";
-        public static string BackupLogsFolder => Path.Combine(AppFolderCommon, @"JobLogs\");
-        public static string BackupTempFolder => Path.Combine(AppFolderCommon, @"BackupTemp\");
+        public static string BackupLogsFolder => Path.Combine(AppFolderCommon, @"JobLogs") + Path.DirectorySeparatorChar;
+        public static string BackupTempFolder => Path.Combine(AppFolderCommon, @"BackupTemp") + Path.DirectorySeparatorChar;
         public static string Unspecified => @"Unspecified";
         /// <summary>
         /// Checks machine-level TMP, then TEMP, ignoring blank values; user-level variables are not
