@@ -55,7 +55,7 @@ namespace SQLBackupMaster.WCFServiceLib
 
 			LogInfo(execContext, "Backup job name: '" + backupJob.Name + "' server: '" + Environment.MachineName + "' as a/n " + (execContext.InitiatedByScheduler ? "scheduled" : (CmdLineParser.Instance.IsCmdLineMode() ? "manual command line" : "manual GUI")) + " job" + string.Format(", version = '{0}', license = '{1}'", version, licenseType.ToString().ToLower()));
 
-			ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Starting, string.Empty);
+			ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Queued, string.Empty);
 
 			// clean the list here by removing any job that matches this job ID, whether the job is running or not
 			runningJobs.TryRemove(backupJob, out _);
@@ -69,7 +69,7 @@ namespace SQLBackupMaster.WCFServiceLib
 				try
 				{
 					// update the job status in case someone cancels the job before the thread kicks in
-					ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Executing, "Sending request to listening clients - executing backup job");
+					ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Running, "Sending request to listening clients - executing backup job");
 
 					// create an impersonation context, execute within that, and dispose it when finished
 					using(var impersonationContext = WindowsImpersonationContextFacade.GetImpersonationContext(backupJob))
@@ -131,7 +131,7 @@ namespace SQLBackupMaster.WCFServiceLib
 						// Skipped when cancelled so the Cancelling status set by CancelJob is not
 						// overwritten with Executing.
 						if(!execContext.CancellationToken.IsCancellationRequested)
-							ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Executing, "Sending request to listening clients - finalising backup job");
+							ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Running, "Sending request to listening clients - finalising backup job");
 					});
 
 					try
@@ -272,17 +272,17 @@ namespace SQLBackupMaster.WCFServiceLib
 			{
 				case JobStatus.Cancelling:
 				case JobStatus.Cancelled:
-				case JobStatus.Executing:
+				case JobStatus.Running:
 					LogWarning(execContext, "Job was cancelled");
 					break;
 
-				case JobStatus.Idle:
-				case JobStatus.Starting:
-				case JobStatus.Fatal:
+				case JobStatus.NeverRun:
+				case JobStatus.Queued:
+				case JobStatus.Failed:
 					LogError(execContext, "Job FAILED");
 					break;
 
-				case JobStatus.Warning:
+				case JobStatus.FinishedWithErrors:
 					LogWarning(execContext, "Job finished with WARNINGS");
 					break;
 
@@ -299,19 +299,19 @@ namespace SQLBackupMaster.WCFServiceLib
 		{
 			// if the context is marked for termination due to a critical failure, but the job status was not set somewhere
 			if(execContext.CriticalFailureFlag)
-				execContext.BackupJob.JobStatus = JobStatus.Fatal;
+				execContext.BackupJob.JobStatus = JobStatus.Failed;
 			else
 			{
 				if(execContext.CancellationToken.IsCancellationRequested)
 					execContext.BackupJob.JobStatus = JobStatus.Cancelled;
 				else if(execContext.DestinationErrors.Count == execContext.BackupJob.EnabledDestinationCount)
-					execContext.BackupJob.JobStatus = JobStatus.Fatal;
+					execContext.BackupJob.JobStatus = JobStatus.Failed;
 				else // set the relevant non-fatal statuses
-					execContext.BackupJob.JobStatus = (execContext.HasExecutionErrors || execContext.HasDestinationErrors) ? JobStatus.Warning : JobStatus.Success;
+					execContext.BackupJob.JobStatus = (execContext.HasExecutionErrors || execContext.HasDestinationErrors) ? JobStatus.FinishedWithErrors : JobStatus.Finished;
 			}
 
 			// only update this for successful full backups
-			if(execContext != null && execContext.BackupType == DatabaseBackupType.Full && execContext.BackupJob?.JobStatus is JobStatus.Success or JobStatus.Warning)
+			if(execContext != null && execContext.BackupType == DatabaseBackupType.Full && execContext.BackupJob?.JobStatus is JobStatus.Finished or JobStatus.FinishedWithErrors)
 				execContext.BackupJob.LastFullBackupSuccess = DateTime.Now;
 		}
 
@@ -322,7 +322,7 @@ namespace SQLBackupMaster.WCFServiceLib
 		{
 			// With a maximum of 3 attempts, counters 1 to 3 keep the retry state and counter 4
 			// ends it. Only scheduled Full backups that ended Fatal are retried.
-			job.IsRetryState = execContext.InitiatedByScheduler && execContext.BackupType == DatabaseBackupType.Full && job.JobStatus == JobStatus.Fatal &&
+			job.IsRetryState = execContext.InitiatedByScheduler && execContext.BackupType == DatabaseBackupType.Full && job.JobStatus == JobStatus.Failed &&
 												 job.BackupSchedule.RetryFailedJobs && !(job.RetryCounter > job.BackupSchedule.RetryFailedMaxAttempts);
 
 			// reset the counter if we're not retrying
@@ -521,7 +521,7 @@ namespace SQLBackupMaster.WCFServiceLib
 
 				var requestMsg = "Sending request to listening clients - executing custom " + (beforeBackup ? "pre" : "post") + " backup script(s).";
 
-				ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Executing, requestMsg);
+				ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Running, requestMsg);
 				LogInfo(execContext, requestMsg);
 
 				// restore the saved status ready for the script execution
@@ -546,7 +546,7 @@ namespace SQLBackupMaster.WCFServiceLib
 		private void LogDatabaseConfiguration(string sqlConnectionString, string dbName, DatabaseBackupType actualDbType, BackupJobExecutionContext execContext)
 		{
 			// if we're performing a diff or tlog backup, check that the backup chain is valid for the selected database so we can log and respond appropriately if the history is broken
-			if(execContext.BackupJob.Settings.BackupChainValidationType != BackupChainValidationType.Ignore && actualDbType != DatabaseBackupType.Full)
+			if(execContext.BackupJob.Settings.BackupChainValidationType != BackupChainValidationType.None && actualDbType != DatabaseBackupType.Full)
 			{
 				try
 				{
@@ -554,7 +554,7 @@ namespace SQLBackupMaster.WCFServiceLib
 
 					switch(actualDbType)
 					{
-						case DatabaseBackupType.Differential:
+						case DatabaseBackupType.Diff:
 							var differentialCheck = SQLServerHelper.IsLatestBackupSbm(sqlConnectionString, dbName, true, execContext.CancellationToken);
 
 							// The check result is compared with false, so an undetermined result
@@ -564,7 +564,7 @@ namespace SQLBackupMaster.WCFServiceLib
 
 							break;
 
-						case DatabaseBackupType.TransactionLog:
+						case DatabaseBackupType.Log:
 							var tLogBackupCheck = SQLServerHelper.IsLatestBackupSbm(sqlConnectionString, dbName, false, execContext.CancellationToken);
 
 							if((tLogBackupCheck == false) && SQLServerHelper.IsAnyFullBackupSbm(sqlConnectionString, dbName, execContext.CancellationToken))
@@ -580,7 +580,7 @@ namespace SQLBackupMaster.WCFServiceLib
 					{
 						// Strict adds an execution error, which later makes the job status
 						// Warning, but the backup of this database still proceeds.
-						if(execContext.BackupJob.Settings.BackupChainValidationType == BackupChainValidationType.Strict)
+						if(execContext.BackupJob.Settings.BackupChainValidationType == BackupChainValidationType.Error)
 						{
 							execContext.ExecutionErrors.Add(new Exception(message));
 							LogError(execContext, message);
@@ -606,7 +606,7 @@ namespace SQLBackupMaster.WCFServiceLib
 
 			var batchMessage = "Initialising backup batch: " + backupJob.Source.GetSummary(backupJob.BackupAllNonSystemDBs, true);
 
-			ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Executing, batchMessage);
+			ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Running, batchMessage);
 
 			LogInfo(execContext, batchMessage);
 
@@ -638,7 +638,7 @@ namespace SQLBackupMaster.WCFServiceLib
 
 					var message = "Initialising backup of database '" + backupObject + "' (type: " + Enums.GetEnumDescription(actualDbType) + ")";
 
-					ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Executing, message);
+					ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Running, message);
 
 					LogInfo(execContext, message);
 
@@ -696,7 +696,7 @@ namespace SQLBackupMaster.WCFServiceLib
 
 					// Without compression the raw file is tracked; with compression
 					// ZipOrEncryptBackupFile deletes the raw file and only the archive is tracked.
-					if(execContext.BackupJob.Settings.CompressionType == CompressionMethod.None)
+					if(execContext.BackupJob.Settings.CompressionType == CompressionMethod.Disabled)
 					{
 						execContext.TempBackupFiles.Add(fi);
 
@@ -842,7 +842,7 @@ namespace SQLBackupMaster.WCFServiceLib
 					RemoveOfflineDatabases(execContext, sqlConnectionString, finalDatabaseList);
 
 				// if we are just performing log backups, skip any discovered databases in simple recovery mode
-				if(execContext.BackupType == DatabaseBackupType.TransactionLog && job.Settings.SkipLogBackupsForSimpleRecoveryDatabases)
+				if(execContext.BackupType == DatabaseBackupType.Log && job.Settings.SkipLogBackupsForSimpleRecoveryDatabases)
 					RemoveSimpleRecoveryDatabases(execContext, sqlConnectionString, finalDatabaseList);
 
 				if(job.ApplyExclusions && job.ExclusionCount > 0)
@@ -1020,7 +1020,7 @@ namespace SQLBackupMaster.WCFServiceLib
 					{
 						case ZipEncryptionType.None:
 							break;
-						case ZipEncryptionType.AES:
+						case ZipEncryptionType.AES256:
 						{
 							// A license below Professional does not fail the job: the archive is
 							// written unencrypted and a warning is logged.
@@ -1049,7 +1049,7 @@ namespace SQLBackupMaster.WCFServiceLib
 					// unlisted value keeps the library default.
 					switch(execContext.BackupJob.Settings.ZipCompressionLevel)
 					{
-						case ZipCompressionLevel.Maximum:
+						case ZipCompressionLevel.Highest:
 							archive.CompressionLevel = 4;
 							break;
 
@@ -1057,7 +1057,7 @@ namespace SQLBackupMaster.WCFServiceLib
 							archive.CompressionLevel = 2;
 							break;
 
-						case ZipCompressionLevel.Fast:
+						case ZipCompressionLevel.Lowest:
 							archive.CompressionLevel = 1;
 							break;
 
@@ -1073,7 +1073,7 @@ namespace SQLBackupMaster.WCFServiceLib
 					{
 						silent = true; // skip progress events
 
-						ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Executing, progressMessage);
+						ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Running, progressMessage);
 					}
 
 					try
@@ -1154,7 +1154,7 @@ namespace SQLBackupMaster.WCFServiceLib
 					{
 						case ZipEncryptionType.None:
 							break;
-						case ZipEncryptionType.AES:
+						case ZipEncryptionType.AES256:
 						{
 							// A license below Professional does not fail the job: the archive is
 							// written unencrypted and a warning is logged.
@@ -1183,9 +1183,9 @@ namespace SQLBackupMaster.WCFServiceLib
 					// level.
 					zip.CompressionLevel = execContext.BackupJob.Settings.ZipCompressionLevel switch
 					{
-						ZipCompressionLevel.Maximum => 9,
+						ZipCompressionLevel.Highest => 9,
 						ZipCompressionLevel.Normal => 5,
-						ZipCompressionLevel.Fast => 1,
+						ZipCompressionLevel.Lowest => 1,
 						ZipCompressionLevel.None => 0,
 						_ => zip.CompressionLevel
 					};
@@ -1319,7 +1319,7 @@ namespace SQLBackupMaster.WCFServiceLib
 					return;
 				}
 
-				ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Executing, "Sending request to listening clients - starting destination processing work on: '" + backupDestination.ConfigPreview + "'");
+				ClientComm.UpdateJobStatusNotifyClients(execContext, JobStatus.Running, "Sending request to listening clients - starting destination processing work on: '" + backupDestination.ConfigPreview + "'");
 
 				try
 				{

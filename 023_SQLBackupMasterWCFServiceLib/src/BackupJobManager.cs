@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using System.Xml;
 using SQLBackupMaster.Common;
-using SQLBackupMaster.Common.Exceptions;
 using SQLBackupMaster.Common.Extensions;
 using SQLBackupMaster.Common.Logging;
 using SQLBackupMaster.Common.Native;
@@ -88,7 +87,7 @@ namespace SQLBackupMaster.WCFServiceLib
             {
                 try
                 {
-                    var executionContext = new BackupJobExecutionContext(job, DatabaseBackupType.Default, GlobalSettingsManager.Instance.GlobalSettings)
+                    var executionContext = new BackupJobExecutionContext(job, DatabaseBackupType.Full, GlobalSettingsManager.Instance.GlobalSettings)
                     {
                         IsTest = true
                     };
@@ -145,7 +144,7 @@ namespace SQLBackupMaster.WCFServiceLib
                     // update and try to save
                     //--------------------------------
                     // make sure status indicates error
-                    ClientComm.UpdateJobStatusNotifyClients(executionContext, JobStatus.Error, ex.Message);
+                    ClientComm.UpdateJobStatusNotifyClients(executionContext, JobStatus.Failed, ex.Message);
 
                     // log debug
                     Log.Instance.Debug(GetType(), executionContext.BackupJob.Name, executionContext.BackupJob.ID,
@@ -206,7 +205,7 @@ namespace SQLBackupMaster.WCFServiceLib
                 // once. The returned tasks are discarded.
                 foreach (var bj in BackupJobList.Where(j => j.Enabled && jobIdList.Contains(j.ID)))
                 {
-                    ExecuteBackupJobAsync(bj.ID, DatabaseBackupType.Default);
+                    ExecuteBackupJobAsync(bj.ID, DatabaseBackupType.Full);
                 }
             }
         }
@@ -217,7 +216,7 @@ namespace SQLBackupMaster.WCFServiceLib
             {
                 foreach (var bj in BackupJobList.Where(j => j.Enabled))
                 {
-                    ExecuteBackupJobAsync(bj.ID, DatabaseBackupType.Default);
+                    ExecuteBackupJobAsync(bj.ID, DatabaseBackupType.Full);
                 }
             }
         }
@@ -364,7 +363,7 @@ namespace SQLBackupMaster.WCFServiceLib
                         job.LastScheduledBackupAttempt = null;
                         job.LastCriticalJobChange = null;
                         job.LastBackupType = null;
-                        job.JobStatus = JobStatus.None;
+                        job.JobStatus = JobStatus.NeverRun;
                         job.Created = DateTime.Now;
                         job.CriticalChangeOverrideTriggered = false;
                         job.RegenerateBackupIds();
@@ -568,7 +567,7 @@ namespace SQLBackupMaster.WCFServiceLib
                     job.RetryCounter = 1;
                     // Jobs saved while running or cancelling are marked WillRun; all other
                     // statuses are kept.
-                    job.JobStatus = job.IsRunningOrCancelling ? JobStatus.WillRun : job.JobStatus;
+                    job.JobStatus = job.IsRunningOrCancelling ? JobStatus.Queued : job.JobStatus;
                 }
             }
         }

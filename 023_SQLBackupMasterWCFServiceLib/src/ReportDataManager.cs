@@ -51,7 +51,7 @@ namespace SQLBackupMaster.WCFServiceLib
         /// </summary>
         public List<DbFileSizeData> GetDatabaseFileSizeData(CancellationToken cancellationToken)
         {
-            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.DatabaseFileSize, false), null, null);
+            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.DatabaseFileSizes, false), null, null);
 
             var dbFileSizeDatas = new ConcurrentBag<DbFileSizeData>();
 
@@ -91,7 +91,7 @@ namespace SQLBackupMaster.WCFServiceLib
         /// </summary>
         public List<FixedDriveData> GetFixedDriveData(CancellationToken cancellationToken)
         {
-            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.FixedDrive, false), null, null);
+            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.FreeDiskSpace, false), null, null);
 
             var fixedDriveDatas = new ConcurrentBag<FixedDriveData>();
 
@@ -120,7 +120,7 @@ namespace SQLBackupMaster.WCFServiceLib
         /// </summary>
         public List<SqlServerVersionData> GetSqlServerVersionData(CancellationToken cancellationToken)
         {
-            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.SqlServerVersion, false), null, null);
+            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.SqlServerVersions, false), null, null);
 
             var sqlServerVersionDatas = new ConcurrentBag<SqlServerVersionData>();
 
@@ -149,7 +149,7 @@ namespace SQLBackupMaster.WCFServiceLib
         /// </summary>
         public List<MostRecentFullData> GetMostRecentFullData(CancellationToken cancellationToken)
         {
-            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.MostRecentFull, false), null, null);
+            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.MostRecentFullBackups, false), null, null);
 
             var mostRecentFullDatas = new ConcurrentBag<MostRecentFullData>();
 
@@ -208,7 +208,7 @@ namespace SQLBackupMaster.WCFServiceLib
         /// </summary>
         public List<RecoveryModelData> GetRecoveryModelData(CancellationToken cancellationToken)
         {
-            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.RecoveryModel, false), null, null);
+            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.RecoveryModels, false), null, null);
 
             var recoveryModelDatas = new ConcurrentBag<RecoveryModelData>();
 
@@ -240,7 +240,7 @@ namespace SQLBackupMaster.WCFServiceLib
         /// </summary>
         public List<MemoryData> GetMemoryData(CancellationToken cancellationToken)
         {
-            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.Memory, false), null, null);
+            Telemetry.TrackEvent("WCF::Operation=" + Enums.GetEnumDescription(ReportType.MemoryUsage, false), null, null);
 
             var memoryDatas = new ConcurrentBag<MemoryData>();
 
