@@ -30,7 +30,7 @@ namespace App
             SystemEvents.SessionEnded += SessionEndedEventHandler;
         }
 
-        public Hardcodet.Wpf.TaskbarNotification.TaskbarIcon TrayIcon { get; private set; }
+        public H.NotifyIcon.TaskbarIcon TrayIcon { get; private set; }
 
         private void InitializeRayGun()
         {
@@ -51,7 +51,9 @@ namespace App
 
             LanguageUtils.IgnoreErrors(() => ServiceManager.Instance.RegisterClientCallback(callbackHandler));
 
-            TrayIcon = (Hardcodet.Wpf.TaskbarNotification.TaskbarIcon)FindResource("NotifyIcon");
+            TrayIcon = (H.NotifyIcon.TaskbarIcon)FindResource("NotifyIcon");
+            // A tray icon kept in resources is never loaded, so it is put in the tray here.
+            TrayIcon.ForceCreate(false);
         }
 
         private void OnServiceManagerConnectionFailure(object sender, ServiceManager.ConnectionFailureEventArgs e)

@@ -21,6 +21,12 @@ namespace SQLBackupMaster.Data
         public static string DesktopNotifyApplicationName => ApplicationName + @" - Notifications";
         public static string CompanyAppPath => CompanyName + @"\" + ApplicationName;
         public static string ProductNameAndVersion => string.Format(@"{0} {1}", ApplicationName, Assembly.GetExecutingAssembly().GetName().Version);
+        /// <summary>
+        /// Key of the crash-report service; none is to be had here and the crash-report client sends
+        /// nothing, so it is empty. CompiledProduct names the build in a crash report.
+        /// </summary>
+        public static string RayGunApikey => string.Empty;
+        public static string CompiledProduct => ProductNameAndVersion;
         public static string ProductUserAgent => string.Format(@"{0} {1}.{2}", ApplicationName, Assembly.GetExecutingAssembly().GetName().Version.Major, Assembly.GetExecutingAssembly().GetName().Version.Minor);
         /// <summary>
         /// Throws when the executing assembly has no file location, for example when it was loaded

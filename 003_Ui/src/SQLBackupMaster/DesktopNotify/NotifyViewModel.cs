@@ -27,7 +27,7 @@ namespace SQLBackupMaster.DesktopNotify
             contextMenuOpenCommand = new DelegateCommand(ContextMenuOpenAction);
             // This is a static event and the handler is never removed, so the event keeps this
             // view model alive for the life of the process.
-            CallbackHandlerBase.JobProgress += callbackHandler_OnBackupProgress;
+            CallbackHandlerBase.BackupJobProgress += callbackHandler_OnBackupProgress;
         }
 
         public ICommand ContextMenuOpenCommand
@@ -162,9 +162,9 @@ namespace SQLBackupMaster.DesktopNotify
             return desktopAlert;
         }
 
-        private void callbackHandler_OnBackupProgress(object sender, CallbackHandlerBase.JobProgressEventArgs e)
+        private void callbackHandler_OnBackupProgress(object sender, CallbackHandlerBase.BackupJobProgressEventArgs e)
         {
-            if (!e.BackupJob.Settings.NotifyViaDesktop || !NotifyHelper.TestDoNotify(e.BackupType, e.BackupJob))
+            if (!e.BackupJob.Settings.NotifyViaDesktop || !NotifyHelper.IsNotificationWarranted(e.BackupType, e.BackupJob))
             {
                 return;
             }
@@ -180,8 +180,7 @@ namespace SQLBackupMaster.DesktopNotify
             switch (e.BackupJob.JobStatus)
             {
                 case JobStatus.Failed:
-                case JobStatus.Successful:
-                case JobStatus.SuccessfulWithWarnings:
+                case JobStatus.Finished:
                 case JobStatus.FinishedWithErrors:
                     LanguageUtils.IgnoreErrors(() => OnJobComplete(e.BackupJob));
                     break;
