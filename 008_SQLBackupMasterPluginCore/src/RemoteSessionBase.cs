@@ -524,7 +524,7 @@ namespace SQLBackupMaster.Plugin.Core {
                 {
                     excludedFiles.AddRange(GetLatestFulls(remoteFiles, DatabaseBackupType.Full));
                     excludedFiles.AddRange(GetLatestFulls(remoteFiles, DatabaseBackupType.Diff));
-                    excludedFiles.AddRange(GetLatestFulls(remoteFiles, DatabaseBackupType.TransLog));
+                    excludedFiles.AddRange(GetLatestFulls(remoteFiles, DatabaseBackupType.Log));
                 }
 
                 var folderLabel = string.IsNullOrEmpty(folder) ? "root" : folder;
@@ -559,7 +559,7 @@ namespace SQLBackupMaster.Plugin.Core {
                             case DatabaseBackupType.Diff:
                                 {
                                     var deleteDiff = backupType == DatabaseBackupType.Diff && settings.AutoDeleteOldDiffBackups;
-                                    var deleteTransLog = backupType == DatabaseBackupType.TransLog && settings.AutoDeleteOldTransBackups;
+                                    var deleteTransLog = backupType == DatabaseBackupType.Log && settings.AutoDeleteOldTransBackups;
                                     if (deleteDiff || deleteTransLog)
                                     {
                                         LogInfo($"Auto cleanup deleting remote {Enums.GetEnumDescription(backupType, true)} backup archive {BackupDestination.ConfigPreview} file {metadata.Name}");
@@ -619,7 +619,7 @@ namespace SQLBackupMaster.Plugin.Core {
                         {
                             subfolders.Add(CombinePath(dbSubfolder, DatabaseBackupType.Full.ToString()));
                             subfolders.Add(CombinePath(dbSubfolder, DatabaseBackupType.Diff.ToString()));
-                            subfolders.Add(CombinePath(dbSubfolder, DatabaseBackupType.TransLog.ToString()));
+                            subfolders.Add(CombinePath(dbSubfolder, DatabaseBackupType.Log.ToString()));
                         }
                         else
                         {
@@ -631,7 +631,7 @@ namespace SQLBackupMaster.Plugin.Core {
                 {
                     subfolders.Add(CombinePath(BaseRemoteDir, DatabaseBackupType.Full.ToString()));
                     subfolders.Add(CombinePath(BaseRemoteDir, DatabaseBackupType.Diff.ToString()));
-                    subfolders.Add(CombinePath(BaseRemoteDir, DatabaseBackupType.TransLog.ToString()));
+                    subfolders.Add(CombinePath(BaseRemoteDir, DatabaseBackupType.Log.ToString()));
                 }
             }
             else

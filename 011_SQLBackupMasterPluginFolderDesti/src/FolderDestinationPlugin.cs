@@ -14,7 +14,7 @@ namespace SQLBackupMaster.Plugin.FolderDestination
         ID = "FolderDestination",
         Description = "Local or Network Folder",
         ImagePath = "FolderDestination.png",
-        MinLicenseType = LicenseType.Basic)]
+        MinLicenseType = LicenseType.Free)]
     public class FolderDestinationPlugin : DestinationPluginBase
     {
         /// <inheritdoc/>

@@ -23,15 +23,15 @@ namespace SQLBackupMaster.Plugin.FolderDestination
         public FolderSession(BackupDestination dest, BackupJobExecutionContext execContext, bool loggingEnabled)
             : base(dest, execContext, loggingEnabled)
         {
-            // RemoteDir is kept with backslashes only and no trailing delimiter. For example
-            // "x/y/" becomes "x\y".
+            // RemoteDir is kept with the system's delimiter only (a backslash on Windows) and no
+            // trailing delimiter. For example "x/y/" becomes "x\y" on Windows.
             RemoteDir = RemoteDir.Replace("/", PathDelimiter.ToString());
             RemoteDir = RemoteDir.TrimEnd(PathDelimiter);
         }
 
         public override char PathDelimiter
         {
-            get { return '\\'; }
+            get { return Path.DirectorySeparatorChar; }
         }
 
         #region Implementation of RemoteSessionBase

@@ -84,7 +84,7 @@ namespace SQLBackupMaster.Plugin.FolderDestination
         public string Password
         {
             // Stored encrypted; the property exposes plain text only in memory.
-            get => CryptoHelper.DecrytpString(_backupDestBuffer.GetSettingOrDefault("Password", string.Empty));
+            get => CryptoHelper.DecryptString(_backupDestBuffer.GetSettingOrDefault("Password", string.Empty));
             set
             {
                 // Compares with the decrypted value so an unchanged password is not re-encrypted

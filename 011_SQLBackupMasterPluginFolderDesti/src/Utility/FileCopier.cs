@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security;
+using SQLBackupMaster.Common.Native;
 using SQLBackupMaster.Common.Utility;
 
 namespace SQLBackupMaster.Plugin.FolderDestination.Utility

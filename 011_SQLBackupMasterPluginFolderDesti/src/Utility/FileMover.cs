@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security;
+using SQLBackupMaster.Common.Native;
 using SQLBackupMaster.Common.Utility;
 
 namespace SQLBackupMaster.Plugin.FolderDestination.Utility

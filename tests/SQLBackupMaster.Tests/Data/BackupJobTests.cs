@@ -87,13 +87,10 @@ namespace SQLBackupMaster.Tests.Data
         public void DestinationSettingsLookups()
         {
             var dest = new BackupDestination { ID = "Folder", ConfigPreview = "Local folder" };
-            dest.Settings["Folder Path"] = "/backups";
-            dest.Settings["bucket"] = "b1";
+            dest.Settings["RemoteDir"] = "/backups";
             dest.Settings["Port"] = null;
 
             Assert.Equal("/backups", dest.RemoteDir);
-            dest.ID = "AWSS3";
-            Assert.Equal("b1", dest.RemoteDirRoot);
             dest.RemoteDir = "jobs";
             Assert.Equal("jobs", dest.RemoteDir);
 

@@ -8,6 +8,14 @@ namespace SQLBackupMaster.Data
 	/// </summary>
 	public class BackupDestination
 	{
+		/// <summary>
+		/// Setting names of a destination's login. The password is kept encrypted; PASSWORD_PLAIN is
+		/// a legacy plain-text entry that a session moves into PASSWORD.
+		/// </summary>
+		public const string VSETTING_USERNAME = "Username";
+		public const string VSETTING_PASSWORD = "Password";
+		public const string VSETTING_PASSWORD_PLAIN = "PasswordPlain";
+
 		private string _remoteDir;
 		private string _id;
 		private string _uniqueId;
@@ -96,9 +104,9 @@ namespace SQLBackupMaster.Data
 		{
 			get
 			{
-				// The "AWSS3" destination keeps its root under the "bucket" setting, all others
-				// under "Folder Path"; a missing or null setting yields an empty string.
-				return (dynamic)GetSettingOrDefault((ID == "AWSS3") ? "bucket" : "Folder Path", string.Empty);
+				// Every destination's settings screen keeps the folder under "RemoteDir" (an S3
+				// bucket is a setting of its own); a missing or null setting yields an empty string.
+				return (dynamic)GetSettingOrDefault("RemoteDir", string.Empty);
 			}
 		}
 
