@@ -13,7 +13,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
         ID = "AmazonS3Destination",
         Description = "Amazon S3",
         ImagePath = "S3Destination.png",
-        MinLicenseType = LicenseType.Trial,
+        MinLicenseType = LicenseType.Free,
         Category = "S3 Compatible",
         SortIndex = 7,
         RequiresAuth = false
@@ -32,13 +32,13 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
         {
             // A test runs with isBackup false, so a connection check is not treated as a backup
             // run.
-            var session = new AmazonS3Session(dest, execContext, isBackup: false);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: false);
             session.ExecuteTestSession();
         }
 
         public override void ExecuteBackup(BackupDestination dest, BackupJobExecutionContext execContext)
         {
-            var session = new AmazonS3Session(dest, execContext, isBackup: true);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: true);
             session.ExecuteBackupSession();
         }
 
@@ -46,7 +46,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
         {
             // Cleanup runs with isBackup true, the same as a backup, even though it only removes
             // old files, so the session is set up as it would be for a backup job.
-            var session = new AmazonS3Session(dest, execContext, isBackup: true);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: true);
             session.ExecuteCleanupSession();
         }
 
@@ -63,37 +63,37 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
 
         public override void GetRemoteFiles(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList, bool includeUnowned)
         {
-            var session = new AmazonS3Session(dest, execContext, isBackup: false);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: false);
             session.ExecuteFilesListSession(remoteFileList, includeUnowned);
         }
 
         public override void GetRemoteFolders(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList)
         {
-            var session = new AmazonS3Session(dest, execContext, isBackup: false);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: false);
             session.ExecuteFoldersListSession(remoteFileList);
         }
 
         public override void GetRemoteFoldersAndFiles(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList, bool includeUnowned)
         {
-            var session = new AmazonS3Session(dest, execContext, isBackup: false);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: false);
             session.ExecuteFoldersFilesListSession(remoteFileList, includeUnowned);
         }
 
         public override void DeleteRemoteFiles(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList)
         {
-            var session = new AmazonS3Session(dest, execContext, isBackup: false);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: false);
             session.ExecuteFilesDeleteSession(remoteFileList);
         }
 
         public override void DownloadRemoteFiles(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList)
         {
-            var session = new AmazonS3Session(dest, execContext, isBackup: false);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: false);
             session.ExecuteFilesDownloadSession(remoteFileList);
         }
 
         public override void GetRemoteFileMetadata(BackupDestination dest, BackupJobExecutionContext execContext, string fileName, RemoteFileMetadata remoteFileMetadata)
         {
-            var session = new AmazonS3Session(dest, execContext, isBackup: false);
+            var session = new AmazonS3Session(dest, execContext, loggingEnabled: false);
             session.ExecuteGetFileMetadata(fileName, remoteFileMetadata);
         }
     }

@@ -23,8 +23,8 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
         }
         protected override TransferUtility GetTransferUtility()
         {
-            dynamic accessKey = CryptoHelper.Decrypt(BackupDestination.TryGetRequiredSetting("S3_ACCESS_KEY_ID"));
-            dynamic secretKey = CryptoHelper.Decrypt(BackupDestination.TryGetRequiredSetting("S3_SECRET_ACCESS_KEY"));
+            dynamic accessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("S3_ACCESS_KEY_ID"));
+            dynamic secretKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("S3_SECRET_ACCESS_KEY"));
             var useauth = BackupDestination.GetSettingOrDefault("S3_USE_AUTH2", false);
             var concurrentReqs = (int)BackupDestination.GetSettingOrDefault("S3_CONCURRENT_REQUESTS", DefaultConcurrentRequests);
             var govCloud = BackupDestination.GetSettingOrDefault("S3_USE_GOV_CLOUD", false);

@@ -49,7 +49,7 @@ namespace SQLBackupMaster.Plugin.BackblazeS3Destination
             // Both keys are stored encrypted with the machine key and are decrypted only here,
             // when a client is built. A missing setting fails in TryGetRequiredSetting before any
             // request is made.
-            return new TransferUtility(new AmazonS3Client(new BasicAWSCredentials(CryptoHelper.DecryptWithMachineKey(BackupDestination.TryGetRequiredSetting(DestSettingName.AccessKeyId)), CryptoHelper.DecryptWithMachineKey(BackupDestination.TryGetRequiredSetting(DestSettingName.SecretKey))), awsS3Config), new TransferUtilityConfig
+            return new TransferUtility(new AmazonS3Client(new BasicAWSCredentials(CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(DestSettingName.AccessKeyId)), CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(DestSettingName.SecretKey))), awsS3Config), new TransferUtilityConfig
             {
                 ConcurrentServiceRequests = (int)BackupDestination.GetSettingOrDefault(DestSettingName.ConcurrentRequestCount, DefaultConcurrentRequests)
             });

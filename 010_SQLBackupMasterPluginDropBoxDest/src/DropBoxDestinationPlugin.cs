@@ -8,7 +8,7 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
     /// <summary>
     /// RequiresAuth marks this destination as needing an authorized account before use.
     /// </summary>
-    [QueryMetadata(ID = "DropBoxDestination", Description = "Dropbox", ImagePath = "DropboxDestination.png", MinLicenseType = LicenseType.None, SortIndex = 2, RequiresAuth = true)]
+    [QueryMetadata(ID = "DropBoxDestination", Description = "Dropbox", ImagePath = "DropboxDestination.png", MinLicenseType = LicenseType.Free, SortIndex = 2, RequiresAuth = true)]
 	public class DropboxDestinationPlugin : DestinationPluginBase
 	{
 		public DropboxDestinationPlugin(): base()

@@ -5,7 +5,7 @@ using SQLBackupMaster.Plugin.Core;
 
 namespace SQLBackupMaster.Plugin.FTPDestination
 {
-    [QueryMetadata(ID = "FTPDestination", Description = "FTP Server", ImagePath = "FTPDestination.png", MinLicenseType = LicenseType.BasicLicense, SortIndex = 1, RequiresAuth = false)]
+    [QueryMetadata(ID = "FTPDestination", Description = "FTP Server", ImagePath = "FTPDestination.png", MinLicenseType = LicenseType.Free, SortIndex = 1, RequiresAuth = false)]
     public class FTPDestinationPlugin : DestinationPluginBase
     {
         public FTPDestinationPlugin()
@@ -18,7 +18,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         /// </summary>
         public override void ExecuteTest(BackupDestination dest, BackupJobExecutionContext execContext)
         {
-            new FTPSession(dest, execContext, isBackup: false).ExecuteTestSession();
+            new FTPSession(dest, execContext, loggingEnabled: false).ExecuteTestSession();
         }
 
         /// <summary>
@@ -27,12 +27,12 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         /// </summary>
         public override void ExecuteBackup(BackupDestination dest, BackupJobExecutionContext execContext)
         {
-            new FTPSession(dest, execContext, isBackup: true).ExecuteBackupSession();
+            new FTPSession(dest, execContext, loggingEnabled: true).ExecuteBackupSession();
         }
 
         public override void ExecuteCleanup(BackupDestination dest, BackupJobExecutionContext execContext)
         {
-            new FTPSession(dest, execContext, isBackup: true).ExecuteCleanupSession();
+            new FTPSession(dest, execContext, loggingEnabled: true).ExecuteCleanupSession();
         }
 
         /// <summary>
@@ -56,27 +56,27 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         /// </summary>
         public override void GetRemoteFiles(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList, bool includeUnowned)
         {
-            new FTPSession(dest, execContext, isBackup: false).ExecuteFilesListSession(remoteFileList, includeUnowned);
+            new FTPSession(dest, execContext, loggingEnabled: false).ExecuteFilesListSession(remoteFileList, includeUnowned);
         }
 
         public override void GetRemoteFolders(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList)
         {
-            new FTPSession(dest, execContext, isBackup: false).ExecuteFoldersListSession(remoteFileList);
+            new FTPSession(dest, execContext, loggingEnabled: false).ExecuteFoldersListSession(remoteFileList);
         }
 
         public override void GetRemoteFoldersAndFiles(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList, bool includeUnowned)
         {
-            new FTPSession(dest, execContext, isBackup: false).ExecuteFoldersFilesListSession(remoteFileList, includeUnowned);
+            new FTPSession(dest, execContext, loggingEnabled: false).ExecuteFoldersFilesListSession(remoteFileList, includeUnowned);
         }
 
         public override void DeleteRemoteFiles(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList)
         {
-            new FTPSession(dest, execContext, isBackup: false).ExecuteFilesDeleteSession(remoteFileList);
+            new FTPSession(dest, execContext, loggingEnabled: false).ExecuteFilesDeleteSession(remoteFileList);
         }
 
         public override void DownloadRemoteFiles(BackupDestination dest, BackupJobExecutionContext execContext, List<RemoteFileMetadata> remoteFileList)
         {
-            new FTPSession(dest, execContext, isBackup: false).ExecuteFilesDownloadSession(remoteFileList);
+            new FTPSession(dest, execContext, loggingEnabled: false).ExecuteFilesDownloadSession(remoteFileList);
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         /// </summary>
         public override void GetRemoteFileMetadata(BackupDestination dest, BackupJobExecutionContext execContext, string fileName, RemoteFileMetadata remoteFileMetadata)
         {
-            new FTPSession(dest, execContext, isBackup: false).ExecuteGetFileMetadata(fileName, remoteFileMetadata);
+            new FTPSession(dest, execContext, loggingEnabled: false).ExecuteGetFileMetadata(fileName, remoteFileMetadata);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
             FTPProxyType proxyType = BackupDestination.GetSettingOrDefault(FTPSettings.ProxyType, FTPProxyType.NONE);
             string proxyServer = BackupDestination.GetSettingOrDefault(FTPSettings.ProxyServer, string.Empty);
             int proxyPort = BackupDestination.GetSettingOrDefault(FTPSettings.ProxyPort, 2121);
-            string proxyPass = CryptoHelper.Decrypt(BackupDestination.GetSettingOrDefault(nameof(FTPSettings.ProxyUsername), string.Empty)); // Yes, Password and Username are reversed here
+            string proxyPass = CryptoHelper.DecryptString(BackupDestination.GetSettingOrDefault(nameof(FTPSettings.ProxyUsername), string.Empty)); // Yes, Password and Username are reversed here
             string proxyUser = BackupDestination.GetSettingOrDefault(nameof(FTPSettings.ProxyPassword), string.Empty);
 
             bool ignoreCertErrors = BackupDestination.GetSettingOrDefault(FTPSettings.TlsIgnoreCertificateErrors, false);
@@ -268,7 +268,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
             if (!FtpInterface.IsAuthenticated)
             {
                 string username = BackupDestination.TryGetRequiredSetting(FTPSettings.Username);
-                string password = CryptoHelper.Decrypt(BackupDestination.TryGetRequiredSetting(FTPSettings.Password));
+                string password = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(FTPSettings.Password));
                 string privKeyFile = BackupDestination.GetSettingOrDefault(FTPSettings.PrivateKeyFile, string.Empty);
                 FTPAuthType authType = GetAuthType();
 

@@ -13,7 +13,7 @@ namespace SQLBackupMaster.Plugin.GoogleDriveDestination
       ID = "GoogleDriveDestination",
       Description = "Google Drive",
       ImagePath = "GoogleDriveDestination.png",
-      MinLicenseType = LicenseType.Basic,
+      MinLicenseType = LicenseType.Free,
       SortIndex = 4,
       RequiresAuth = true)]
    public class GoogleDriveDestinationPlugin : DestinationPluginBase

@@ -7,7 +7,7 @@ namespace SQLBackupMaster.Plugin.GoogleStorageS3Destination {
     [QueryMetadata(ID = "GoogleStorageS3Destination",
         Description = "Google Cloud (S3)",
         ImagePath = "GoogleCloud.png",
-        MinLicenseType = LicenseType.Basic,
+        MinLicenseType = LicenseType.Free,
         SortIndex = 20,
         Category = "S3 Compatible",
         RequiresAuth = false)]

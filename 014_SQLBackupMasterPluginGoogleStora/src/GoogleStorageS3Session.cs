@@ -34,8 +34,8 @@ namespace SQLBackupMaster.Plugin.GoogleStorageS3Destination {
         /// stored encrypted and are decrypted here on every call.
         /// </summary>
         protected override TransferUtility GetTransferUtility() {
-            var accessKey = CryptoHelper.DecryptStr(BackupDestination.TryGetRequiredSetting(BackupDestinationSettings.S3_Common_AccessKey));
-            var secretKey = CryptoHelper.DecryptStr(BackupDestination.TryGetRequiredSetting(BackupDestinationSettings.S3_Common_SecretKey));
+            var accessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(BackupDestinationSettings.S3_Common_AccessKey));
+            var secretKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(BackupDestinationSettings.S3_Common_SecretKey));
             int concurrentRequests = (int)BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_ConcurrentRequests, DefaultConcurrentRequests);
 
             // The accelerate setting is read only to choose whether a custom service URL applies;

@@ -22,7 +22,7 @@ namespace SQLBackupMaster.Plugin.GoogleDriveDestination.Utility
             // The saved refresh token is decrypted here.
             TokenResponse token = new TokenResponse
             {
-                RefreshToken = CryptoHelper.Decrypt(dest.TryGetRequiredSetting(StringLookup.bi(-2016271288)))
+                RefreshToken = CryptoHelper.DecryptString(dest.TryGetRequiredSetting(StringLookup.bi(-2016271288)))
             };
             var secrets = new ClientSecrets
             {
