@@ -38,6 +38,7 @@ namespace SQLBackupMaster.Tests.Service
             var server = new SqlConnectionStringBuilder(_sql.ConnectionString);
             var job = new BackupJob { Name = "Job " + Guid.NewGuid() };
             job.Source.ServerInstance = server.DataSource;
+            job.Source.UseWindowsAuth = false;
             job.Source.UserName = server.UserID;
             job.Source.Password = server.Password;
             job.Source.BackupDatabaseNames.AddRange(databases);
@@ -73,7 +74,7 @@ namespace SQLBackupMaster.Tests.Service
             using (var zip = new ZipFile(archive))
             {
                 var entry = zip.Cast<ZipEntry>().Single();
-                Assert.Equal(Path.GetFileNameWithoutExtension(archive), entry.Name);
+                Assert.Matches("^Sales_[0-9]{14}_J" + job.ID + "_Full$", entry.Name);
                 Assert.False(entry.IsCrypted);
                 Assert.True(zip.TestArchive(true));
             }

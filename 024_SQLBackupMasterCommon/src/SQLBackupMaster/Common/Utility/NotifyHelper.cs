@@ -19,27 +19,22 @@ namespace SQLBackupMaster.Common.Utility
     public static class NotifyHelper
     {
         /// <summary>
-        /// True when the job's settings ask for a notification of its current outcome for this backup type:
-        /// a job that finished successfully counts as a success, any other status as a failure.
+        /// True if the job's settings ask to be told of its last run: the failure setting of the
+        /// backup type when the job failed or finished with errors, else its success setting.
         /// </summary>
         public static bool IsNotificationWarranted(DatabaseBackupType backupType, BackupJob job)
         {
             var settings = job.Settings;
-            var success = job.JobStatus == JobStatus.Finished;
+            var failed = job.IsFailedOrFinishedWithErrors;
             switch (backupType)
             {
                 case DatabaseBackupType.Full:
-                    return success ? settings.NotifyFullSuccess : settings.NotifyFullFailure;
+                    return failed ? settings.NotifyFullFailure : settings.NotifyFullSuccess;
                 case DatabaseBackupType.Diff:
-                    return success ? settings.NotifyDiffSuccess : settings.NotifyDiffFailure;
+                    return failed ? settings.NotifyDiffFailure : settings.NotifyDiffSuccess;
                 default:
-                    return success ? settings.NotifyTransSuccess : settings.NotifyTransFailure;
+                    return failed ? settings.NotifyTransFailure : settings.NotifyTransSuccess;
             }
-        }
-
-        public static bool TestDoNotify(DatabaseBackupType backupType, BackupJob job)
-        {
-            return IsNotificationWarranted(backupType, job);
         }
 
         /// <summary>
@@ -50,8 +45,7 @@ namespace SQLBackupMaster.Common.Utility
         {
             var job = execContext.BackupJob;
             var settings = job.Settings;
-            var failed = job.JobStatus != JobStatus.Finished;
-            var to = failed && settings.NotifyFailuresSeparately && !string.IsNullOrWhiteSpace(settings.NotifyFailureEmailAddresses)
+            var to = job.IsFailedOrFinishedWithErrors && settings.NotifyFailuresSeparately && !string.IsNullOrWhiteSpace(settings.NotifyFailureEmailAddresses)
                 ? settings.NotifyFailureEmailAddresses : settings.NotifyEmailAddresses;
             var template = string.IsNullOrWhiteSpace(settings.NotifySubjectTemplate) ? BackupJobSettings.DefaultNotifySubjectTemplate : settings.NotifySubjectTemplate;
             var date = LanguageUtils.FormatDateForCurrentCulture(job.LastRun ?? DateTime.Now);
