@@ -148,16 +148,16 @@ namespace Views {
                     throw new ArgumentException(string.Format("Argument 'execute-backup-job' contains an invalid Job Name (max {0} characters).", 127));
                 }
 
-                SQLBackupMaster.Data.DatabaseBackupType backupType = SQLBackupMaster.Data.DatabaseBackupType.FULL;
+                SQLBackupMaster.Data.DatabaseBackupType backupType = SQLBackupMaster.Data.DatabaseBackupType.Full;
 
                 string arg;
                 if (SQLBackupMaster.Common.Utility.CmdLineParser.Instance.TryGetArgumentValue("backup-type", out arg) && arg != null && !string.IsNullOrEmpty(arg)) {
                     if (arg.IndexOf("full", StringComparison.OrdinalIgnoreCase) > -1) {
-                        backupType = SQLBackupMaster.Data.DatabaseBackupType.FULL;
+                        backupType = SQLBackupMaster.Data.DatabaseBackupType.Full;
                     } else if (arg.IndexOf("differential", StringComparison.OrdinalIgnoreCase) > -1) {
-                        backupType = SQLBackupMaster.Data.DatabaseBackupType.Differential;
+                        backupType = SQLBackupMaster.Data.DatabaseBackupType.Diff;
                     } else if (arg.IndexOf("log", StringComparison.OrdinalIgnoreCase) > -1) {
-                        backupType = SQLBackupMaster.Data.DatabaseBackupType.TransactionLog;
+                        backupType = SQLBackupMaster.Data.DatabaseBackupType.Log;
                     }
                 }
 
@@ -292,7 +292,7 @@ namespace Views {
             this.Startup += new System.Windows.StartupEventHandler(App_Startup);
             this.Exit += new System.Windows.ExitEventHandler(App_OnExit);
 
-            System.Uri resourceLocater = new System.Uri("/SQLBackupMaster.Client.Win;component/app.xaml", System.UriKind.Relative);
+            System.Uri resourceLocater = new System.Uri("/SQLBackupMaster;component/app.xaml", System.UriKind.Relative);
 
             System.Windows.Application.LoadComponent(this, resourceLocater);
         }

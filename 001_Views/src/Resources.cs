@@ -1,0 +1,8 @@
+/// <summary>
+/// Message texts of the main program.
+/// </summary>
+internal static class Resources
+{
+    /// <summary>Follows the application name when the service tells its clients that it stops.</summary>
+    public static string MsgServiceShutdownMessage => " service has stopped. The program will close now.";
+}

@@ -1,0 +1,63 @@
+using SQLBackupMaster.Common.Licensing;
+using SQLBackupMaster.Data;
+using SQLBackupMaster.ServiceClient;
+
+/// <summary>
+/// The main program's application state: the service's global settings, fetched once and kept
+/// until they are applied or discarded, and the licence type they hold. The current windows call
+/// it as AppHost and as LicenseService (an alias in 001).
+/// </summary>
+public sealed class AppHost
+{
+    private static readonly AppHost instance = new AppHost();
+    private GlobalSettings settings;
+
+    public static AppHost GetInstance() => instance;
+
+    /// <summary>
+    /// The global settings; the settings window edits this object in place.
+    /// </summary>
+    public GlobalSettings GetSettings() => settings ?? (settings = ServiceManager.Instance.GetGlobalSettings());
+
+    public GlobalSettings GetConfiguration() => GetSettings();
+
+    public GlobalSettings GetGlobalSettings() => GetSettings();
+
+    /// <summary>
+    /// The type of the installed licence. A key that Common.Licensing cannot validate counts as
+    /// none, which is the Free edition.
+    /// </summary>
+    public LicenseType LicenseType
+    {
+        get
+        {
+            try
+            {
+                return new LicenseInfo(GetSettings().License, false, false).LicenseType;
+            }
+            catch (LicenseException)
+            {
+                return LicenseType.Free;
+            }
+        }
+    }
+
+    public LicenseType GetLicenseType() => LicenseType;
+
+    /// <summary>
+    /// Saves the edited settings to the service and reads them back.
+    /// </summary>
+    public void ApplySettings()
+    {
+        ServiceManager.Instance.SaveGlobalSettings(GetSettings());
+        settings = null;
+    }
+
+    /// <summary>
+    /// Drops unsaved edits; the next read fetches the service's settings again.
+    /// </summary>
+    public void DiscardSettings()
+    {
+        settings = null;
+    }
+}

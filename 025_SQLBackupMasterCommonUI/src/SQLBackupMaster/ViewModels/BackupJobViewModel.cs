@@ -1,0 +1,212 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using SQLBackupMaster.Common.UI.ViewModel;
+using SQLBackupMaster.Common.Utility;
+using SQLBackupMaster.Data;
+using SQLBackupMaster.Data.Utility;
+using SQLBackupMaster.ServiceClient;
+
+namespace SQLBackupMaster.ViewModels
+{
+    /// <summary>
+    /// One backup job as the job list and the job editor show it. Outside an edit, a change of
+    /// Enabled is saved to the service at once; between StartJobEdit and EndJobEdit changes stay
+    /// on the model until EndJobEdit saves them, and CancelJobEdit puts the job back as it was.
+    /// </summary>
+    public class BackupJobViewModel : ViewModelBase
+    {
+        private BackupJob backupJob;
+        private BackupJob editSnapshot;
+        private bool isPinned;
+        private bool isSelected;
+        private string progressText;
+
+        public BackupJobViewModel(BackupJob backupJob)
+        {
+            this.backupJob = backupJob;
+            LoadAvailableDatabases();
+        }
+
+        public BackupJob BackupJob => backupJob;
+
+        public string ID => backupJob.ID;
+
+        public string Name
+        {
+            get => backupJob.Name;
+            set
+            {
+                backupJob.Name = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public bool Enabled
+        {
+            get => backupJob.Enabled;
+            set
+            {
+                if (backupJob.Enabled == value)
+                    return;
+                backupJob.Enabled = value;
+                if (!IsEditing)
+                    ServiceManager.Instance.SaveBackupJob(backupJob);
+                OnPropertyChanged();
+            }
+        }
+
+        public bool IsEditing => editSnapshot != null;
+
+        public bool IsPinned
+        {
+            get => isPinned;
+            set => SetProperty(ref isPinned, value);
+        }
+
+        public bool IsSelected
+        {
+            get => isSelected;
+            set => SetProperty(ref isSelected, value);
+        }
+
+        public JobStatus Status => backupJob.JobStatus;
+
+        public string StatusText => backupJob.JobStatusString;
+
+        public DateTime? LastRun => backupJob.LastRun;
+
+        public DateTime NextRun => backupJob.NextRun;
+
+        public string DatabaseNames => string.Join(", ", backupJob.Source.BackupDatabaseNames);
+
+        /// <summary>
+        /// The last progress line the service sent for the job.
+        /// </summary>
+        public string ProgressText
+        {
+            get => progressText;
+            set => SetProperty(ref progressText, value);
+        }
+
+        public bool IsJobIdle => backupJob.IsIdle;
+
+        public bool IsJobRunningOrCancelling => backupJob.IsRunningOrCancelling;
+
+        public BackupSchedule BackupSchedule
+        {
+            get => backupJob.BackupSchedule;
+            set => backupJob.BackupSchedule = value;
+        }
+
+        public BackupJobSettings BackupJobSettings
+        {
+            get => backupJob.Settings;
+            set => backupJob.Settings = value;
+        }
+
+        public bool IsBackupSourceDefined => backupJob.IsBackupSourceDefined;
+
+        public bool BackupAllNonSystemDBs
+        {
+            get => backupJob.BackupAllNonSystemDBs;
+            set
+            {
+                backupJob.BackupAllNonSystemDBs = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public ObservableCollection<AvailableDatabaseViewModel> AvailableDatabases { get; } = new ObservableCollection<AvailableDatabaseViewModel>();
+
+        public int SelectedAvailableDatabaseCount => AvailableDatabases.Count(database => database.Selected && !database.Excluded);
+
+        /// <summary>
+        /// No enumeration of the server's databases runs from this view model.
+        /// </summary>
+        public bool EnumeratingDatabases => false;
+
+        public void CancelDatabaseEnumeration()
+        {
+        }
+
+        /// <summary>
+        /// Marks the databases that the job's exclusion patterns match (when exclusions apply).
+        /// </summary>
+        public void DoExcludeDatabases()
+        {
+            foreach (var database in AvailableDatabases)
+                database.Excluded = backupJob.ApplyExclusions && backupJob.Source.ExcludedDbPatterns.Any(pattern => Wildcard.Matches(pattern, database.Name, true));
+        }
+
+        public void StartJobEdit()
+        {
+            editSnapshot = backupJob.DeepCopy();
+        }
+
+        /// <summary>
+        /// Ends the edit and saves the job, with the databases ticked in the editor, to the service.
+        /// </summary>
+        public void EndJobEdit()
+        {
+            backupJob.Source.BackupDatabaseNames = AvailableDatabases.Where(database => database.Selected).Select(database => database.Name).ToList();
+            ServiceManager.Instance.SaveBackupJob(backupJob);
+            editSnapshot = null;
+            Rebind();
+        }
+
+        public void CancelJobEdit()
+        {
+            if (editSnapshot == null)
+                return;
+            backupJob = editSnapshot;
+            editSnapshot = null;
+            LoadAvailableDatabases();
+            Rebind();
+        }
+
+        /// <summary>
+        /// Takes the job's state from a progress notice of the service, unless the job is being
+        /// edited.
+        /// </summary>
+        public void UpdateFromService(BackupJob job, string description)
+        {
+            if (!IsEditing)
+            {
+                backupJob = job;
+                LoadAvailableDatabases();
+            }
+            if (!string.IsNullOrEmpty(description))
+                ProgressText = description;
+            Rebind();
+        }
+
+        /// <summary>
+        /// Reads the job back from the service after a change, so status and next run are the
+        /// service's.
+        /// </summary>
+        public void UpdateRunningStatus()
+        {
+            var job = ServiceManager.Instance.GetJobByID(ID);
+            if (job != null)
+                UpdateFromService(job, null);
+        }
+
+        /// <summary>
+        /// The service has been told to stop retrying; the row shows the job out of retry.
+        /// </summary>
+        public void RetryCanceled()
+        {
+            backupJob.IsRetryState = false;
+            backupJob.RetryCounter = 1;
+        }
+
+        private void LoadAvailableDatabases()
+        {
+            AvailableDatabases.Clear();
+            foreach (var name in backupJob.Source.BackupDatabaseNames)
+                AvailableDatabases.Add(new AvailableDatabaseViewModel(name, true));
+            DoExcludeDatabases();
+        }
+    }
+}
