@@ -183,20 +183,20 @@ namespace Views
         private bool CheckReportLicense(NotificationMessageAction message)
         {
             // A null Tag is treated as JobStatus. Otherwise the Tag must be a ReportType.
-            var reportType = (ReportType) (message.Tag ?? ReportType.JobStatus);
+            var reportType = (ReportType) (message.Tag ?? ReportType.BackupJobStatus);
             return LicenseReportCreateEdit(new ScheduledReport(reportType, new ReportParameters()));
         }
 
         private void OpenReport(ViewCommandMessage message)
         {
             // A null Tag opens the job status report. An unlisted ReportType throws.
-            switch ((ReportType) (message.Tag ?? ReportType.JobStatus))
+            switch ((ReportType) (message.Tag ?? ReportType.BackupJobStatus))
             {
-                case ReportType.JobStatus:
+                case ReportType.BackupJobStatus:
                     CreateReport(new BackupJobStatus(), ServiceManager.Instance.GetJobStatusReportData);
                     break;
 
-                case ReportType.Destinations:
+                case ReportType.BackupDestinations:
                     // The destinations report uses the same data source as the job status report.
                     CreateReport(new BackupDestinations(), ServiceManager.Instance.GetJobStatusReportData);
                     break;
@@ -205,27 +205,27 @@ namespace Views
                     CreateReport(new FreeDiskSpace(), ServiceManager.Instance.GetFixedDriveReportData);
                     break;
 
-                case ReportType.DatabaseFileSize:
+                case ReportType.DatabaseFileSizes:
                     CreateReport(new DatabaseFileSizes(), ServiceManager.Instance.GetDatabaseFileSizeReportData);
                     break;
 
-                case ReportType.BackupSchedules:
+                case ReportType.BackupSchedule:
                     CreateReport(new SQLBackupMaster.Reports.BackupSchedule(), ServiceManager.Instance.GetBackupScheduleReportData);
                     break;
 
-                case ReportType.RecoveryModel:
+                case ReportType.RecoveryModels:
                     CreateReport(new RecoveryModels(), ServiceManager.Instance.GetRecoveryModelData);
                     break;
 
                 case ReportType.BackupHistory:
-                    CreateReport(new BackupHistory(), () => ServiceManager.Instance.GetBackupHistoryReportData(30));
+                    CreateReport(new SQLBackupMaster.Reports.BackupHistory(), () => ServiceManager.Instance.GetBackupHistoryReportData(30));
                     break;
 
-                case ReportType.MostRecentFullBackup:
+                case ReportType.MostRecentFullBackups:
                     CreateReport(new MostRecentFullBackups(), ServiceManager.Instance.GetMostRecentFullData);
                     break;
 
-                case ReportType.SqlServerVersion:
+                case ReportType.SqlServerVersions:
                     CreateReport(new SqlServerVersions(), ServiceManager.Instance.GetSqlServerVersionData);
                     break;
 
@@ -264,7 +264,7 @@ namespace Views
 
         private bool CreateScheduledReport()
         {
-            return LicenseReportCreateEdit(new ScheduledReport(ReportType.JobStatus, new ReportParameters()));
+            return LicenseReportCreateEdit(new ScheduledReport(ReportType.BackupJobStatus, new ReportParameters()));
         }
 
         private bool LicenseReportCreateEdit(ScheduledReport scheduledReport)
@@ -284,7 +284,7 @@ namespace Views
             }
 
             // A report that is executing is refused before the dialog is built.
-            if (scheduledReport.ReportStatus == ScheduledReportStatus.Executing)
+            if (scheduledReport.ReportStatus == ScheduledReportStatus.Running)
             {
                 MessageBoxHelper.ShowGenericError(@"Unable to edit a report while the report is executing.", false);
                 return false;
@@ -296,7 +296,7 @@ namespace Views
                 // caller's report unchanged. On OK, a further copy of the edited object is what
                 // gets saved.
                 ScheduledReport backup = scheduledReport.DeepCopy();
-                ScheduledReportDialog frmEdit = new ScheduledReportDialog(backup) {Owner = this};
+                ScheduledReportWindow frmEdit = new ScheduledReportWindow(backup) {Owner = this};
                 bool? modalResult = frmEdit.ShowDialog();
                 // ShowDialog returns bool?, so both false and null (window closed) count as not
                 // saved.
@@ -904,13 +904,13 @@ namespace Views
 
         private void menuItem_View_DifferentialOnly_Click(object sender, RadRoutedEventArgs e)
         {
-            OperationExecute_Execute(sender, DatabaseBackupType.Differential);
+            OperationExecute_Execute(sender, DatabaseBackupType.Diff);
             ((RoutedEventArgs) e).Handled = true;
         }
 
         private void menuItem_View_LogBackupOnly_Click(object sender, RadRoutedEventArgs e)
         {
-            OperationExecute_Execute(sender, DatabaseBackupType.TransactionLog);
+            OperationExecute_Execute(sender, DatabaseBackupType.Log);
             ((RoutedEventArgs) e).Handled = true;
         }
 
