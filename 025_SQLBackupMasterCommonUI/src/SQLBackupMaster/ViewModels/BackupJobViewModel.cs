@@ -1,6 +1,10 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
+using System.Windows;
+using SQLBackupMaster.Common.Extensions;
+using SQLBackupMaster.Common.Sql;
 using SQLBackupMaster.Common.UI.ViewModel;
 using SQLBackupMaster.Common.Utility;
 using SQLBackupMaster.Data;
@@ -122,12 +126,68 @@ namespace SQLBackupMaster.ViewModels
         public int SelectedAvailableDatabaseCount => AvailableDatabases.Count(database => database.Selected && !database.Excluded);
 
         /// <summary>
-        /// No enumeration of the server's databases runs from this view model.
+        /// The job's connection to its SQL Server's master database, with the interface's short
+        /// connect timeout.
         /// </summary>
-        public bool EnumeratingDatabases => false;
+        public string ConnectionStringWithUiTimeout => SQLServerHelper.BuildMasterAdminConnString(backupJob.Source.ServerInstance, backupJob.Source.UseWindowsAuth,
+            backupJob.Source.UserName, backupJob.Source.Password, 15, backupJob.Source.TrustServerCertificate, backupJob.Source.EncryptionConnection);
+
+        /// <summary>
+        /// The Windows account the service runs under, or GlobalStrings.Unknown when the service
+        /// cannot tell.
+        /// </summary>
+        public string ServiceIdentity
+        {
+            get
+            {
+                try
+                {
+                    return ServiceManager.Instance.GetServiceIdentity() ?? GlobalStrings.Unknown;
+                }
+                catch (Exception)
+                {
+                    return GlobalStrings.Unknown;
+                }
+            }
+        }
+
+        private CancellationTokenSource enumeration;
+
+        public bool EnumeratingDatabases => enumeration != null;
 
         public void CancelDatabaseEnumeration()
         {
+            enumeration?.Cancel();
+        }
+
+        /// <summary>
+        /// Lists the databases of the job's server again (system ones when the job shows them),
+        /// keeping ticked those the job backs up. An error is shown over owner.
+        /// </summary>
+        public void AddAllAvailableDatabases(Window owner)
+        {
+            var selected = AvailableDatabases.Where(database => database.Selected).Select(database => database.Name).ToList();
+            enumeration = new CancellationTokenSource();
+            try
+            {
+                using (new WaitCursor())
+                {
+                    var databases = SQLServerHelper.EnumerateDatabases(ConnectionStringWithUiTimeout, backupJob.ShowSystemDBs, enumeration.Token);
+                    AvailableDatabases.Clear();
+                    foreach (var database in databases)
+                        AvailableDatabases.Add(new AvailableDatabaseViewModel(database.Item1, selected.Contains(database.Item1, StringComparer.OrdinalIgnoreCase)));
+                }
+                DoExcludeDatabases();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(owner, ex.GetFullMessage(), GlobalStrings.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                enumeration = null;
+            }
+            Rebind();
         }
 
         /// <summary>
