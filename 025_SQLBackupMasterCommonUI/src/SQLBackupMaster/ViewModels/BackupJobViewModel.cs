@@ -121,6 +121,41 @@ namespace SQLBackupMaster.ViewModels
             }
         }
 
+        private ObservableCollection<BackupDestinationViewModel> backupDestinations;
+
+        /// <summary>
+        /// The job's destinations in the order they run; made on first use, since each asks the
+        /// plugin manager for its plugin's name and picture.
+        /// </summary>
+        public ObservableCollection<BackupDestinationViewModel> BackupDestinations =>
+            backupDestinations ?? (backupDestinations = new ObservableCollection<BackupDestinationViewModel>(backupJob.Destinations.Select(destination => new BackupDestinationViewModel(destination))));
+
+        public static void SetAllowedState(BackupDestinationViewModel destination, bool allowed)
+        {
+            destination.IsEnabled = allowed;
+        }
+
+        public void MoveUpBackupOrder(BackupDestinationViewModel destination)
+        {
+            MoveBackupOrder(destination, -1);
+        }
+
+        public void MoveDownBackupOrder(BackupDestinationViewModel destination)
+        {
+            MoveBackupOrder(destination, 1);
+        }
+
+        private void MoveBackupOrder(BackupDestinationViewModel destination, int step)
+        {
+            int index = BackupDestinations.IndexOf(destination);
+            int newIndex = index + step;
+            if (index < 0 || newIndex < 0 || newIndex >= BackupDestinations.Count)
+                return;
+            BackupDestinations.Move(index, newIndex);
+            backupJob.Destinations.Remove(destination.BackupDestination);
+            backupJob.Destinations.Insert(newIndex, destination.BackupDestination);
+        }
+
         public ObservableCollection<AvailableDatabaseViewModel> AvailableDatabases { get; } = new ObservableCollection<AvailableDatabaseViewModel>();
 
         public int SelectedAvailableDatabaseCount => AvailableDatabases.Count(database => database.Selected && !database.Excluded);
@@ -263,6 +298,7 @@ namespace SQLBackupMaster.ViewModels
 
         private void LoadAvailableDatabases()
         {
+            backupDestinations = null;
             AvailableDatabases.Clear();
             foreach (var name in backupJob.Source.BackupDatabaseNames)
                 AvailableDatabases.Add(new AvailableDatabaseViewModel(name, true));
