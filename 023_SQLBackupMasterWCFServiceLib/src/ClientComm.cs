@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading;
 using SQLBackupMaster.Common.Licensing;
 using SQLBackupMaster.Common.Native;
 using SQLBackupMaster.Common.Sql;
@@ -226,49 +227,35 @@ namespace SQLBackupMaster.WCFServiceLib
             return GlobalStrings.SafeCurrentWindowsIdentity;
         }
 
-        #region Reports (issue 10)
+        #region Reports
 
-        // issue 10
-        public List<BackupJobStatusData> GetBackupJobStatusReportData() => throw new NotImplementedException();
+        public List<BackupJobStatusData> GetBackupJobStatusReportData() => ReportDataManager.Instance.GetJobStatusData(ReportType.BackupJobStatus);
 
-        // issue 10
-        public List<FixedDriveData> GetFixedDriveReportData() => throw new NotImplementedException();
+        public List<FixedDriveData> GetFixedDriveReportData() => ReportDataManager.Instance.GetFixedDriveData(CancellationToken.None);
 
-        // issue 10
-        public List<DbFileSizeData> GetDatabaseFileSizes() => throw new NotImplementedException();
+        public List<DbFileSizeData> GetDatabaseFileSizes() => ReportDataManager.Instance.GetDatabaseFileSizeData(CancellationToken.None);
 
-        // issue 10
-        public List<BackupScheduleData> GetBackupScheduleData() => throw new NotImplementedException();
+        public List<BackupScheduleData> GetBackupScheduleData() => ReportDataManager.Instance.GetBackupScheduleData();
 
-        // issue 10
-        public List<RecoveryModelData> GetRecoveryModelData() => throw new NotImplementedException();
+        public List<RecoveryModelData> GetRecoveryModelData() => ReportDataManager.Instance.GetRecoveryModelData(CancellationToken.None);
 
-        // issue 10
-        public List<BackupHistoryData> GetBackupHistoryData(int days) => throw new NotImplementedException();
+        public List<BackupHistoryData> GetBackupHistoryData(int days) => ReportDataManager.Instance.GetBackupHistoryData(days, CancellationToken.None);
 
-        // issue 10
-        public List<MostRecentFullData> GetMostRecentFullData() => throw new NotImplementedException();
+        public List<MostRecentFullData> GetMostRecentFullData() => ReportDataManager.Instance.GetMostRecentFullData(CancellationToken.None);
 
-        // issue 10
-        public List<SqlServerVersionData> GetSqlServerVersionData() => throw new NotImplementedException();
+        public List<SqlServerVersionData> GetSqlServerVersionData() => ReportDataManager.Instance.GetSqlServerVersionData(CancellationToken.None);
 
-        // issue 10
-        public List<MemoryData> GetMemoryData() => throw new NotImplementedException();
+        public List<MemoryData> GetMemoryData() => ReportDataManager.Instance.GetMemoryData(CancellationToken.None);
 
-        // issue 10
-        public void SaveScheduledReport(ScheduledReport schedReport) => throw new NotImplementedException();
+        public void SaveScheduledReport(ScheduledReport schedReport) => ScheduledReportManager.Instance.SaveScheduledReport(schedReport);
 
-        // issue 10
-        public void DeleteScheduledReport(string id) => throw new NotImplementedException();
+        public void DeleteScheduledReport(string id) => ScheduledReportManager.Instance.DeleteScheduledReport(id);
 
-        // issue 10
-        public void RunScheduledReport(string id) => throw new NotImplementedException();
+        public void RunScheduledReport(string id) => ScheduledReportManager.Instance.RunScheduledReportAsync(id);
 
-        // issue 10
-        public void CancelScheduledReport(string id) => throw new NotImplementedException();
+        public void CancelScheduledReport(string id) => ScheduledReportManager.Instance.CancelScheduledReport(id);
 
-        // issue 10
-        public List<ScheduledReport> GetScheduledReports() => throw new NotImplementedException();
+        public List<ScheduledReport> GetScheduledReports() => ScheduledReportManager.Instance.ScheduledReports;
 
         #endregion
     }

@@ -7,8 +7,9 @@ using SQLBackupMaster.Data;
 namespace SQLBackupMaster.WCFServiceLib
 {
     /// <summary>
-    /// The service's scheduler: a timer that starts each scheduled job when its next run is due. The
-    /// run times are the job's own (BackupSchedule.GetSchedulePreview, BackupJob.NextRun for a retry).
+    /// The service's scheduler: a timer that starts each scheduled job and scheduled report when its
+    /// next run is due. The run times are the job's own (BackupSchedule.GetSchedulePreview,
+    /// BackupJob.NextRun for a retry) and the report's (ScheduledReportManager.GetNextRun).
     /// </summary>
     public class Scheduler : IDisposable
     {
@@ -32,7 +33,7 @@ namespace SQLBackupMaster.WCFServiceLib
         }
 
         /// <summary>
-        /// Starts the jobs that are due at now; a tick that finds the previous one still going is skipped.
+        /// Starts the jobs and reports that are due at now; a tick that finds the previous one still going is skipped.
         /// </summary>
         public void Tick(DateTime now)
         {
@@ -52,6 +53,9 @@ namespace SQLBackupMaster.WCFServiceLib
                     job.LastScheduledBackupAttempt = now;
                     BackupJobManager.Instance.ExecuteBackupJobAsync(job.ID, backupType.Value, initiatedByScheduler: true);
                 }
+
+                foreach (var report in ScheduledReportManager.Instance.ScheduledReports.Where(r => ScheduledReportManager.IsDue(r, now)))
+                    ScheduledReportManager.Instance.RunScheduledReportAsync(report.ID, initiatedByScheduler: true);
             }
             catch (Exception ex)
             {

@@ -9,8 +9,8 @@ namespace SQLBackupMaster.Tests.Service
 {
     /// <summary>
     /// The service keeps its files in GlobalStrings.AppFolderCommon. This creates the folder as the
-    /// service's start does, and afterwards puts back the job and settings files that were there and
-    /// deletes the files the tests added beside them.
+    /// service's start does, sets the job, settings and scheduled report files aside, and afterwards
+    /// puts them back and deletes the files the tests added beside them.
     /// </summary>
     public sealed class ServiceDataFixture : IDisposable
     {
@@ -22,8 +22,12 @@ namespace SQLBackupMaster.Tests.Service
         {
             Directory.CreateDirectory(GlobalStrings.AppFolderCommon);
             _filesBefore = new HashSet<string>(Directory.GetFiles(GlobalStrings.AppFolderCommon));
-            foreach (var file in new[] { GlobalStrings.BackupJobFile, GlobalStrings.GlobalSettingsFile }.Where(File.Exists))
+            // The tests start without jobs, settings or reports, whatever the machine holds.
+            foreach (var file in new[] { GlobalStrings.BackupJobFile, GlobalStrings.GlobalSettingsFile, GlobalStrings.ScheduledReportJobFile }.Where(File.Exists))
+            {
                 _saved[file] = File.ReadAllBytes(file);
+                File.Delete(file);
+            }
         }
 
         public void Dispose()

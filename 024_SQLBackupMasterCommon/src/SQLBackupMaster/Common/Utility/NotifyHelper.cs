@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -8,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SQLBackupMaster.Common.Logging;
 using SQLBackupMaster.Data;
+using SQLBackupMaster.Data.Reporting;
 using SQLBackupMaster.Data.Utility;
 
 namespace SQLBackupMaster.Common.Utility
@@ -73,6 +75,18 @@ namespace SQLBackupMaster.Common.Utility
         public static void SendTestEmail(BackupJobSettings settings, int smtpTimeoutMins = 5, string toAddress = null, CancellationToken cancellationToken = default)
         {
             SendMail(GetEmailSettings(settings, null), toAddress ?? settings.NotifyEmailAddresses, GlobalStrings.ApplicationName + ": test message", TestMessageBody, null, smtpTimeoutMins, cancellationToken);
+        }
+
+        /// <summary>
+        /// Mails a scheduled report's file to the report's recipients through the global mail settings.
+        /// </summary>
+        public static void SendScheduledReportEmail(GlobalSettings settings, ScheduledReport report, string filePath, CancellationToken cancellationToken)
+        {
+            using (var attachment = new Attachment(filePath))
+            {
+                SendMail(settings.EmailSettings, report.RecipientsString, report.EmailSubject, report.ReportTypeString + ": " + Path.GetFileName(filePath),
+                    attachment, settings.SmtpTimeoutMins, cancellationToken);
+            }
         }
 
         /// <summary>
