@@ -56,7 +56,7 @@ public sealed class RecoveryExplorerViewModel : ViewModelBase
 
             List<RemoteFileMetadata> remoteFileMetadatas = new List<RemoteFileMetadata>();
             BackupJobExecutionContext context    = new BackupJobExecutionContext(SelectedBackupJob, DatabaseBackupType.Full,
-                                                         AppHost.GetUserSettings().GetLocalStoragePath(), false, null);
+                                                         AppHost.GetInstance().GetGlobalSettings(), false, null);
             var dest = SelectedBackupDestinationViewModel.BackupDestination;
             // Writes the browsed folder into the destination object shared with
             // SelectedBackupDestinationViewModel, so the listing call sees the current folder.
@@ -545,7 +545,7 @@ public sealed class RecoveryExplorerViewModel : ViewModelBase
         _backupCancellationTokenSource = new CancellationTokenSource();
 
         BackupJobExecutionContext context = new BackupJobExecutionContext(SelectedBackupJob, DatabaseBackupType.Full,
-            AppHost.GetUserSettings().GetLocalStoragePath(), false,
+            AppHost.GetInstance().GetGlobalSettings(), false,
             _backupCancellationTokenSource);
 
         var remoteFileList = (List<RemoteFileMetadata>)e.Argument!;
@@ -579,7 +579,7 @@ public sealed class RecoveryExplorerViewModel : ViewModelBase
                 _backupCancellationTokenSource = new CancellationTokenSource();
 
                 BackupJobExecutionContext context = new BackupJobExecutionContext(backupJob, remote.BackupType,
-                    AppHost.GetUserSettings().GetLocalStoragePath(), false,
+                    AppHost.GetInstance().GetGlobalSettings(), false,
                     _backupCancellationTokenSource);
 
                 context.TransferProgress += (sender, args) =>

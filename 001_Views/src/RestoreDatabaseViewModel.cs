@@ -17,7 +17,6 @@ using SQLBackupMaster.Common.Sql;
 using SQLBackupMaster.Common.UI.Messages;
 using SQLBackupMaster.Common.UI.Services;
 using SQLBackupMaster.Common.UI.ViewModel;
-using SQLBackupMaster.Common.UI.Views;
 using SQLBackupMaster.Common.Utility;
 using SQLBackupMaster.Data;
 using SQLBackupMaster.Data.Utility;
@@ -50,7 +49,7 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
         _backupDestination = backupDestination;
         RemoteFileViewModel = remoteFileViewModel;
         
-        _context = new BackupJobExecutionContext(_backupJob, remoteFileViewModel.BackupType, AppHost.GetInstance().GetEnabledPlugins(), false);
+        _context = new BackupJobExecutionContext(_backupJob, remoteFileViewModel.BackupType, AppHost.GetInstance().GetGlobalSettings(), false);
 
         AvailDatabases = new RangeObservableCollection<string>();
         RestoreFiles = new RangeObservableCollection<DatabaseFile>();
@@ -80,7 +79,7 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
     public bool IsBusy => IsDownloadInProgress || IsRecoveryInProgress;
 
     [UsedImplicitly]
-    public bool FileLocationsEnabled => RemoteFileViewModel.BackupType is DatabaseBackupType.FullBackup;
+    public bool FileLocationsEnabled => RemoteFileViewModel.BackupType is DatabaseBackupType.Full;
 
     [UsedImplicitly]
     public string RestoreIdentity
@@ -339,7 +338,7 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
         var files = SQLServerHelper.GetDatabaseFiles(GetMasterConnectionString(), TargetDatabase);
 
         if (files.Count > 0
-         && RemoteFileViewModel.BackupType != DatabaseBackupType.FullBackup)
+         && RemoteFileViewModel.BackupType != DatabaseBackupType.Full)
         {
             return files;
         }
@@ -573,7 +572,7 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
     {
         var zipPassword = string.Empty;
 
-        Application.Current.Dispatcher?.Invoke(() => WeakReferenceMessenger.Default.Send(new NotificationMessageAction("Requesting Zip password", new Func<string, string>(p => zipPassword = p))));
+        Application.Current.Dispatcher?.Invoke(() => WeakReferenceMessenger.Default.Send(new NotificationMessageAction("Recovery.LocateFile", new Func<string, string>(p => zipPassword = p))));
 
         return zipPassword;
     }
@@ -603,7 +602,7 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
 
             DeleteDownloadedFile();
 
-            Application.Current.Dispatcher?.Invoke(() => WeakReferenceMessenger.Default.Send(new NotificationMessageAction("", new Action<string>(_ => { }))));
+            Application.Current.Dispatcher?.Invoke(() => WeakReferenceMessenger.Default.Send(new NotificationMessageAction("Recovery.Completed", new Action<string>(_ => { }))));
         }
         catch (Exception ex)
         {
@@ -640,7 +639,7 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
             var srcBackFile = DownloadFile();
 
             var ext = Path.GetExtension(srcBackFile.Name);
-            if (ext.Equals(SbmFileUtil.BackupFileExtension, StringComparison.OrdinalIgnoreCase) ||    // compressed
+            if (ext.Equals(SbmFileUtil.ZipBackupFileExtension, StringComparison.OrdinalIgnoreCase) ||    // compressed
                 ext.Equals(SbmFileUtil.EncryptedBackupFileFilterExtDot, StringComparison.OrdinalIgnoreCase))            // encrypted
             {
                 lastSrcFile = srcBackFile.FullName;

@@ -476,6 +476,17 @@ namespace Views
         }
 
         /// <summary>
+        /// Remembers the column sorted and its direction, which a folder's listing gets again.
+        /// </summary>
+        /// <param name="sender">The sender.</param>
+        /// <param name="e">The <see cref="GridViewSortingEventArgs"/> instance containing the event data.</param>
+        private void FilesGrid_Sorting(object sender, GridViewSortingEventArgs e)
+        {
+            this.sortedColumn = e.Column;
+            this.sortingState = e.NewSortingState;
+        }
+
+        /// <summary>
         /// Hides the search panel.
         /// </summary>
         /// <param name="sender">The sender.</param>

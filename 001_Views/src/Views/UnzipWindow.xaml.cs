@@ -7,6 +7,7 @@ using GalaSoft.MvvmLight.Messaging;
 using Mindscape.Raygun4Net;
 using SQLBackupMaster.Common.Extensions;
 using SQLBackupMaster.Common.Utility;
+using SQLBackupMaster.Data;
 using SQLBackupMaster.ViewModels;
 
 namespace Views
@@ -50,9 +51,9 @@ namespace Views
                         Dispatcher?.Invoke(
                                            delegate
                                            {
-                                               var dlg = new PathInputDialog { Owner = this };
+                                               var dlg = new PasswordDialog { Owner = this };
                                                dlg.ShowDialog();
-                                               original = dlg.Password;
+                                               original = dlg.GetPassword();
                                            });
                         msg.Execute(original);
                     }

@@ -1,10 +1,12 @@
 // Stand-in for nsoftware IPWorks Zip (not the vendor's library). No served .NET package writes 7z, so
-// Compress hands on to the 7-Zip program (Debian's 7zip or p7zip-full: 7zz or 7z on the PATH).
+// Compress, Scan and Extract hand on to the 7-Zip program (Debian's 7zip or p7zip-full: 7zz or 7z on
+// the PATH). A wrong or missing password on extraction is error 105.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -30,6 +32,8 @@ namespace nsoftware.IPWorksZip
 		}
 
 		public long BytesProcessed { get; }
+
+		public int PercentProcessed { get; set; }
 	}
 
 	public class SevenZipFile
@@ -43,6 +47,8 @@ namespace nsoftware.IPWorksZip
 		public string CompressedName { get; }
 
 		public string DecompressedName { get; }
+
+		public long DecompressedSize { get; set; }
 	}
 
 	public class Sevenzip : IDisposable
@@ -63,6 +69,8 @@ namespace nsoftware.IPWorksZip
 
 		public string ArchiveFile { get; set; }
 
+		public string ExtractToPath { get; set; }
+
 		public event EventHandler<SevenzipProgressEventArgs> OnProgress;
 
 		/// <summary>Takes "Name=Value" settings and returns the current value of the name.</summary>
@@ -81,7 +89,7 @@ namespace nsoftware.IPWorksZip
 
 		public void Compress()
 		{
-			long total = 0, processed = 0;
+			long total = 0;
 			var args = new StringBuilder("a -t7z -bsp1 -y");
 			args.Append(CompressionMethod == SevenzipCompressionMethods.cmStoreOnly ? " -mx0" : " -mx" + Math.Min(9, Math.Max(1, CompressionLevel * 2 + 1)));
 			if(!string.IsNullOrEmpty(Password))
@@ -93,7 +101,60 @@ namespace nsoftware.IPWorksZip
 				args.Append(" \"" + Path.GetFullPath(file.DecompressedName) + "\"");
 			}
 
-			using var process = Start(args.ToString());
+			Run(args.ToString(), total);
+		}
+
+		/// <summary>
+		/// Lists the archive's files into Files; Config("AESEncryption") and Config("IsEncrypted")
+		/// then read "1" when one of them is encrypted.
+		/// </summary>
+		public void Scan()
+		{
+			Files.Clear();
+			var encrypted = false;
+			using var process = Start("l -slt -y " + PasswordSwitch() + " -- \"" + Path.GetFullPath(ArchiveFile) + "\"");
+			var listing = process.StandardOutput.ReadToEnd().Split('\n');
+			var error = process.StandardError.ReadToEnd();
+			process.WaitForExit();
+			if(process.ExitCode != 0)
+				throw new IPWorksZipException(error.Contains("password") ? 105 : process.ExitCode, "7-Zip failed: " + error.Trim());
+			SevenZipFile file = null;
+			foreach(var line in listing.SkipWhile(line => !line.StartsWith("----------")).Select(line => line.Trim()))
+			{
+				if(line.StartsWith("Path = "))
+					file = new SevenZipFile(line.Substring(7), line.Substring(7));
+				else if(line.StartsWith("Size = ") && file != null)
+					file.DecompressedSize = long.Parse(line.Substring(7));
+				else if(line == "Folder = -" && file != null)
+					Files.Add(file);
+				else if(line == "Encrypted = +")
+					encrypted = true;
+			}
+
+			Config("AESEncryption=" + (encrypted ? "1" : "0"));
+			Config("IsEncrypted=" + (encrypted ? "1" : "0"));
+		}
+
+		/// <summary>Extracts the named file into ExtractToPath.</summary>
+		public void Extract(string compressedName)
+		{
+			Run("e -bsp1 -y " + PasswordSwitch() + " \"-o" + Path.GetFullPath(ExtractToPath) + "\" -- \"" + Path.GetFullPath(ArchiveFile) + "\" \"" + compressedName + "\"",
+				Files.Where(file => file.CompressedName == compressedName).Sum(file => file.DecompressedSize));
+		}
+
+		/// <summary>Extracts every file below ExtractToPath, keeping the archive's folders.</summary>
+		public void ExtractAll()
+		{
+			Run("x -bsp1 -y " + PasswordSwitch() + " \"-o" + Path.GetFullPath(ExtractToPath) + "\" -- \"" + Path.GetFullPath(ArchiveFile) + "\"", Files.Sum(file => file.DecompressedSize));
+		}
+
+		// an empty -p keeps 7-Zip from asking for a password
+		private string PasswordSwitch() => "\"-p" + (Password ?? string.Empty).Replace("\"", "\\\"") + "\"";
+
+		private void Run(string arguments, long total)
+		{
+			long processed = 0;
+			using var process = Start(arguments);
 			// 7-Zip prints its progress as "NN%" tokens
 			var reader = new Thread(() =>
 			{
@@ -116,7 +177,7 @@ namespace nsoftware.IPWorksZip
 
 			while(!process.WaitForExit(250))
 			{
-				OnProgress?.Invoke(this, new SevenzipProgressEventArgs(Interlocked.Read(ref processed)));
+				OnProgress?.Invoke(this, Progress(Interlocked.Read(ref processed), total));
 				if(aborted)
 				{
 					process.Kill();
@@ -126,9 +187,12 @@ namespace nsoftware.IPWorksZip
 
 			reader.Join();
 			if(process.ExitCode != 0)
-				throw new IPWorksZipException(process.ExitCode, "7-Zip failed: " + error.Result.Trim());
-			OnProgress?.Invoke(this, new SevenzipProgressEventArgs(total));
+				throw new IPWorksZipException(error.Result.Contains("Wrong password") ? 105 : process.ExitCode, "7-Zip failed: " + error.Result.Trim());
+			OnProgress?.Invoke(this, Progress(total, total));
 		}
+
+		private static SevenzipProgressEventArgs Progress(long processed, long total) =>
+			new SevenzipProgressEventArgs(processed) { PercentProcessed = total > 0 ? (int) (processed * 100 / total) : 100 };
 
 		private static Process Start(string arguments)
 		{

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using CommonServiceLocator;
+using Microsoft.Extensions.DependencyInjection;
 using GalaSoft.MvvmLight.Messaging;
 using nsoftware.IPWorksZip;
 using SQLBackupMaster.Common.Extensions;
@@ -217,7 +217,7 @@ namespace SQLBackupMaster.ViewModels
 			catch (Exception ex)
 			{
 				var message = XlfStrings.XamlUnzip_Error + ex.GetFullMessage();
-				ServiceLocator.Current.GetInstance<IDialogService>().ShowError(message, null, null, null);
+				Views.ShellApplication.GetApp().GetServices().GetService<SQLBackupMaster.Common.UI.Services.IDialogService>()?.ShowError(message);
 			}
 			finally { this.IsWorking = false; }
 		}

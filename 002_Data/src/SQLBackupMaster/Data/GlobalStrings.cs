@@ -106,6 +106,11 @@ namespace SQLBackupMaster.Data
         public static string RebexLicense = @"Use the 'Buy' link to retrieve your free license code.";
         public static string SevenZipRuntimeLicense = @"7-Zip is Copyright (C) 1999-2020 Igor Pavlov. LGPL Licensed.";
 
+        public static string Ready => @"Ready";
+        public static string ZipExtension_7Z => @".7z";
+        public static string FileOpenDlgFilterBackups => @"Backup files (*.zip;*.7z)|*.zip;*.7z|All files (*.*)|*.*";
+        public static string UnzipViewHelpTopic => @"Unzip_Backups.htm";
+
         public static string Unknown = @"Unknown";
         /// <summary>
         /// Recomputed on each access from the mutable Unknown field.

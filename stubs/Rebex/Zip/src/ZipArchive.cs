@@ -1,7 +1,11 @@
 // Stand-in for Rebex ZIP (not the vendor's library): writes a zip archive through SharpZipLib, with
-// AES-256 encryption, progress events and cancellation, for the members the project calls.
+// AES-256 encryption, progress events and cancellation, for the members the project calls; opened
+// (ArchiveOpenMode.Open), it lists and extracts the items, asking for the password through
+// PasswordRequired when an encrypted item does not open with the one set.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace Rebex.IO
@@ -11,13 +15,17 @@ namespace Rebex.IO
 
 namespace Rebex.IO.Compression
 {
-	public enum ArchiveOpenMode { Create }
+	public enum ArchiveOpenMode { Create, Open }
 
 	public enum ArchiveSaveAction { Auto }
 
-	public enum ArchiveOperationStep { Data }
+	/// <summary>
+	/// Data: a chunk written while compressing; EntryContent: a chunk extracted (the restore view
+	/// model names the same step ItemCompressStep).
+	/// </summary>
+	public enum ArchiveOperationStep { Data, EntryContent, ItemCompressStep = EntryContent }
 
-	public enum ArchiveProblemType { ErrorWhileStreaming, IncorrectDataCheck }
+	public enum ArchiveProblemType { None, ErrorWhileStreaming, IncorrectDataCheck, PasswordRequired }
 
 	public enum EncryptionAlgorithm { None, Aes256 }
 
@@ -35,15 +43,45 @@ namespace Rebex.IO.Compression
 
 	public class ZipProgressChangedEventArgs : EventArgs
 	{
-		public ZipProgressChangedEventArgs(ArchiveOperationStep operationStep, long bytesProcessed)
+		public ZipProgressChangedEventArgs(ArchiveOperationStep operationStep, long bytesProcessed, long bytesTotal = 0)
 		{
 			OperationStep = operationStep;
 			BytesProcessed = bytesProcessed;
+			BytesTotal = bytesTotal;
 		}
 
 		public ArchiveOperationStep OperationStep { get; }
 
 		public long BytesProcessed { get; }
+
+		public long BytesTotal { get; }
+
+		public int ProgressPercentage => BytesTotal > 0 ? (int) (BytesProcessed * 100 / BytesTotal) : 0;
+	}
+
+	public class ZipPasswordRequiredEventArgs : EventArgs
+	{
+		public string Password { get; set; }
+	}
+
+	/// <summary>An item of an opened archive.</summary>
+	public class ZipItem
+	{
+		private readonly ZipArchive archive;
+		internal readonly ZipEntry Entry;
+
+		internal ZipItem(ZipArchive archive, ZipEntry entry)
+		{
+			this.archive = archive;
+			Entry = entry;
+		}
+
+		public string Name => Path.GetFileName(Entry.Name.TrimEnd('/'));
+
+		public void ExtractToFile(string targetPath, ActionOnExistingFiles action)
+		{
+			archive.Extract(new[] { this }, item => targetPath);
+		}
 	}
 
 	/// <summary>
@@ -58,18 +96,25 @@ namespace Rebex.IO.Compression
 		public ChecksumVerificationMode ChecksumVerificationMode { get; set; }
 
 		public bool RaiseEventsFromCurrentThread { get; set; }
+
+		/// <summary>How many more times PasswordRequired is raised after a password that does not open an item.</summary>
+		public int MaxPasswordRetryCount { get; set; } = 3;
 	}
 
 	public class ZipArchive : IDisposable
 	{
 		private readonly string path;
 		private ZipOutputStream output;
+		private ZipFile input;
 		private volatile bool cancelled;
 
 		public ZipArchive(string path, ArchiveOpenMode mode)
 		{
 			this.path = path;
-			output = new ZipOutputStream(new FileStream(path, FileMode.Create, FileAccess.Write));
+			if(mode == ArchiveOpenMode.Open)
+				input = new ZipFile(path);
+			else
+				output = new ZipOutputStream(new FileStream(path, FileMode.Create, FileAccess.Write));
 		}
 
 		public ZipOptions Options { get; } = new ZipOptions();
@@ -81,6 +126,75 @@ namespace Rebex.IO.Compression
 		public int CompressionLevel { get; set; } = 6;
 
 		public event EventHandler<ZipProgressChangedEventArgs> ProgressChanged;
+
+		public event EventHandler<ZipPasswordRequiredEventArgs> PasswordRequired;
+
+		/// <summary>The files of the archive (folders left out).</summary>
+		public List<ZipItem> GetItems()
+		{
+			return input.Cast<ZipEntry>().Where(entry => entry.IsFile).Select(entry => new ZipItem(this, entry)).ToList();
+		}
+
+		/// <summary>Extracts every file below the folder, keeping the archive's folders; Cancel stops it.</summary>
+		public void ExtractAll(string targetFolder)
+		{
+			Extract(GetItems(), item => Path.Combine(targetFolder, item.Entry.Name.Replace('/', Path.DirectorySeparatorChar)));
+		}
+
+		internal void Extract(IList<ZipItem> items, Func<ZipItem, string> target)
+		{
+			long total = items.Sum(item => item.Entry.Size), processed = 0;
+			foreach(var item in items)
+			{
+				var targetPath = target(item);
+				Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetPath)));
+				using(var source = OpenItem(item.Entry))
+				using(var destination = new FileStream(targetPath, FileMode.Create, FileAccess.Write))
+				{
+					var buffer = new byte[81920];
+					int read;
+					while((read = source.Read(buffer, 0, buffer.Length)) > 0)
+					{
+						destination.Write(buffer, 0, read);
+						processed += read;
+						ProgressChanged?.Invoke(this, new ZipProgressChangedEventArgs(ArchiveOperationStep.EntryContent, processed, total));
+						// a cancelled extraction ends quietly, the caller checks its own cancel flag
+						if(cancelled)
+							return;
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Opens the item with the archive's password; when it does not open an encrypted item,
+		/// PasswordRequired is raised (at most 1 + MaxPasswordRetryCount times) for another, which
+		/// the handler sets on the event data or on the archive.
+		/// </summary>
+		private Stream OpenItem(ZipEntry entry)
+		{
+			for(var asked = 0; ; asked++)
+			{
+				input.Password = Password;
+				try
+				{
+					return input.GetInputStream(entry);
+				}
+				catch(ICSharpCode.SharpZipLib.Zip.ZipException) when(entry.IsCrypted)
+				{
+					if(asked > Options.MaxPasswordRetryCount || PasswordRequired == null)
+						throw new ZipException("The password of '" + entry.Name + "' is missing or wrong.", ArchiveProblemType.PasswordRequired);
+				}
+
+				var before = Password;
+				var args = new ZipPasswordRequiredEventArgs { Password = before };
+				PasswordRequired(this, args);
+				if(args.Password != before)
+					Password = args.Password;
+				if(string.IsNullOrEmpty(Password))
+					throw new ZipException("No password was given for '" + entry.Name + "'.", ArchiveProblemType.PasswordRequired);
+			}
+		}
 
 		public void Cancel()
 		{
@@ -117,6 +231,8 @@ namespace Rebex.IO.Compression
 
 		public void Close(ArchiveSaveAction action)
 		{
+			input?.Close();
+			input = null;
 			if(output == null)
 				return;
 			try

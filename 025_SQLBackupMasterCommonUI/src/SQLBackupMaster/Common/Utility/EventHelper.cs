@@ -14,5 +14,13 @@ namespace SQLBackupMaster.Common.Utility
         {
             return sender as MenuItem;
         }
+
+        /// <summary>
+        /// Called by the settings window's context menu by a hidden name; not decoded, it does
+        /// nothing.
+        /// </summary>
+        public static void ps(object sender)
+        {
+        }
     }
 }
