@@ -31,7 +31,7 @@ public sealed class BoxSession : RemoteSessionBase
     {
         // Normalizes RemoteDir to backslash-separated form with no leading or trailing delimiter,
         // e.g. "/a/b/" becomes "a\b", so GetFolderId can split it.
-        RemoteDir = RemoteDir.Replace(@"\", PathDelimiter.ToString());
+        RemoteDir = RemoteDir.Replace("/", PathDelimiter.ToString());
         RemoteDir = RemoteDir.TrimStart(PathDelimiter).TrimEnd(PathDelimiter);
     }
 

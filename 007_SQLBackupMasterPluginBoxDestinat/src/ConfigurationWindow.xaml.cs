@@ -77,7 +77,7 @@ public partial class ConfigurationWindow : Window
                 // A throwaway job context gives BoxSession the global proxy settings outside a
                 // real job run.
                 var executionContext = new BackupJobExecutionContext(new BackupJob { Name = string.Empty },
-                    DatabaseBackupType.FullDatabase, _globalSettings, false);
+                    DatabaseBackupType.Full, _globalSettings, false);
                 var boxSession = new BoxSession(_dest, executionContext, true);
                 boxSession.Connect(out _);
                 var currentUserInfo = await boxSession.GetUserInfoAsync(new[] {"name"});

@@ -70,7 +70,7 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
             allowRetry = true;
      
 
-            var token = CryptoHelper.DecryptString(this.BackupDestination.TryGetRequiredSetting("RefreshToken"));
+            var token = CryptoHelper.DecryptString(this.BackupDestination.TryGetRequiredSetting("accessToken"));
             // The token is stored encrypted as base64 and is decrypted only when the client is
             // created.
             DropboxClient = new DropboxClient(token, new DropboxClientConfig(GlobalStrings.ApplicationName)

@@ -20,6 +20,11 @@ namespace SQLBackupMaster.Plugin.GoogleDriveDestination
       private DriveService driveService;
 
       /// <summary>
+      /// The Windows delimiter a stored RemoteDir may hold; it is turned into PathDelimiter.
+      /// </summary>
+      private const string DefaultRemotePathDelimiter = @"\";
+
+      /// <summary>
       /// Remote paths are normalised once here, so every later lookup sees a path with no leading
       /// or trailing delimiter.
       /// </summary>
