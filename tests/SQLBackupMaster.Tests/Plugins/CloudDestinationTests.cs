@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Box.V2;
 using Box.V2.Config;
 using Dropbox.Api;
@@ -8,22 +11,27 @@ using SQLBackupMaster.Data;
 using SQLBackupMaster.Data.Utility;
 using SQLBackupMaster.Plugin.BoxDestination.Utility;
 using SQLBackupMaster.Plugin.Manager;
+using SQLBackupMaster.Tests.Sql;
+using SQLBackupMaster.WCFServiceLib;
 using Xunit;
 
 namespace SQLBackupMaster.Tests.Plugins
 {
     /// <summary>
-    /// Box, Dropbox and Google Drive as the service runs them, through DestinationPluginController,
+    /// Box, Dropbox and Google Drive through DestinationPluginController and in a job the service runs,
     /// against the stand-in accounts in stubs/ (each a local folder named by an environment variable).
     /// </summary>
-    public class CloudDestinationTests : IDisposable
+    [Collection("Service")]
+    public class CloudDestinationTests : IClassFixture<SqlServerFixture>, IDisposable
     {
+        private readonly SqlServerFixture sql;
         private readonly string root = Path.Combine(Path.GetTempPath(), "sbm-cloud-" + Guid.NewGuid().ToString("N"));
         private readonly BackupJob job = new BackupJob { ID = Guid.NewGuid().ToString(), Name = "Nightly" };
         private DestinationPluginController Plugins => DestinationPluginController.Instance;
 
-        public CloudDestinationTests()
+        public CloudDestinationTests(SqlServerFixture sql)
         {
+            this.sql = sql;
             job.Settings.TempFolder = Path.Combine(root, "Temp");
         }
 
@@ -99,16 +107,32 @@ namespace SQLBackupMaster.Tests.Plugins
         }
 
         [Fact]
-        public void GoogleDriveStopsAtItsHiddenTokenSettingName()
+        public async Task AJobRunByTheServiceSendsItsArchiveToBoxAndDropboxWhileGoogleDriveStopsAtItsHiddenTokenSettingName()
         {
-            // The settings window keeps the token under "RefreshToken"; AuthHelper reads it under a
-            // hidden name that StringLookup does not decode (README).
-            var dest = new BackupDestination { ID = "GoogleDriveDestination", IsEnabled = true };
-            dest.Settings["RefreshToken"] = CryptoHelper.EncryptString("token");
-            job.Destinations.Add(dest);
+            sql.CreateDatabase("Stock");
+            var server = new SqlConnectionStringBuilder(sql.ConnectionString);
+            job.Source.ServerInstance = server.DataSource;
+            job.Source.UseWindowsAuth = false;
+            job.Source.UserName = server.UserID;
+            job.Source.Password = server.Password;
+            job.Source.BackupDatabaseNames.Add("Stock");
+            var box = SignedIn("BoxDestination", out string boxAccount);
+            var dropbox = SignedIn("DropBoxDestination", out string dropboxAccount);
+            // The Google Drive window keeps the token under "RefreshToken"; AuthHelper reads it under
+            // a hidden name that StringLookup does not decode (README).
+            var drive = new BackupDestination { ID = "GoogleDriveDestination", IsEnabled = true };
+            drive.Settings["RefreshToken"] = CryptoHelper.EncryptString("token");
+            job.Destinations.Add(drive);
+            job.Settings.EnableFailedUploadRetries = false;
+            BackupJobManager.Instance.SaveBackupJob(job);
+            var context = Context();
 
-            var error = Assert.ThrowsAny<Exception>(() => Plugins.ExecuteDestinationTest(dest, Context()));
-            Assert.Contains("is missing: -2016271288", error.Message);
+            await BackupExecutive.Instance.AddExecuteJob(context);
+
+            Assert.Equal(JobStatus.FinishedWithErrors, job.JobStatus);
+            Assert.Matches("^Stock_[0-9]{14}_J" + box.UniqueID + "_Full.zip$", Path.GetFileName(Directory.GetFiles(boxAccount).Single()));
+            Assert.Matches("^Stock_[0-9]{14}_J" + dropbox.UniqueID + "_Full.zip$", Path.GetFileName(Directory.GetFiles(dropboxAccount).Single()));
+            Assert.Contains("is missing: -2016271288", Assert.Single(context.DestinationErrors).Message);
         }
     }
 }
