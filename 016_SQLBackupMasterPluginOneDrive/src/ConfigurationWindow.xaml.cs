@@ -118,7 +118,7 @@ namespace SQLBackupMaster.Plugin.OneDrive
                     {
                         // A throwaway job with an empty name supplies the execution context the
                         // session needs; no backup is run here.
-                        BackupJobExecutionContext execContext = new BackupJobExecutionContext(new BackupJob { Name = string.Empty }, DatabaseBackupType.Complete, _globalSettings, false, null);
+                        BackupJobExecutionContext execContext = new BackupJobExecutionContext(new BackupJob { Name = string.Empty }, DatabaseBackupType.Full, _globalSettings, false, null);
 
                         OneDriveSession session = new OneDriveSession(_dest, execContext, true);
                         // Connecting first makes a bad token fail here, before the account name

@@ -63,7 +63,7 @@ namespace SQLBackupMaster.Plugin.OneDriveBase
 
             if (!string.IsNullOrEmpty(refreshToken))
             {
-                var authInfo = RefreshToken(refreshToken, globalSettings);
+                var authInfo = RefreshToken(refreshToken, globalSettings, dest.GetSettingOrDefault("TokenUrl", OAuthUri));
                 StoreAuthInfo(authInfo, dest);
 
                 return authInfo.access_token;
@@ -72,9 +72,9 @@ namespace SQLBackupMaster.Plugin.OneDriveBase
             throw new Exception(@"No refresh token stored.  Go to the destination properties and click 'Authenticate' to connect to your Office account.");
         }
 
-        protected AuthInfo RefreshToken(string refreshToken, GlobalSettings globalSettings)
+        protected AuthInfo RefreshToken(string refreshToken, GlobalSettings globalSettings, string tokenUri)
         {
-            var options = new RestClientOptions(OAuthUri);
+            var options = new RestClientOptions(tokenUri);
 
             if (globalSettings.UseHttpProxy)
                 options.Proxy = RemoteSessionBase.GetWebProxy(globalSettings);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Net.Http;
 using SQLBackupMaster.Data;
 using SQLBackupMaster.Plugin.Core;
 using Microsoft.Graph;
@@ -17,7 +18,10 @@ namespace SQLBackupMaster.Plugin.OneDriveBase
     {
 		public abstract string GetAccessToken();
 		
-		public GraphServiceClient GetGraphServiceClient() => new(new BaseBearerTokenAuthenticationProvider(new TokenProvider(GetAccessToken)));
+		// The Graph library's own HTTP handler on .NET Framework is WinHttpHandler, which needs Windows'
+		// winhttp.dll; HttpClientHandler runs everywhere. GraphUrl points a run at another Graph address.
+		public GraphServiceClient GetGraphServiceClient() => new(GraphClientFactory.Create(finalHandler: new HttpClientHandler { AllowAutoRedirect = false }),
+			new BaseBearerTokenAuthenticationProvider(new TokenProvider(GetAccessToken)), BackupDestination.GetSettingOrDefault<string>("GraphUrl", null));
 		protected OneDriveSessionBase(BackupDestination dest, BackupJobExecutionContext execContext, bool loggingEnabled) : base(dest, execContext, loggingEnabled)
 		{
 		}
@@ -143,7 +147,7 @@ namespace SQLBackupMaster.Plugin.OneDriveBase
                 var files = graphClient.Drives[drive.Id].Items[folder.Id].Children.GetAsync(requestConfiguration =>
 				{
                     requestConfiguration.QueryParameters.Top = 200;
-                    requestConfiguration.QueryParameters.Select = [ "name", "lastModifiedDateTime", "size", "@microsoft.graph.downloadUrl"];
+                    requestConfiguration.QueryParameters.Select = [ "name", "lastModifiedDateTime", "size", "folder", "@microsoft.graph.downloadUrl"];
 				}).Result;
 
                 var obs = new List<DriveItem>();
@@ -155,7 +159,7 @@ namespace SQLBackupMaster.Plugin.OneDriveBase
                     obs.AddRange(files.Value);
                 }
 
-                foreach (var driveItem in obs.Where(dz => dz.Name != null && !dz.Name.IsNullOrEmpty()))
+                foreach (var driveItem in obs.Where(dz => dz.Name != null && !string.IsNullOrEmpty(dz.Name)))
                 {
                     var name = driveItem.Name;
                     if (fileMode)

@@ -71,7 +71,7 @@ namespace SQLBackupMaster.Plugin.OneDriveBusinessDestination
                         // No job is running while the dialog is open, so a placeholder job with an
                         // empty name lets the execution context and session be constructed.
                         var fakeJob = new BackupJob { Name = string.Empty };
-                        var execContext = new BackupJobExecutionContext(fakeJob, DatabaseBackupType.Normal, _globalSettings, false, null);
+                        var execContext = new BackupJobExecutionContext(fakeJob, DatabaseBackupType.Full, _globalSettings, false, null);
                         var session = new OneDriveBusinessSession(_dest, execContext, true);
 
                         // The connect result is not used. The call only has to succeed before the

@@ -11,10 +11,9 @@ namespace SQLBackupMaster.Plugin.OneDriveBusinessDestination
             : base(dest, execContext, loggingEnabled)
         {
             _authHelper = new AuthHelper();
-            // Every occurrence of the destination's RemoteDir inside RemoteDir is replaced by a
-            // single delimiter. Delimiters are then trimmed from both ends, so the path carries no
-            // leading or trailing separator.
-            RemoteDir = RemoteDir.Replace(Dest.RemoteDir, PathDelimiter.ToString());
+            // Backslashes become the path delimiter. Delimiters are then trimmed from both ends, so
+            // the path carries no leading or trailing separator.
+            RemoteDir = RemoteDir.Replace("\\", PathDelimiter.ToString());
             RemoteDir = RemoteDir.TrimStart(PathDelimiter).TrimEnd(PathDelimiter);
         }
 
