@@ -21,6 +21,12 @@ namespace SQLBackupMaster.Data
         public static string DesktopNotifyApplicationName => ApplicationName + @" - Notifications";
         public static string CompanyAppPath => CompanyName + @"\" + ApplicationName;
         public static string ProductNameAndVersion => string.Format(@"{0} {1}", ApplicationName, Assembly.GetExecutingAssembly().GetName().Version);
+        /// <summary>
+        /// Key of the crash-report service; none is to be had here and the crash-report client sends
+        /// nothing, so it is empty. CompiledProduct names the build in a crash report.
+        /// </summary>
+        public static string RayGunApikey => string.Empty;
+        public static string CompiledProduct => ProductNameAndVersion;
         public static string ProductUserAgent => string.Format(@"{0} {1}.{2}", ApplicationName, Assembly.GetExecutingAssembly().GetName().Version.Major, Assembly.GetExecutingAssembly().GetName().Version.Minor);
         /// <summary>
         /// Throws when the executing assembly has no file location, for example when it was loaded
@@ -36,7 +42,7 @@ namespace SQLBackupMaster.Data
         /// </summary>
         public static string AppFolderCommon =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            CompanyName + @"\" + ApplicationName);
+            CompanyName, ApplicationName);
 
         public static string AppFolderControlState => Path.Combine(AppFolderCommon, @"ControlState");
         public static string BackupJobFile => Path.Combine(AppFolderCommon, @"BackupJobs.dat");
@@ -48,13 +54,13 @@ namespace SQLBackupMaster.Data
         public static string BackupJobFileBackup => BackupJobFile + @".old";
         public static string GlobalSettingsFile => Path.Combine(AppFolderCommon, @"GlobalSettings.dat");
         /// <summary>
-        /// The trailing backslash marks these as folders, so callers can append a file name
+        /// The trailing separator marks these as folders, so callers can append a file name
         /// directly.
         /// </summary>
-        public static string GlobalErrorLogPath => Path.Combine(AppFolderCommon, @"ErrorLogs\");
+        public static string GlobalErrorLogPath => Path.Combine(AppFolderCommon, @"ErrorLogs") + Path.DirectorySeparatorChar;
         public static string GlobalSettingsFileBackup => GlobalSettingsFile + @".old";
-        public static string BackupLogsFolder => Path.Combine(AppFolderCommon, @"JobLogs\");
-        public static string BackupTempFolder => Path.Combine(AppFolderCommon, @"BackupTemp\");
+        public static string BackupLogsFolder => Path.Combine(AppFolderCommon, @"JobLogs") + Path.DirectorySeparatorChar;
+        public static string BackupTempFolder => Path.Combine(AppFolderCommon, @"BackupTemp") + Path.DirectorySeparatorChar;
         public static string Unspecified => @"Unspecified";
         /// <summary>
         /// Checks machine-level TMP, then TEMP, ignoring blank values; user-level variables are not
