@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using SQLBackupMaster.Common.Licensing;
 using SQLBackupMaster.Data;
 using SQLBackupMaster.Plugin.Core;
@@ -38,6 +39,8 @@ namespace SQLBackupMaster.Tests.Plugins
         {
             server.Stop();
             Directory.Delete(root, true);
+            foreach (string tokens in new[] { @"\OneDrive\", @"\OneDriveBusiness\" })
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + GlobalStrings.CompanyAppPath + tokens + dest.UniqueID, false);
         }
 
         public static IEnumerable<object[]> Destinations => new[]
