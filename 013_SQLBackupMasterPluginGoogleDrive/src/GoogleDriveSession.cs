@@ -96,9 +96,8 @@ namespace SQLBackupMaster.Plugin.GoogleDriveDestination
             switch (progress.Status)
             {
                case DownloadStatus.Downloading:
-                  // BytesDownloaded is added to a running total on each event, so the reported
-                  // figure grows with every Downloading event.
-                  downloadedLength += progress.BytesDownloaded;
+                  // BytesDownloaded is already the running total of the download.
+                  downloadedLength = progress.BytesDownloaded;
                   ExecContext.FireTransferEvent(downloadLength, downloadedLength, fileName);
                   break;
                case DownloadStatus.Completed:
