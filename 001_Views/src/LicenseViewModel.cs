@@ -33,7 +33,7 @@ public sealed class LicenseViewModel : ViewModelBase
             if (!safeMode)
             {
                 var message = $"{e.GetFullMessage()}, try to fix it first using License Key tab.";
-                AppServices.ShellApplication.GetApp().GetServices().GetService<IDialogService>()?.ShowError(message, null, null);
+                Views.ShellApplication.GetApp().GetServices().GetService<IDialogService>()?.ShowError(message, null, null);
             }
         }
     }
@@ -110,7 +110,7 @@ public sealed class LicenseViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            AppServices.ShellApplication.GetApp().GetServices().GetService<IDialogService>()?.ShowError(ex, null, null);
+            Views.ShellApplication.GetApp().GetServices().GetService<IDialogService>()?.ShowError(ex, null, null);
         }
 
         return false;

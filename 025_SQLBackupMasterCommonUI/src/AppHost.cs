@@ -60,4 +60,20 @@ public sealed class AppHost
     {
         settings = null;
     }
+
+    /// <summary>
+    /// After a licence was installed or removed on the service: the next read fetches the
+    /// settings, and the licence they hold, again.
+    /// </summary>
+    public void LoadLicenseInfo() => DiscardSettings();
+
+    public void NotifySettingsChanged() => DiscardSettings();
+
+    /// <summary>
+    /// The names the scheduled report window calls (with SettingsWindow and
+    /// DestinationConfigWindow): the instance and its settings.
+    /// </summary>
+    public static AppHost pl() => GetInstance();
+
+    public GlobalSettings pj() => GetSettings();
 }

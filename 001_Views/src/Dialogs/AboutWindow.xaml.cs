@@ -16,7 +16,7 @@ namespace Dialogs {
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e) {
-            Title = StringTable.dt(1409325073) + GlobalStrings.ApplicationName;
+            Title = TextTable.Lookup(1409325073) + GlobalStrings.ApplicationName;
         }
 
         /// <summary>
