@@ -45,6 +45,14 @@ public sealed class AppHost
     public LicenseType GetLicenseType() => LicenseType;
 
     /// <summary>
+    /// After a licence was installed or removed on the service: the next read fetches the
+    /// settings, and the licence they hold, again.
+    /// </summary>
+    public void LoadLicenseInfo() => DiscardSettings();
+
+    public void NotifySettingsChanged() => DiscardSettings();
+
+    /// <summary>
     /// Saves the edited settings to the service and reads them back.
     /// </summary>
     public void ApplySettings()
@@ -60,14 +68,6 @@ public sealed class AppHost
     {
         settings = null;
     }
-
-    /// <summary>
-    /// After a licence was installed or removed on the service: the next read fetches the
-    /// settings, and the licence they hold, again.
-    /// </summary>
-    public void LoadLicenseInfo() => DiscardSettings();
-
-    public void NotifySettingsChanged() => DiscardSettings();
 
     /// <summary>
     /// The names the scheduled report window calls (with SettingsWindow and
