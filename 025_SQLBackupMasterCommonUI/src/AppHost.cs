@@ -45,6 +45,14 @@ public sealed class AppHost
     public LicenseType GetLicenseType() => LicenseType;
 
     /// <summary>
+    /// After a licence was installed or removed on the service: the next read fetches the
+    /// settings, and the licence they hold, again.
+    /// </summary>
+    public void LoadLicenseInfo() => DiscardSettings();
+
+    public void NotifySettingsChanged() => DiscardSettings();
+
+    /// <summary>
     /// Saves the edited settings to the service and reads them back.
     /// </summary>
     public void ApplySettings()
@@ -60,4 +68,12 @@ public sealed class AppHost
     {
         settings = null;
     }
+
+    /// <summary>
+    /// The names the scheduled report window calls (with SettingsWindow and
+    /// DestinationConfigWindow): the instance and its settings.
+    /// </summary>
+    public static AppHost pl() => GetInstance();
+
+    public GlobalSettings pj() => GetSettings();
 }
