@@ -391,9 +391,7 @@ public sealed class LogViewModel : ViewModelBase
             if (this.selectedLogEventText != value)
             {
                 selectedLogEventText = value;
-                // Raises WindowTitle, not SelectedLogEventText, so a binding to the text itself is
-                // not told it changed.
-                this.OnPropertyChanged("WindowTitle");
+                this.OnPropertyChanged("SelectedLogEventText");
             }
         }
     }

@@ -628,7 +628,7 @@ namespace SQLBackupMaster.WCFServiceLib
 
 					LogDatabaseConfiguration(sqlConnectionString, backupObject, actualDbType, execContext);
 
-					var bakFilename = BackupFilenameBuilder(execContext, backupObject, actualDbType);
+					var bakFilename = BackupFilenameBuilder(execContext, backupObject, actualDbType) + SbmFileUtil.BackupFileExtension;
 
 					var tempFile = Path.Combine(backupJob.Settings.TempFolderResolved, bakFilename);
 					// The existence check at 642 looks for the file under TempFolderResolved while

@@ -119,17 +119,20 @@ namespace nsoftware.IPWorksZip
 			if(process.ExitCode != 0)
 				throw new IPWorksZipException(error.Contains("password") ? 105 : process.ExitCode, "7-Zip failed: " + error.Trim());
 			SevenZipFile file = null;
+			var folders = new HashSet<SevenZipFile>();
 			foreach(var line in listing.SkipWhile(line => !line.StartsWith("----------")).Select(line => line.Trim()))
 			{
 				if(line.StartsWith("Path = "))
-					file = new SevenZipFile(line.Substring(7), line.Substring(7));
+					Files.Add(file = new SevenZipFile(line.Substring(7), line.Substring(7)));
 				else if(line.StartsWith("Size = ") && file != null)
 					file.DecompressedSize = long.Parse(line.Substring(7));
-				else if(line == "Folder = -" && file != null)
-					Files.Add(file);
+				else if((line == "Folder = +" || line.StartsWith("Attributes = D")) && file != null)
+					folders.Add(file);
 				else if(line == "Encrypted = +")
 					encrypted = true;
 			}
+
+			Files.RemoveAll(folders.Contains);
 
 			Config("AESEncryption=" + (encrypted ? "1" : "0"));
 			Config("IsEncrypted=" + (encrypted ? "1" : "0"));

@@ -74,7 +74,7 @@ namespace SQLBackupMaster.Tests.Service
             using (var zip = new ZipFile(archive))
             {
                 var entry = zip.Cast<ZipEntry>().Single();
-                Assert.Matches("^Sales_[0-9]{14}_J" + job.ID + "_Full$", entry.Name);
+                Assert.Matches("^Sales_[0-9]{14}_J" + job.ID + "_Full\\.bak$", entry.Name);
                 Assert.False(entry.IsCrypted);
                 Assert.True(zip.TestArchive(true));
             }

@@ -42,7 +42,7 @@ namespace SQLBackupMaster.ViewModels
 		/// Gets a value indicating whether this instance represents the navigate-up entry
 		/// </summary>
 		/// <value><c>true</c> if this instance is the navigate-up entry; otherwise, <c>false</c>.</value>
-		public bool IsNavUpName => Name.Equals("[..]", StringComparison.OrdinalIgnoreCase);
+		public bool IsNavUpName => Name.Equals("..", StringComparison.OrdinalIgnoreCase);
 
 		/// <summary>
 		/// Gets a value indicating whether this instance is a folder

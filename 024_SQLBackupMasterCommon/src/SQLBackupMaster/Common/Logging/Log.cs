@@ -40,6 +40,9 @@ namespace SQLBackupMaster.Common.Logging
                 RollingStyle = RollingFileAppender.RollingMode.Date,
                 DatePattern = "yyyyMMdd'.log'",
                 StaticLogFileName = false,
+                // The service and the main program (through the plugins, when it lists, downloads or
+                // deletes remote files) both write here: each event opens the file at its end.
+                LockingModel = new FileAppender.MinimalLock(),
                 Layout = layout
             };
             fileAppender.ActivateOptions();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using log4net.Core;
@@ -45,24 +46,26 @@ namespace SQLBackupMaster.Common.Logging
         }
 
         /// <summary>
-        /// The events of one file; reading stops at an event that is still being written.
+        /// The events of one file; an event that cannot be read (one still being written, or one
+        /// that a process crashing, or another writing at the same time, left torn) is skipped.
         /// </summary>
         private static IEnumerable<LogEntry> ReadFile(string path)
         {
+            string text;
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(stream))
+                text = reader.ReadToEnd();
+
             var result = new List<LogEntry>();
             var settings = new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment, CheckCharacters = false };
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var reader = XmlReader.Create(stream, settings))
+            foreach (var chunk in Regex.Split(text, "(?=<event )").Where(chunk => chunk.StartsWith("<event ")))
             {
                 try
                 {
-                    reader.MoveToContent();
-                    while (!reader.EOF)
+                    using (var reader = XmlReader.Create(new StringReader(chunk), settings))
                     {
-                        if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "event")
-                            result.Add(ToEntry((XElement) XNode.ReadFrom(reader)));
-                        else
-                            reader.Read();
+                        reader.MoveToContent();
+                        result.Add(ToEntry((XElement) XNode.ReadFrom(reader)));
                     }
                 }
                 catch (XmlException)
