@@ -23,12 +23,12 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
         }
         protected override TransferUtility GetTransferUtility()
         {
-            dynamic accessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("S3_ACCESS_KEY_ID"));
-            dynamic secretKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("S3_SECRET_ACCESS_KEY"));
-            var useauth = BackupDestination.GetSettingOrDefault("S3_USE_AUTH2", false);
-            var concurrentReqs = (int)BackupDestination.GetSettingOrDefault("S3_CONCURRENT_REQUESTS", DefaultConcurrentRequests);
-            var govCloud = BackupDestination.GetSettingOrDefault("S3_USE_GOV_CLOUD", false);
-            var forcePathStyle = BackupDestination.GetSettingOrDefault("S3_FORCE_PATH_STYLE", false);
+            dynamic accessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("AccessKey"));
+            dynamic secretKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("SecretKey"));
+            var useauth = BackupDestination.GetSettingOrDefault("UseEc2IamRoleCredentials", false);
+            var concurrentReqs = (int)BackupDestination.GetSettingOrDefault("ConcurrentRequests", DefaultConcurrentRequests);
+            var govCloud = BackupDestination.GetSettingOrDefault("GovCloudAccount", false);
+            var forcePathStyle = BackupDestination.GetSettingOrDefault("ForcePathStyle", false);
             var s3ConfigV4 = BackupDestination.GetSettingOrDefault("S3_SIGNATURE_VERSION_4", false);
 
             // Create config
@@ -46,7 +46,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
                 var customURL = BackupDestination.GetSettingOrDefault("S3_URL", string.Empty);
                 if (!string.IsNullOrEmpty(customURL))
                 {
-                    clientConfig.ServiceURL = GetS3ServiceUrl(customURL);
+                    clientConfig.ServiceURL = NormalizeServiceUrl(customURL);
                 }
             }
 
@@ -94,7 +94,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
         protected override S3StorageClass GetStorageClass()
         {
             // The stored name falls back to the standard class when unset.
-            return new S3StorageClass((string)BackupDestination.GetSettingOrDefault("S3_STORAGE_CLASS", S3StorageClass.Standard.ToString()));
+            return new S3StorageClass((string)BackupDestination.GetSettingOrDefault("StorageClass", S3StorageClass.Standard.ToString()));
         }
     }
 }

@@ -26,8 +26,8 @@ namespace SQLBackupMaster.Plugin.CustomS3Destination
         {
           // Both keys are stored encrypted in the destination settings and decrypted only here,
           // when a client is created.
-          var accessKeyId = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("AccessKeyID"));
-          var secretAccessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("SecretAccessKey"));
+          var accessKeyId = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("AccessKey"));
+          var secretAccessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("SecretKey"));
           var concurrentRequests = (int)BackupDestination.GetSettingOrDefault("S3ConcurrentRequests", 
             DefaultConcurrentRequests);
           // Missing flags default to signature version 2 and path-style addressing, matching the
@@ -35,7 +35,7 @@ namespace SQLBackupMaster.Plugin.CustomS3Destination
           var isSignatureVersion2 = (bool)BackupDestination.GetSettingOrDefault("IsSignatureVersion2", true);
           var forcePathStyle = (bool)BackupDestination.GetSettingOrDefault("ForcePathStyle", true);
           
-          string url = BackupDestination.TryGetRequiredSetting("ServiceUrl").ToString();
+          string url = BackupDestination.TryGetRequiredSetting("ServiceURL").ToString();
 
           var config = new AmazonS3Config
           {

@@ -54,7 +54,7 @@ namespace SQLBackupMaster.Plugin.GoogleStorageS3Destination {
             if (useAccelerateEndpoint) {
                 var serviceUrl = BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_ServiceUrl, string.Empty);
                 if (!string.IsNullOrWhiteSpace(serviceUrl)) {
-                    awsEndpoint.ServiceURL = ConvertServiceUrl(serviceUrl);
+                    awsEndpoint.ServiceURL = NormalizeServiceUrl(serviceUrl);
                 }
             }
 

@@ -361,7 +361,7 @@ namespace SQLBackupMaster.Plugin.S3Base
                                 fileName = file.Key.Remove(0, lastPathDelimiterPos + 1);
                             }
 
-                            remoteFiles.Add(new RemoteFileMetadata(fileName, Convert.ToDateTime(file.LastModified), file.Size));
+                            remoteFiles.Add(new RemoteFileMetadata(fileName, Convert.ToDateTime(file.LastModified), file.Size, false));
                         }
                     }
 
