@@ -1,32 +1,43 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using SQLBackupMaster.Common.Licensing;
 using SQLBackupMaster.Data;
 using SQLBackupMaster.Plugin.AmazonS3Destination;
 using SQLBackupMaster.Plugin.BackblazeS3Destination;
+using SQLBackupMaster.Plugin.Core;
 using SQLBackupMaster.Plugin.CustomS3Destination;
 using SQLBackupMaster.Plugin.GoogleStorageS3Destination;
 using SQLBackupMaster.Plugin.Manager;
 using SQLBackupMaster.Plugin.S3Base;
 using SQLBackupMaster.Plugin.WasabiS3Destination;
+using SQLBackupMaster.Tests.Sql;
+using SQLBackupMaster.WCFServiceLib;
 using Xunit;
 
 namespace SQLBackupMaster.Tests.Plugins
 {
     /// <summary>
-    /// The S3 destinations as the service runs them (through DestinationPluginController), set up
-    /// through their settings screens' view models and pointed at a local S3 server.
+    /// The S3 destinations, set up through their settings screens' view models and pointed at a local
+    /// S3 server. Custom S3, Backblaze and Wasabi need a Professional licence, which no key here can
+    /// give: the manager refuses them, and their jobs then run on the plugins themselves, behind that check.
     /// </summary>
-    public class S3DestinationTests : IClassFixture<S3ServerFixture>, IDisposable
+    [Collection("Service")]
+    public class S3DestinationTests : IClassFixture<S3ServerFixture>, IClassFixture<SqlServerFixture>, IDisposable
     {
         private readonly S3ServerFixture server;
+        private readonly SqlServerFixture sql;
         private readonly BackupJob job = new BackupJob { ID = Guid.NewGuid().ToString(), Name = "Nightly" };
         private DestinationPluginController Plugins => DestinationPluginController.Instance;
 
-        public S3DestinationTests(S3ServerFixture server)
+        public S3DestinationTests(S3ServerFixture server, SqlServerFixture sql)
         {
             this.server = server;
+            this.sql = sql;
             job.Settings.TempFolder = Path.Combine(Path.GetTempPath(), "sbm-s3-" + Guid.NewGuid().ToString("N"));
             job.Settings.EnableFailedUploadRetries = false;
         }
@@ -38,7 +49,8 @@ namespace SQLBackupMaster.Tests.Plugins
         private static string Archive(string jobId, int daysAgo) => "Sales_" + DateTime.Now.AddDays(-daysAgo).ToString("yyyyMMddHHmmss") + "_J" + jobId + "_Full.zip";
 
         /// <summary>
-        /// A destination of the plugin, as its screen saves it: keys, bucket, folder and service URL.
+        /// A destination of the plugin as its screen saves it (keys, bucket, folder, service URL), in a
+        /// new bucket of the server.
         /// </summary>
         private BackupDestination Destination(string id, string bucket, string folder)
         {
@@ -59,77 +71,100 @@ namespace SQLBackupMaster.Tests.Plugins
             screen.SpecifyServiceURL = true;
             screen.ServiceURL = server.Url;
             screen.CommitChanges();
+            // Amazon's service address is not on its screen: S3_URL, honoured with signature version 4.
+            dest.Settings["S3_SIGNATURE_VERSION_4"] = true;
+            dest.Settings["S3_URL"] = server.Url;
             job.Destinations.Add(dest);
             return dest;
+        }
+
+        private IDestinationPlugin Refused(BackupDestination dest, IDestinationPlugin plugin)
+        {
+            Assert.Throws<LicenseException>(() => Plugins.ExecuteDestinationBackup(dest, Context()));
+            return plugin;
         }
 
         /// <summary>
         /// Runs a backup of one archive to the destination; returns its name there.
         /// </summary>
-        private string Backup(BackupDestination dest, BackupJobExecutionContext context)
+        private string Backup(IDestinationPlugin plugin, BackupDestination dest, BackupJobExecutionContext context)
         {
             string name = Archive(job.ID, 0), path = Path.Combine(job.Settings.TempFolderResolved, name);
             File.WriteAllText(path, "full backup");
             context.TempBackupFiles.Add(new FileInfo(path));
-            Plugins.ExecuteDestinationBackup(dest, context);
+            plugin.ExecuteBackup(dest, context);
             return name.Replace(job.ID, dest.UniqueID);
         }
 
         [Fact]
-        public void AmazonS3UploadsVerifiesCleansUpListsDownloadsAndDeletes()
+        public void CustomS3UploadsVerifiesCleansUpListsDownloadsAndDeletes()
         {
-            var dest = Destination("AmazonS3Destination", "amazon", @"Srv\Job");
-            // Amazon's own service address: S3_URL, honoured with signature version 4.
-            dest.Settings["S3_SIGNATURE_VERSION_4"] = true;
-            dest.Settings["S3_URL"] = server.Url;
+            var dest = Destination("CustomS3Destination", "custom", @"Srv\Job");
+            var plugin = Refused(dest, new CustomS3DestinationPlugin());
             dest.DeleteAfter = TimeSpan.FromDays(7);
             job.Settings.UseDatabaseFolders = true;
             string old = Archive(dest.UniqueID, 30);
-            server.Put("amazon", "Srv/Job/Sales/" + old, "old backup");
+            server.Put("custom", "Srv/Job/Sales/" + old, "old backup");
             var context = Context();
             context.DatabasesEligibleForCleanup.Add("Sales");
 
-            string uploaded = Backup(dest, context);
+            string uploaded = Backup(plugin, dest, context);
 
-            Assert.Equal("full backup", server.Get("amazon", "Srv/Job/Sales/" + uploaded));
-            Assert.Null(server.Get("amazon", "Srv/Job/Sales/" + old));
+            Assert.Equal("full backup", server.Get("custom", "Srv/Job/Sales/" + uploaded));
+            Assert.Null(server.Get("custom", "Srv/Job/Sales/" + old));
 
             var folders = new List<RemoteFileMetadata>();
-            Plugins.GetDestinationFolderListing(dest, Context(), folders);
+            plugin.GetRemoteFolders(dest, Context(), folders);
             Assert.Equal("Sales", Assert.Single(folders).Name);
 
             dest.RemoteDir = "Srv/Job/Sales";
-            server.Put("amazon", "Srv/Job/Sales/not-ours.zip", "x");
+            server.Put("custom", "Srv/Job/Sales/not-ours.zip", "x");
             var files = new List<RemoteFileMetadata>();
-            Plugins.GetDestinationFileListing(dest, Context(), files, false);
+            plugin.GetRemoteFiles(dest, Context(), files, false);
             Assert.Equal(uploaded, Assert.Single(files).Name);
 
             var download = Context();
-            Plugins.DownloadDestinationFiles(dest, download, files);
+            plugin.DownloadRemoteFiles(dest, download, files);
             Assert.Equal("full backup", File.ReadAllText(Assert.Single(download.TempBackupFiles).FullName));
 
-            Plugins.DeleteDestinationFiles(dest, Context(), files);
-            Assert.Null(server.Get("amazon", "Srv/Job/Sales/" + uploaded));
+            plugin.DeleteRemoteFiles(dest, Context(), files);
+            Assert.Null(server.Get("custom", "Srv/Job/Sales/" + uploaded));
         }
 
-        /// <summary>
-        /// Each screen's bucket, folder and service URL reach the server; the Free edition refuses
-        /// the destinations that need a Professional licence before they send anything.
-        /// </summary>
-        [Theory]
-        [InlineData("GoogleStorageS3Destination", true)]
-        [InlineData("CustomS3Destination", false)]
-        [InlineData("BackblazeS3Destination", false)]
-        [InlineData("WasabiS3Destination", false)]
-        public void EachScreensSettingsReachTheLocalServerWhereTheLicenceAllows(string id, bool freeEdition)
+        public static IEnumerable<object[]> ProfessionalPlugins => new[]
         {
-            string bucket = id.Replace("S3Destination", "").ToLowerInvariant();
-            var dest = Destination(id, bucket, "Backups");
+            new object[] { "BackblazeS3Destination", new BackblazeS3DestinationPlugin() },
+            new object[] { "WasabiS3Destination", new WasabiS3DestinationPlugin() },
+        };
 
-            if (freeEdition)
-                Assert.Equal("full backup", server.Get(bucket, "Backups/" + Backup(dest, Context())));
-            else
-                Assert.Throws<LicenseException>(() => Backup(dest, Context()));
+        [Theory, MemberData(nameof(ProfessionalPlugins))]
+        public void TheScreensBucketFolderAndServiceUrlReachTheServer(string id, IDestinationPlugin plugin)
+        {
+            var dest = Destination(id, id.ToLowerInvariant(), "Backups");
+
+            Assert.Equal("full backup", server.Get(id.ToLowerInvariant(), "Backups/" + Backup(Refused(dest, plugin), dest, Context())));
+        }
+
+        [Fact]
+        public async Task AServiceJobSendsItsArchiveToEachS3DestinationTheLicenceAllows()
+        {
+            sql.CreateDatabase("Sales");
+            var source = new SqlConnectionStringBuilder(sql.ConnectionString);
+            job.Source.ServerInstance = source.DataSource;
+            job.Source.UseWindowsAuth = false;
+            job.Source.UserName = source.UserID;
+            job.Source.Password = source.Password;
+            job.Source.BackupDatabaseNames.Add("Sales");
+            string[] ids = { "AmazonS3Destination", "GoogleStorageS3Destination", "CustomS3Destination", "BackblazeS3Destination", "WasabiS3Destination" };
+            var destinations = ids.Select(id => Destination(id, "job-" + id.ToLowerInvariant(), "Backups")).ToList();
+            BackupJobManager.Instance.SaveBackupJob(job);
+
+            await BackupJobManager.Instance.ExecuteBackupJobAsync(job.ID, DatabaseBackupType.Full);
+
+            Assert.Equal(JobStatus.FinishedWithErrors, job.JobStatus);
+            foreach (var dest in destinations)
+                Assert.Equal(dest.ID is "AmazonS3Destination" or "GoogleStorageS3Destination",
+                    Regex.IsMatch(server.List("job-" + dest.ID.ToLowerInvariant()), "<Key>Backups/Sales_[0-9]{14}_J" + dest.UniqueID + "_Full.zip</Key>"));
         }
     }
 }

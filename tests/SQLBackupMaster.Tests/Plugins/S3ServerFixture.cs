@@ -53,6 +53,8 @@ namespace SQLBackupMaster.Tests.Plugins
 
         public void Put(string bucket, string key, string text) => _http.PutAsync(Url + "/" + bucket + "/" + key, new StringContent(text)).Result.EnsureSuccessStatusCode();
 
+        public string List(string bucket) => _http.GetStringAsync(Url + "/" + bucket).Result;
+
         /// <summary>
         /// The object's text, or null when the server has no such object.
         /// </summary>
