@@ -16,7 +16,7 @@ namespace Telerik.Windows.Controls
     {
         public event EventHandler<RowEventArgs> RowActivated;
 
-        public new event EventHandler<SelectionChangeEventArgs> SelectionChanged;
+        public event EventHandler<SelectionChangeEventArgs> SelectionChanged;
 
         protected override DependencyObject GetContainerForItemOverride() => new TreeListViewRow();
 
@@ -62,11 +62,13 @@ namespace Telerik.Windows.Controls.TreeListView
 
         protected override DependencyObject GetContainerForItemOverride() => new TreeListViewRow();
 
-        protected override void OnMouseDoubleClick(MouseButtonEventArgs e)
+        // a double click activates the row (whose handler may expand it) in place of TreeViewItem's own toggle
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
-            base.OnMouseDoubleClick(e);
-            if (IsSelected)
+            if (e.ClickCount == 2 && IsSelected)
                 Activate(e);
+            else
+                base.OnMouseLeftButtonDown(e);
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -79,15 +81,10 @@ namespace Telerik.Windows.Controls.TreeListView
         private void Activate(RoutedEventArgs e)
         {
             e.Handled = true;
-            (ItemsControlFromItemContainer(this) as RadTreeListView ?? FindTree())?.OnRowActivated(this);
-        }
-
-        private RadTreeListView FindTree()
-        {
             ItemsControl parent = ItemsControlFromItemContainer(this);
             while (parent != null && !(parent is RadTreeListView))
                 parent = ItemsControlFromItemContainer(parent);
-            return parent as RadTreeListView;
+            (parent as RadTreeListView)?.OnRowActivated(this);
         }
     }
 }
