@@ -61,8 +61,8 @@ namespace SQLBackupMaster.Plugin.FTPDestination
             FTPProxyType proxyType = BackupDestination.GetSettingOrDefault(FTPSettings.ProxyType, FTPProxyType.NONE);
             string proxyServer = BackupDestination.GetSettingOrDefault(FTPSettings.ProxyServer, string.Empty);
             int proxyPort = BackupDestination.GetSettingOrDefault(FTPSettings.ProxyPort, 2121);
-            string proxyPass = CryptoHelper.DecryptString(BackupDestination.GetSettingOrDefault(nameof(FTPSettings.ProxyUsername), string.Empty)); // Yes, Password and Username are reversed here
-            string proxyUser = BackupDestination.GetSettingOrDefault(nameof(FTPSettings.ProxyPassword), string.Empty);
+            string proxyPass = CryptoHelper.DecryptString(BackupDestination.GetSettingOrDefault(FTPSettings.ProxyPassword, string.Empty));
+            string proxyUser = BackupDestination.GetSettingOrDefault(FTPSettings.ProxyUsername, string.Empty);
 
             bool ignoreCertErrors = BackupDestination.GetSettingOrDefault(FTPSettings.TlsIgnoreCertificateErrors, false);
             bool logToFile = BackupDestination.GetSettingOrDefault(FTPSettings.EnableFileLogging, false);

@@ -190,7 +190,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         {
             if (desiredSetting != TlsVersionSetting())
             {
-                _backupDestBuffer.Settings["AllowedTlsVersions"] = desiredSetting;
+                _backupDestBuffer.Settings["AllowedTlsVersions"] = (int)desiredSetting;
 
                 OnPropertyChanged(nameof(AllowSSL30));
                 OnPropertyChanged(nameof(AllowTls10));
@@ -493,6 +493,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
             dest.Settings["PassiveMode"] = PassiveMode ;
             dest.Settings["ExtendedPassiveMode"] = ExtendedPassiveMode;
             dest.Settings["AcceptAllCertificates"] = SslAcceptAllCertificates;
+            dest.Settings["AllowedTlsVersions"] = (int)TlsVersionSetting();
             dest.Settings["UseLargeBuffers"] = UseLargeBuffers;
             dest.Settings["Timeout"] = Timeout;
             dest.Settings["AutoResume"] = AutoResume;
