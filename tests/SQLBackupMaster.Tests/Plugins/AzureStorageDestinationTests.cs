@@ -10,6 +10,7 @@ namespace SQLBackupMaster.Tests.Plugins
     /// The Azure destination needs a Standard licence; no key can be validated here, so a run gets
     /// as far as the plugin manager's licence check, which refuses it before any request is made.
     /// </summary>
+    [Collection("Plugins")]
     public class AzureStorageDestinationTests
     {
         [Fact]

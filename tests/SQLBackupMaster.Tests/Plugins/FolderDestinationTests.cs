@@ -12,6 +12,7 @@ namespace SQLBackupMaster.Tests.Plugins
     /// The Folder destination as the service runs it: through DestinationPluginController, which
     /// loads the plugin from the plugin folder.
     /// </summary>
+    [Collection("Plugins")]
     public class FolderDestinationTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "sbm-folder-" + Guid.NewGuid().ToString("N"));

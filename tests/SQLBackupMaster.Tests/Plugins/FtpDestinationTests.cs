@@ -10,8 +10,11 @@ namespace SQLBackupMaster.Tests.Plugins
 {
     /// <summary>
     /// The FTP destination through DestinationPluginController against vsftpd and sshd on this
-    /// machine, with the settings its screen (ViewModelFtpSettings) writes.
+    /// machine, with the settings its screen (ViewModelFtpSettings) writes. The plugin tests share
+    /// one collection: the controller's first use composes the plugins, which two threads at once
+    /// break under Mono's MEF.
     /// </summary>
+    [Collection("Plugins")]
     public class FtpDestinationTests : IClassFixture<FtpServersFixture>
     {
         private readonly FtpServersFixture servers;
