@@ -20,6 +20,11 @@ namespace SQLBackupMaster.Plugin.GoogleDriveDestination
       private DriveService driveService;
 
       /// <summary>
+      /// The Windows delimiter a stored RemoteDir may hold; it is turned into PathDelimiter.
+      /// </summary>
+      private const string DefaultRemotePathDelimiter = @"\";
+
+      /// <summary>
       /// Remote paths are normalised once here, so every later lookup sees a path with no leading
       /// or trailing delimiter.
       /// </summary>
@@ -91,9 +96,8 @@ namespace SQLBackupMaster.Plugin.GoogleDriveDestination
             switch (progress.Status)
             {
                case DownloadStatus.Downloading:
-                  // BytesDownloaded is added to a running total on each event, so the reported
-                  // figure grows with every Downloading event.
-                  downloadedLength += progress.BytesDownloaded;
+                  // BytesDownloaded is already the running total of the download.
+                  downloadedLength = progress.BytesDownloaded;
                   ExecContext.FireTransferEvent(downloadLength, downloadedLength, fileName);
                   break;
                case DownloadStatus.Completed:

@@ -1,29 +1,35 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
+using System.Threading.Tasks;
 using SQLBackupMaster.Data;
 using SQLBackupMaster.Data.Utility;
 using SQLBackupMaster.Plugin.Manager;
+using SQLBackupMaster.Tests.Sql;
+using SQLBackupMaster.WCFServiceLib;
 using Xunit;
 
 namespace SQLBackupMaster.Tests.Plugins
 {
     /// <summary>
     /// The FTP destination through DestinationPluginController against vsftpd and sshd on this
-    /// machine, with the settings its screen (ViewModelFtpSettings) writes. The plugin tests share
-    /// one collection: the controller's first use composes the plugins, which two threads at once
-    /// break under Mono's MEF.
+    /// machine, with the settings its screen (ViewModelFtpSettings) writes. Every test of the shared
+    /// DestinationPluginController is in the Service collection: its first use composes the
+    /// plugins, which two threads at once break under Mono's MEF.
     /// </summary>
-    [Collection("Plugins")]
-    public class FtpDestinationTests : IClassFixture<FtpServersFixture>
+    [Collection("Service")]
+    public class FtpDestinationTests : IClassFixture<FtpServersFixture>, IClassFixture<SqlServerFixture>
     {
         private readonly FtpServersFixture servers;
+        private readonly SqlServerFixture sql;
         private readonly BackupJob job = new BackupJob { ID = Guid.NewGuid().ToString(), Name = "Nightly" };
         private DestinationPluginController Plugins => DestinationPluginController.Instance;
 
-        public FtpDestinationTests(FtpServersFixture servers)
+        public FtpDestinationTests(FtpServersFixture servers, SqlServerFixture sql)
         {
             this.servers = servers;
+            this.sql = sql;
             job.Settings.TempFolder = Path.Combine(servers.Root, "Temp-" + job.ID);
             job.Settings.EnableFailedUploadRetries = false;
         }
@@ -96,6 +102,26 @@ namespace SQLBackupMaster.Tests.Plugins
             var dest = Destination(connectionType, "wrong");
 
             Assert.Contains(error, Assert.ThrowsAny<Exception>(() => Plugins.ExecuteDestinationTest(dest, Context())).Message);
+        }
+
+        [Fact]
+        public async Task AServiceJobSendsItsArchiveToTheSftpServerAndTheAzureDestinationIsRefused()
+        {
+            sql.CreateDatabase("Sales");
+            var source = new SqlConnectionStringBuilder(sql.ConnectionString);
+            job.Source.ServerInstance = source.DataSource;
+            job.Source.UseWindowsAuth = false;
+            job.Source.UserName = source.UserID;
+            job.Source.Password = source.Password;
+            job.Source.BackupDatabaseNames.Add("Sales");
+            var dest = Destination("SFTP", servers.Password);
+            job.Destinations.Add(new BackupDestination { ID = "AzureStorageDestination", IsEnabled = true });
+            BackupJobManager.Instance.SaveBackupJob(job);
+
+            await BackupJobManager.Instance.ExecuteBackupJobAsync(job.ID, DatabaseBackupType.Full);
+
+            Assert.Equal(JobStatus.FinishedWithErrors, job.JobStatus);
+            Assert.Matches("^Sales_[0-9]{14}_J" + dest.UniqueID + "_Full.zip$", Path.GetFileName(Assert.Single(Directory.GetFiles(RemoteDir))));
         }
     }
 }
