@@ -17,6 +17,7 @@ namespace SQLBackupMaster.Tests.Plugins
     /// is a local folder. Both need a licence above Free, which no key here can give, so the manager
     /// refuses them and the jobs run on the plugins themselves, behind that check.
     /// </summary>
+    [Collection("Service")]
     public class OneDriveDestinationTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "sbm-onedrive-" + Guid.NewGuid().ToString("N"));
