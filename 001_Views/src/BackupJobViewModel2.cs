@@ -9,6 +9,7 @@ using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Input;
 using System.Xml;
+using SQLBackupMaster.Common.Extensions;
 using SQLBackupMaster.Common.Native;
 using SQLBackupMaster.Common.UI.ViewModel;
 using SQLBackupMaster.Common.Utility;
@@ -574,7 +575,7 @@ public sealed class BackupJobViewModel2 : ViewModelBase, IDataErrorInfo
         get
         {
             // Encryption is offered for every compression method except None, not only for Zip.
-            return (CompressionType != CompressionMethod.None);
+            return (CompressionType != CompressionMethod.Disabled);
         }
     }
 
@@ -625,14 +626,14 @@ public sealed class BackupJobViewModel2 : ViewModelBase, IDataErrorInfo
         {
             // Reports false whenever compression is None, even if AES-256 is still stored.
             // Switching compression back on shows the stored choice again.
-            return BackupJobSettings.ZipEncryptionType == ZipEncryptionType.Aes256 && IsEncryptionEnabled;
+            return BackupJobSettings.ZipEncryptionType == ZipEncryptionType.AES256 && IsEncryptionEnabled;
         }
         set
         {
             // Unlike the other setters, this one stores and raises on every assignment, even when
             // the value is unchanged.
             BackupJobSettings.ZipEncryptionType = value
-                ? ZipEncryptionType.Aes256
+                ? ZipEncryptionType.AES256
                 : ZipEncryptionType.None;
 
             OnPropertyChanged("EncryptZipFilesWithAES256");

@@ -160,9 +160,9 @@ public sealed class SettingsViewModel : ViewModelBase
                 // the command was issued.
                 NotifyHelper.SendWebhookNotification(
                     SelectedWebhook,
-                    JobStatus.TestWebhook,
+                    JobStatus.Finished,
                     LanguageUtils.FormatDateForCurrentCulture(DateTime.Now),
-                    DatabaseBackupType.DatabaseFull,
+                    DatabaseBackupType.Full,
                     Settings,
                     _webhookTestTokenSource.Token,
                     AppHost.GetLicense().LicenseType
@@ -624,11 +624,11 @@ public sealed class SettingsViewModel : ViewModelBase
     {
         // Zip and Delete are the only two states used here. Setting one of these flags to false
         // selects the other.
-        get => Settings.LogFileProcessingType == LogFileProcessingType.Zip;
+        get => Settings.LogFileProcessingType == LogFileProcessingType.Archive;
         set
         {
             Settings.LogFileProcessingType =
-                value ? LogFileProcessingType.Zip : LogFileProcessingType.Delete;
+                value ? LogFileProcessingType.Archive : LogFileProcessingType.Delete;
             // Only this property raises a change event. The paired Delete flag changes value
             // without its own notification.
             OnPropertyChanged("IsLogFileProcessingTypeZip");
@@ -641,7 +641,7 @@ public sealed class SettingsViewModel : ViewModelBase
         set
         {
             Settings.LogFileProcessingType =
-                value ? LogFileProcessingType.Delete : LogFileProcessingType.Zip;
+                value ? LogFileProcessingType.Delete : LogFileProcessingType.Archive;
             OnPropertyChanged("IsLogFileProcessingTypeDelete");
         }
     }

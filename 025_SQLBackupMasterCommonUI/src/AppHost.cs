@@ -23,6 +23,13 @@ public sealed class AppHost
 
     public GlobalSettings GetGlobalSettings() => GetSettings();
 
+    public GlobalSettings GetMainJobSettings() => GetSettings();
+
+    /// <summary>
+    /// The installed licence's state (LicenseType), as the settings view model calls it.
+    /// </summary>
+    public static AppHost GetLicense() => instance;
+
     /// <summary>
     /// The type of the installed licence. A key that Common.Licensing cannot validate counts as
     /// none, which is the Free edition.
@@ -60,4 +67,12 @@ public sealed class AppHost
     {
         settings = null;
     }
+
+    /// <summary>
+    /// The names the scheduled report window calls (with SettingsWindow and
+    /// DestinationConfigWindow): the instance and its settings.
+    /// </summary>
+    public static AppHost pl() => GetInstance();
+
+    public GlobalSettings pj() => GetSettings();
 }

@@ -10,7 +10,6 @@ using SQLBackupMaster.Common.Extensions;
 using SQLBackupMaster.Common.Licensing;
 using SQLBackupMaster.Common.Utility;
 using SQLBackupMaster.Data;
-using SQLBackupMaster.Data.Licensing;
 using SQLBackupMaster.Data.Utility;
 using SQLBackupMaster.Plugin.Core;
 using SQLBackupMaster.Plugin.Manager;
@@ -198,7 +197,7 @@ public sealed partial class DestinationConfigWindow
                 {
                 }
             }
-            catch (LicenseException ex)
+            catch (SQLBackupMaster.Common.Licensing.LicenseException ex)
             {
                 // When the user accepts the licence prompt, the licence dialog opens.
                 if (MessageBoxHelper.ShowLicenseLimit(this,

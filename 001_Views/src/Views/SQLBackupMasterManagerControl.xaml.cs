@@ -71,19 +71,19 @@ namespace Views
         private bool ValidateHasEnoughAvailableBackupSlots()
         {
             if (BackupJob.BackupSchedule.FullBackupsEnabled && BackupJob.Enabled &&
-                AppHost.GetSettings().LicenseType < LicenseType.Pro)
+                AppHost.GetInstance().LicenseType < LicenseType.Professional)
             {
                 // Each call fetches the job list from the service. A job counts only if it is
                 // enabled and has full backups scheduled.
                 var scheduledCount = ServiceManager.Instance.GetBackupJobs()
                     .Count(j => j.Enabled && j.BackupSchedule.FullBackupsEnabled && j.ID != BackupJob.ID);
 
-                var jobLimit = SQLBackupMaster.Common.Licensing.LicenseManager.GetMaxScheduledBackupCount(AppHost.GetSettings().LicenseType);
+                var jobLimit = SQLBackupMaster.Common.Licensing.LicenseManager.GetMaxScheduledBackupCount(AppHost.GetInstance().LicenseType);
                 // Reaching the limit is enough to block, because saving this job would add one
                 // more to the count.
                 if (scheduledCount >= jobLimit)
                 {
-                    var warn = SQLBackupMaster.Common.Licensing.LicenseManager.GetScheduledJobLimitString(AppHost.GetSettings().LicenseType, jobLimit);
+                    var warn = SQLBackupMaster.Common.Licensing.LicenseManager.GetScheduledJobLimitString(AppHost.GetInstance().LicenseType, jobLimit);
                     MessageBoxHelper.ShowLicenseLimit(this, warn, false);
                     return false;
                 }
@@ -96,7 +96,7 @@ namespace Views
         /// Skips system databases and switches every other given database to FULL. An empty list
         /// alters nothing and shows nothing.
         /// </summary>
-        private void SetRecoveryModelToFullForAvailable(IEnumerable<DatabaseItem> availableDatabases)
+        private void SetRecoveryModelToFullForAvailable(IEnumerable<AvailableDatabaseViewModel> availableDatabases)
         {
             var dbAltered = false;
             var successfulCompletion = false;
@@ -140,10 +140,9 @@ namespace Views
 
         private void AddDestination_Click(object sender, RoutedEventArgs e)
         {
-            // All destination commands act on the selected item and do nothing when none is
-            // selected.
+            // The new destination goes after the selected one, or last when none is selected, so a
+            // job without destinations can get its first.
             var backupOption = destinationList.SelectedItem as BackupDestinationViewModel;
-            if (backupOption != null)
             {
                 using (var dlg = new TaskDialog())
                 {
@@ -359,8 +358,8 @@ namespace Views
                         // This is saved as the default for new jobs only when the user ticked the
                         // global option. A failure to save is reported, and the job still gets the
                         // settings.
-                        AppHost.GetSettings().GetDataset().DefaultBackupJobSettings = clone.DeepCopy();
-                        AppHost.GetSettings().Save();
+                        AppHost.GetInstance().GetSettings().DefaultBackupJobSettings = clone.DeepCopy();
+                        AppHost.GetInstance().ApplySettings();
                     }
                     catch (Exception ex)
                     {

@@ -8,7 +8,6 @@ using SQLBackupMaster.Common.Extensions;
 using SQLBackupMaster.Common.Utility;
 using SQLBackupMaster.Data;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Navigation;
 
 namespace Views;
 
@@ -93,7 +92,7 @@ public sealed partial class ScheduleEditorWindow
             {
                 // Applied only when the picker is accepted; cancelling leaves the schedule
                 // unchanged.
-                viewModel.CopyScheduleSettings(dialog.ChosenWeek);
+                viewModel.CopyScheduleSettings(dialog.Schedule);
             }
         }
     }

@@ -15,8 +15,6 @@ namespace Views {
     using System.Windows.Input;
     using Telerik.Windows;
     using Telerik.Windows.Controls;
-    using Telerik.Windows.Controls.TabControl;
-    using Telerik.Windows.PersistenceFramework;
 
     /// <summary>
     /// Interaction logic for SettingsWindow.xaml

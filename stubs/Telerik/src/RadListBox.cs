@@ -20,5 +20,7 @@ namespace Telerik.Windows.Controls
 
     public class RadListBoxItem : ListBoxItem
     {
+        /// <summary>The list the row belongs to.</summary>
+        public ItemsControl ParentSelector => ItemsControl.ItemsControlFromItemContainer(this);
     }
 }

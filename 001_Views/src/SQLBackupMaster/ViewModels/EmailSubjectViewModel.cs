@@ -49,5 +49,13 @@ namespace SQLBackupMaster.ViewModels
             // already matches the default template.
             EmailSubject = BackupJobSettings.DefaultNotifySubjectTemplate;
         }
+
+        /// <summary>
+        /// Called by the e-mail subject window's second button by a hidden name; not decoded, it
+        /// does nothing.
+        /// </summary>
+        public void rb()
+        {
+        }
     }
 }

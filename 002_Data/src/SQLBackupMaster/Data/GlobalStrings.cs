@@ -112,6 +112,12 @@ namespace SQLBackupMaster.Data
         /// </summary>
         public static string UnknownLowerCase => Unknown.ToLower();
 
+        /// <summary>
+        /// Recovery models as SQL Server names them (sys.databases.recovery_model_desc).
+        /// </summary>
+        public static string RecoveryModelFull = @"FULL";
+        public static string RecoveryModelSimple = @"SIMPLE";
+
         public static string SafeCurrentWindowsIdentity
         {
             get

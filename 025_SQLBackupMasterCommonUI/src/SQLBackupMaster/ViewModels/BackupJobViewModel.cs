@@ -4,11 +4,13 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using SQLBackupMaster.Common.Extensions;
+using SQLBackupMaster.Common.Licensing;
 using SQLBackupMaster.Common.Sql;
 using SQLBackupMaster.Common.UI.ViewModel;
 using SQLBackupMaster.Common.Utility;
 using SQLBackupMaster.Data;
 using SQLBackupMaster.Data.Utility;
+using SQLBackupMaster.Plugin.Manager;
 using SQLBackupMaster.ServiceClient;
 
 namespace SQLBackupMaster.ViewModels
@@ -129,6 +131,23 @@ namespace SQLBackupMaster.ViewModels
         /// </summary>
         public ObservableCollection<BackupDestinationViewModel> BackupDestinations =>
             backupDestinations ?? (backupDestinations = new ObservableCollection<BackupDestinationViewModel>(backupJob.Destinations.Select(destination => new BackupDestinationViewModel(destination))));
+
+        /// <summary>
+        /// Opens the destination's own settings window (its plugin's) for the job; the plugin
+        /// writes the settings into the destination on OK only.
+        /// </summary>
+        public static void SplitButtonItemDoubleClicked(BackupJob job, BackupDestinationViewModel destination, Window owner)
+        {
+            try
+            {
+                if (DestinationPluginController.Instance.ConfigureDestination(job, destination.BackupDestination, AppHost.GetInstance().GetSettings(), new DestinationTestProvider(), owner))
+                    destination.Rebind();
+            }
+            catch (LicenseException ex)
+            {
+                MessageBoxHelper.ShowLicenseLimit(owner, ex.Message);
+            }
+        }
 
         public static void SetAllowedState(BackupDestinationViewModel destination, bool allowed)
         {

@@ -19,5 +19,10 @@ namespace SQLBackupMaster.Common.UI
         public Brush DarkValidationBrush => Brushes.Firebrick;
 
         public Brush LightValidationBrush => Brushes.LightCoral;
+
+        /// <summary>
+        /// The foreground of text placed in a dialog's content.
+        /// </summary>
+        public Brush MarkerBrush => IsDark ? Brushes.White : Brushes.Black;
     }
 }

@@ -15,6 +15,14 @@ namespace SQLBackupMaster.Common.Utility
         }
 
         /// <summary>
+        /// Called by the settings window by a hidden name before it shows a dialog; not decoded, it
+        /// does nothing.
+        /// </summary>
+        public static void ft(Window window)
+        {
+        }
+
+        /// <summary>
         /// Centres the window on its owner (on the screen when it has none) and keeps it inside
         /// the work area.
         /// </summary>

@@ -5,7 +5,7 @@ using SQLBackupMaster.ServiceClient;
 /// <summary>
 /// Sends a destination test to the backup service through ServiceManager.
 /// </summary>
-internal sealed class DestinationTestProvider : IDestinationTestProvider
+public sealed class DestinationTestProvider : IDestinationTestProvider
 {
     public void TestDestination(BackupDestination destination, BackupJob job)
     {

@@ -1,0 +1,9 @@
+using System;
+
+namespace SQLBackupMaster.Common.Utility
+{
+    public static class SpecialChars
+    {
+        public static readonly string NewLine = Environment.NewLine;
+    }
+}
