@@ -23,7 +23,7 @@ public sealed class BackupJobViewModel2 : ViewModelBase, IDataErrorInfo
     private BackupJobSettings _backupJobSettings;
     /// <summary>
     /// Wraps the given settings object directly, so every property setter below writes straight
-    /// into it. Import replaces it with a new instance.
+    /// into it. Import overwrites its values.
     /// </summary>
     public BackupJobViewModel2(BackupJobSettings backupJobSettings)
     {
@@ -185,10 +185,11 @@ public sealed class BackupJobViewModel2 : ViewModelBase, IDataErrorInfo
                     using (XmlReader reader = XmlReader.Create(filename, settings))
                     {
                         DataContractSerializer ser = new DataContractSerializer(BackupJobSettings.GetType());
-                        // The deserialised object takes the place of the old one. Values not
-                        // present in the file take whatever DataContractSerializer leaves for
-                        // missing members, not the previous values.
-                        BackupJobSettings = (BackupJobSettings)ser.ReadObject(reader);
+                        // The deserialised values replace the old ones in the settings object the
+                        // caller handed in (and saves on OK). Values not present in the file take
+                        // whatever DataContractSerializer leaves for missing members, not the
+                        // previous values.
+                        LanguageUtils.CopyFields((BackupJobSettings)ser.ReadObject(reader), BackupJobSettings);
                     }
 
                     // Force a rebind for the properties under the current window

@@ -590,9 +590,9 @@ public sealed class ScheduleViewModel : ViewModelBase
     /// </summary>
     public void ResetSchedule()
     {
-        // A fresh default model replaces the old one; nothing else holds it through this view
-        // model afterwards.
-        this.SetModel(new BackupSchedule());
+        // The model takes a fresh default schedule's values in place, so the caller that handed
+        // it in (and saves it on OK) gets the reset.
+        LanguageUtils.CopyFields(new BackupSchedule(), this.GetModel());
         //Force Update
         this.Rebind();
         RefreshSchedulePreview();

@@ -31,7 +31,7 @@ public sealed class SettingsViewModel : ViewModelBase
     #region VARIABLES
 
     /// <summary>
-    /// This field is reassigned by import, so never cache a reference to it.
+    /// The settings edited in place; import overwrites their values.
     /// </summary>
     public GlobalSettings Settings;
     private bool _isTestMessageBeingSent;
@@ -289,10 +289,10 @@ public sealed class SettingsViewModel : ViewModelBase
                     using (var reader = XmlReader.Create(fileName, settings))
                     {
                         var serializer = new DataContractSerializer(Settings.GetType());
-                        // The whole settings object is replaced, not merged. Every property here
-                        // reads through Settings, so Rebind must follow for the bindings to show
-                        // the new values.
-                        Settings = (GlobalSettings)serializer.ReadObject(reader);
+                        // All settings are replaced, not merged, in the object this view model was
+                        // given, which is the one saved on OK. Every property here reads through
+                        // Settings, so Rebind must follow for the bindings to show the new values.
+                        LanguageUtils.CopyFields((GlobalSettings)serializer.ReadObject(reader), Settings);
                     }
                     Rebind();
                     MessageBoxHelper.ShowGenericInfo("Settings imported successfully.");

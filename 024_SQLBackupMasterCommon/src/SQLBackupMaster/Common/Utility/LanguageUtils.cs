@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.Threading;
 
 namespace SQLBackupMaster.Common.Utility
@@ -86,6 +87,16 @@ namespace SQLBackupMaster.Common.Utility
         public static string FormatDateForCurrentCulture(DateTime date)
         {
             return date.ToString(CultureInfo.CurrentCulture);
+        }
+
+        /// <summary>
+        /// Gives target every field value of source (values of reference fields are shared, not
+        /// copied), so whoever holds target sees source's state.
+        /// </summary>
+        public static void CopyFields<T>(T source, T target) where T : class
+        {
+            foreach (var field in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                field.SetValue(target, field.GetValue(source));
         }
     }
 }
