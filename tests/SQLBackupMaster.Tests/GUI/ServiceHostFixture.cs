@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using SQLBackupMaster.Data;
 using SQLBackupMaster.Data.Reporting;
 using SQLBackupMaster.ServiceClient;
@@ -21,15 +22,21 @@ namespace SQLBackupMaster.Tests.GUI
         {
             var callback = new Callback();
             var address = new SQLBackupMaster.ServiceClient.ServiceReference.ClientCommClient(new InstanceContext(callback)).Endpoint.Address;
-            host.AddServiceEndpoint(typeof(IClientComm), new NetTcpBinding(SecurityMode.None), address.Uri);
+            // netTcpBinding (security None) without its transaction flow element, which under Mono
+            // leaves an ambient transaction on the thread that opens the host (SqlClient would then
+            // try to enlist in it); the client's netTcpBinding talks to it all the same.
+            host.AddServiceEndpoint(typeof(IClientComm), new CustomBinding(new BinaryMessageEncodingBindingElement(), new TcpTransportBindingElement()), address.Uri);
             host.Open();
             ServiceManager.Instance.RegisterClientCallback(callback);
         }
 
+        /// <summary>
+        /// Aborting the host ends its sessions, so ClientComm drops this client's callback before
+        /// it sends anything to it (a graceful close waits a minute under Mono).
+        /// </summary>
         public void Dispose()
         {
-            ServiceManager.Instance.UnRegisterClientCallback();
-            host.Close();
+            host.Abort();
         }
 
         private sealed class Callback : CallbackHandlerBase
