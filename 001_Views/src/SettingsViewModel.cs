@@ -31,7 +31,7 @@ public sealed class SettingsViewModel : ViewModelBase
     #region VARIABLES
 
     /// <summary>
-    /// This field is reassigned by import, so never cache a reference to it.
+    /// The settings edited in place; import overwrites their values.
     /// </summary>
     public GlobalSettings Settings;
     private bool _isTestMessageBeingSent;
@@ -160,9 +160,9 @@ public sealed class SettingsViewModel : ViewModelBase
                 // the command was issued.
                 NotifyHelper.SendWebhookNotification(
                     SelectedWebhook,
-                    JobStatus.TestWebhook,
+                    JobStatus.Finished,
                     LanguageUtils.FormatDateForCurrentCulture(DateTime.Now),
-                    DatabaseBackupType.DatabaseFull,
+                    DatabaseBackupType.Full,
                     Settings,
                     _webhookTestTokenSource.Token,
                     AppHost.GetLicense().LicenseType
@@ -289,10 +289,10 @@ public sealed class SettingsViewModel : ViewModelBase
                     using (var reader = XmlReader.Create(fileName, settings))
                     {
                         var serializer = new DataContractSerializer(Settings.GetType());
-                        // The whole settings object is replaced, not merged. Every property here
-                        // reads through Settings, so Rebind must follow for the bindings to show
-                        // the new values.
-                        Settings = (GlobalSettings)serializer.ReadObject(reader);
+                        // All settings are replaced, not merged, in the object this view model was
+                        // given, which is the one saved on OK. Every property here reads through
+                        // Settings, so Rebind must follow for the bindings to show the new values.
+                        LanguageUtils.CopyFields((GlobalSettings)serializer.ReadObject(reader), Settings);
                     }
                     Rebind();
                     MessageBoxHelper.ShowGenericInfo("Settings imported successfully.");
@@ -624,11 +624,11 @@ public sealed class SettingsViewModel : ViewModelBase
     {
         // Zip and Delete are the only two states used here. Setting one of these flags to false
         // selects the other.
-        get => Settings.LogFileProcessingType == LogFileProcessingType.Zip;
+        get => Settings.LogFileProcessingType == LogFileProcessingType.Archive;
         set
         {
             Settings.LogFileProcessingType =
-                value ? LogFileProcessingType.Zip : LogFileProcessingType.Delete;
+                value ? LogFileProcessingType.Archive : LogFileProcessingType.Delete;
             // Only this property raises a change event. The paired Delete flag changes value
             // without its own notification.
             OnPropertyChanged("IsLogFileProcessingTypeZip");
@@ -641,7 +641,7 @@ public sealed class SettingsViewModel : ViewModelBase
         set
         {
             Settings.LogFileProcessingType =
-                value ? LogFileProcessingType.Delete : LogFileProcessingType.Zip;
+                value ? LogFileProcessingType.Delete : LogFileProcessingType.Archive;
             OnPropertyChanged("IsLogFileProcessingTypeDelete");
         }
     }
