@@ -9,6 +9,7 @@ using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Input;
 using System.Xml;
+using SQLBackupMaster.Common.Extensions;
 using SQLBackupMaster.Common.Native;
 using SQLBackupMaster.Common.UI.ViewModel;
 using SQLBackupMaster.Common.Utility;
@@ -22,7 +23,7 @@ public sealed class BackupJobViewModel2 : ViewModelBase, IDataErrorInfo
     private BackupJobSettings _backupJobSettings;
     /// <summary>
     /// Wraps the given settings object directly, so every property setter below writes straight
-    /// into it. Import replaces it with a new instance.
+    /// into it. Import overwrites its values.
     /// </summary>
     public BackupJobViewModel2(BackupJobSettings backupJobSettings)
     {
@@ -184,10 +185,11 @@ public sealed class BackupJobViewModel2 : ViewModelBase, IDataErrorInfo
                     using (XmlReader reader = XmlReader.Create(filename, settings))
                     {
                         DataContractSerializer ser = new DataContractSerializer(BackupJobSettings.GetType());
-                        // The deserialised object takes the place of the old one. Values not
-                        // present in the file take whatever DataContractSerializer leaves for
-                        // missing members, not the previous values.
-                        BackupJobSettings = (BackupJobSettings)ser.ReadObject(reader);
+                        // The deserialised values replace the old ones in the settings object the
+                        // caller handed in (and saves on OK). Values not present in the file take
+                        // whatever DataContractSerializer leaves for missing members, not the
+                        // previous values.
+                        LanguageUtils.CopyFields((BackupJobSettings)ser.ReadObject(reader), BackupJobSettings);
                     }
 
                     // Force a rebind for the properties under the current window
@@ -574,7 +576,7 @@ public sealed class BackupJobViewModel2 : ViewModelBase, IDataErrorInfo
         get
         {
             // Encryption is offered for every compression method except None, not only for Zip.
-            return (CompressionType != CompressionMethod.None);
+            return (CompressionType != CompressionMethod.Disabled);
         }
     }
 
@@ -625,14 +627,14 @@ public sealed class BackupJobViewModel2 : ViewModelBase, IDataErrorInfo
         {
             // Reports false whenever compression is None, even if AES-256 is still stored.
             // Switching compression back on shows the stored choice again.
-            return BackupJobSettings.ZipEncryptionType == ZipEncryptionType.Aes256 && IsEncryptionEnabled;
+            return BackupJobSettings.ZipEncryptionType == ZipEncryptionType.AES256 && IsEncryptionEnabled;
         }
         set
         {
             // Unlike the other setters, this one stores and raises on every assignment, even when
             // the value is unchanged.
             BackupJobSettings.ZipEncryptionType = value
-                ? ZipEncryptionType.Aes256
+                ? ZipEncryptionType.AES256
                 : ZipEncryptionType.None;
 
             OnPropertyChanged("EncryptZipFilesWithAES256");

@@ -35,6 +35,9 @@ namespace SQLBackupMaster.Tests.Service
             _job.Source.UseWindowsAuth = false;
             _job.Source.UserName = connection.UserID;
             _job.Source.Password = connection.Password;
+            // The jobs other tests left behind name stand-ins that are gone; only this one stays enabled.
+            foreach (var job in BackupJobManager.Instance.BackupJobList.ToList())
+                job.Enabled = false;
             BackupJobManager.Instance.SaveBackupJob(_job);
         }
 

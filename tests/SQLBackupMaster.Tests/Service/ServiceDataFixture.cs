@@ -42,7 +42,7 @@ namespace SQLBackupMaster.Tests.Service
     }
 
     [CollectionDefinition("Service")]
-    public class ServiceCollection : ICollectionFixture<ServiceDataFixture>
+    public class ServiceCollection : ICollectionFixture<ServiceDataFixture>, ICollectionFixture<ServiceHostFixture>
     {
     }
 }

@@ -1,18 +1,10 @@
 using System;
 using System.Collections.Concurrent;
-using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.ServiceModel;
-using System.ServiceModel.Configuration;
 using System.Threading;
-using System.Threading.Tasks;
 using SQLBackupMaster.Data;
-using SQLBackupMaster.Data.Reporting;
-using SQLBackupMaster.Service;
 using SQLBackupMaster.ServiceClient;
 using SQLBackupMaster.Tests.Sql;
 using SQLBackupMaster.WCFServiceLib;
@@ -21,57 +13,23 @@ using Xunit;
 namespace SQLBackupMaster.Tests.Service
 {
     /// <summary>
-    /// The service as it starts (SQLBackupMasterService), its clients' ServiceManager, and its scheduler,
+    /// The service as it starts (ServiceHostFixture), its clients' ServiceManager, and its scheduler,
     /// with jobs that back up a database of the SQL Server stand-in to a folder.
     /// </summary>
     [Collection("Service")]
     public sealed class ServiceTests : IClassFixture<SqlServerFixture>, IDisposable
     {
         private readonly SqlServerFixture _sql;
+        private readonly ServiceHostFixture _service;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "service-start-" + Guid.NewGuid().ToString("N"));
 
-        public ServiceTests(SqlServerFixture sql)
+        public ServiceTests(SqlServerFixture sql, ServiceHostFixture service)
         {
             _sql = sql;
+            _service = service;
             Directory.CreateDirectory(_folder);
             if (!File.Exists(Path.Combine(_sql.DataDirectory, "Shop.mdf")))
                 _sql.CreateDatabase("Shop");
-        }
-
-        private sealed class TestService : SQLBackupMasterService
-        {
-            public void Start() => OnStart(new string[0]);
-
-            public void End() => OnStop();
-        }
-
-        /// <summary>
-        /// Mono's net.tcp channels leave a TransactionScope on the thread that opens them (the host, a
-        /// client's first call), which SqlClient connections opened there later would enlist in.
-        /// </summary>
-        private static void OnOwnThread(Action action)
-        {
-            Task.Factory.StartNew(action, TaskCreationOptions.LongRunning).GetAwaiter().GetResult();
-        }
-
-        [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-        private sealed class Callbacks : CallbackHandlerBase
-        {
-            public readonly BlockingCollection<BackupJob> Jobs = new BlockingCollection<BackupJob>();
-
-            public override void NotifyJobProgress(BackupJob backupJob, DatabaseBackupType backupType, string description) => Jobs.Add(backupJob);
-
-            public override void NotifyJobTransferProgress(BackupJob backupJob, DatabaseBackupType backupType, BackupJobExecutionContext.TransferProgressEventArgs args, string description)
-            {
-            }
-
-            public override void NotifyServiceShutdown()
-            {
-            }
-
-            public override void NotifyScheduledReportStatus(ScheduledReport scheduledReport)
-            {
-            }
         }
 
         private BackupJob NewJob(string database = "Shop")
@@ -93,42 +51,28 @@ namespace SQLBackupMaster.Tests.Service
         [Fact]
         public void AJobSavedAndRunThroughTheServiceSendsItsFinalStatusByCallback()
         {
-            OnOwnThread(() =>
+            var notified = new BlockingCollection<BackupJob>();
+            Action<BackupJob> onProgress = notified.Add;
+            _service.Callback.JobProgress += onProgress;
+            try
             {
-                // The service's and the clients' configuration, pointed at a free port.
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                var address = new Uri("net.tcp://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/SQLBackupMaster/ClientComm");
-                listener.Stop();
-                ((ServicesSection)ConfigurationManager.GetSection("system.serviceModel/services")).Services[0].Endpoints[0].Address = address;
-                ((ClientSection)ConfigurationManager.GetSection("system.serviceModel/client")).Endpoints[0].Address = address;
+                var job = NewJob();
+                ServiceManager.Instance.SaveBackupJob(job);
+                Assert.Contains(ServiceManager.Instance.GetBackupJobs(), j => j.ID == job.ID);
 
-                var service = new TestService();
-                service.Start();
-                var callbacks = new Callbacks();
-                try
-                {
-                    Assert.True(ServiceManager.Instance.RegisterClientCallback(callbacks));
-                    var job = NewJob();
-                    ServiceManager.Instance.SaveBackupJob(job);
-                    Assert.Contains(ServiceManager.Instance.GetBackupJobs(), j => j.ID == job.ID);
+                ServiceManager.Instance.ExecuteBackupJob(job.ID, DatabaseBackupType.Full);
+                BackupJob last;
+                do
+                    Assert.True(notified.TryTake(out last, 60000));
+                while (last.ID != job.ID || !(last.JobStatus is JobStatus.Finished or JobStatus.FinishedWithErrors or JobStatus.Failed or JobStatus.Cancelled));
 
-                    ServiceManager.Instance.ExecuteBackupJob(job.ID, DatabaseBackupType.Full);
-                    BackupJob notified;
-                    do
-                        Assert.True(callbacks.Jobs.TryTake(out notified, 60000));
-                    while (notified.ID != job.ID || !(notified.JobStatus is JobStatus.Finished or JobStatus.FinishedWithErrors or JobStatus.Failed or JobStatus.Cancelled));
-
-                    Assert.Equal(JobStatus.Finished, notified.JobStatus);
-                    Assert.Single(Directory.GetFiles(Path.Combine(_folder, job.Name)));
-                }
-                finally
-                {
-                    // No UnRegisterClientCallback: under Mono a duplex client's Close waits a minute for
-                    // the session's end (mono/mono#21163); the service's stop ends the session instead.
-                    service.End();
-                }
-            });
+                Assert.Equal(JobStatus.Finished, last.JobStatus);
+                Assert.Single(Directory.GetFiles(Path.Combine(_folder, job.Name)));
+            }
+            finally
+            {
+                _service.Callback.JobProgress -= onProgress;
+            }
         }
 
         [Fact]
