@@ -153,7 +153,7 @@ namespace SQLBackupMaster.Tests.Service
             Assert.Equal(JobStatus.Finished, job.JobStatus);
             Assert.Contains("RCPT TO:<ops@example.com>", message);
             Assert.Contains("RCPT TO:<dba@example.com>", message);
-            Assert.Contains("Subject: SQL Backup Master: Nightly \"Stock\" - Finished successfully", message);
+            Assert.Contains("Subject: Backup job Nightly \"Stock\": Finished successfully", message);
             Assert.Contains("JobLog.txt", message);
         }
 

@@ -13,7 +13,7 @@ namespace SQLBackupMaster.Data
     internal static class Messages
     {
         // Placeholders filled in by the service's notifications: %JOBNAME%, %STATUS%.
-        public const string EmailDefaultSubjectContent = @"SQL Backup Master: %JOBNAME% - %STATUS%";
+        public const string EmailDefaultSubjectContent = @"Backup job %JOBNAME%: %STATUS%";
     }
 
     internal static class Constants
