@@ -20,6 +20,7 @@ namespace SQLBackupMaster.Plugin.Manager
     public class DestinationPluginController: IDisposable
     {
         private static DestinationPluginController instance;
+        private static readonly object instanceLock = new object();
         
         private SafeDirectoryCatalog catalog;
 
@@ -36,8 +37,9 @@ namespace SQLBackupMaster.Plugin.Manager
             get
             {
                 // The first access builds the controller, and with it the folder scan and
-                // composition in Initialize.
-                return instance ?? (instance = new DestinationPluginController());
+                // composition in Initialize; jobs running at once must not compose twice.
+                lock (instanceLock)
+                    return instance ?? (instance = new DestinationPluginController());
             }
         }
 
