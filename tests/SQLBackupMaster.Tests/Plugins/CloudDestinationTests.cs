@@ -110,12 +110,7 @@ namespace SQLBackupMaster.Tests.Plugins
         public async Task AJobRunByTheServiceSendsItsArchiveToBoxAndDropboxWhileGoogleDriveStopsAtItsHiddenTokenSettingName()
         {
             sql.CreateDatabase("Stock");
-            var server = new SqlConnectionStringBuilder(sql.ConnectionString);
-            job.Source.ServerInstance = server.DataSource;
-            job.Source.UseWindowsAuth = false;
-            job.Source.UserName = server.UserID;
-            job.Source.Password = server.Password;
-            job.Source.BackupDatabaseNames.Add("Stock");
+            sql.SetJobSource(job, "Stock");
             var box = SignedIn("BoxDestination", out string boxAccount);
             var dropbox = SignedIn("DropBoxDestination", out string dropboxAccount);
             // The Google Drive window keeps the token under "RefreshToken"; AuthHelper reads it under

@@ -108,12 +108,7 @@ namespace SQLBackupMaster.Tests.Plugins
         public async Task AServiceJobSendsItsArchiveToTheSftpServerAndTheAzureDestinationIsRefused()
         {
             sql.CreateDatabase("Sales");
-            var source = new SqlConnectionStringBuilder(sql.ConnectionString);
-            job.Source.ServerInstance = source.DataSource;
-            job.Source.UseWindowsAuth = false;
-            job.Source.UserName = source.UserID;
-            job.Source.Password = source.Password;
-            job.Source.BackupDatabaseNames.Add("Sales");
+            sql.SetJobSource(job, "Sales");
             var dest = Destination("SFTP", servers.Password);
             job.Destinations.Add(new BackupDestination { ID = "AzureStorageDestination", IsEnabled = true });
             BackupJobManager.Instance.SaveBackupJob(job);

@@ -149,12 +149,7 @@ namespace SQLBackupMaster.Tests.Plugins
         public async Task AServiceJobSendsItsArchiveToEachS3DestinationTheLicenceAllows()
         {
             sql.CreateDatabase("Sales");
-            var source = new SqlConnectionStringBuilder(sql.ConnectionString);
-            job.Source.ServerInstance = source.DataSource;
-            job.Source.UseWindowsAuth = false;
-            job.Source.UserName = source.UserID;
-            job.Source.Password = source.Password;
-            job.Source.BackupDatabaseNames.Add("Sales");
+            sql.SetJobSource(job, "Sales");
             string[] ids = { "AmazonS3Destination", "GoogleStorageS3Destination", "CustomS3Destination", "BackblazeS3Destination", "WasabiS3Destination" };
             var destinations = ids.Select(id => Destination(id, "job-" + id.ToLowerInvariant(), "Backups")).ToList();
             BackupJobManager.Instance.SaveBackupJob(job);

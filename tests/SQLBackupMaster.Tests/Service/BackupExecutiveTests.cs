@@ -39,13 +39,8 @@ namespace SQLBackupMaster.Tests.Service
             foreach (var database in databases.Where(d => !File.Exists(Path.Combine(_sql.DataDirectory, d + ".mdf"))))
                 _sql.CreateDatabase(database);
 
-            var server = new SqlConnectionStringBuilder(_sql.ConnectionString);
             var job = new BackupJob { Name = "Job " + Guid.NewGuid() };
-            job.Source.ServerInstance = server.DataSource;
-            job.Source.UseWindowsAuth = false;
-            job.Source.UserName = server.UserID;
-            job.Source.Password = server.Password;
-            job.Source.BackupDatabaseNames.AddRange(databases);
+            _sql.SetJobSource(job, databases);
             job.Settings.TempFolder = Path.Combine(_folder, "temp");
             var destination = new BackupDestination { ID = "FolderDestination", IsEnabled = true };
             destination.Settings["RemoteDir"] = Destination;

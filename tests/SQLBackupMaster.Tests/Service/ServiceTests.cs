@@ -34,13 +34,8 @@ namespace SQLBackupMaster.Tests.Service
 
         private BackupJob NewJob(string database = "Shop")
         {
-            var server = new SqlConnectionStringBuilder(_sql.ConnectionString);
             var job = new BackupJob { Name = "Service " + Guid.NewGuid() };
-            job.Source.ServerInstance = server.DataSource;
-            job.Source.UseWindowsAuth = false;
-            job.Source.UserName = server.UserID;
-            job.Source.Password = server.Password;
-            job.Source.BackupDatabaseNames.Add(database);
+            _sql.SetJobSource(job, database);
             job.Settings.TempFolder = Path.Combine(_folder, "temp");
             var destination = new BackupDestination { ID = "FolderDestination", IsEnabled = true };
             destination.Settings["RemoteDir"] = Directory.CreateDirectory(Path.Combine(_folder, job.Name)).FullName;

@@ -33,6 +33,19 @@ namespace SQLBackupMaster.Tests.Sql
             }
         }
 
+        /// <summary>
+        /// Points the job's source at this server, with its SQL login, and names its databases.
+        /// </summary>
+        public void SetJobSource(SQLBackupMaster.Data.BackupJob job, params string[] databases)
+        {
+            var server = new SqlConnectionStringBuilder(ConnectionString);
+            job.Source.ServerInstance = server.DataSource;
+            job.Source.UseWindowsAuth = false;
+            job.Source.UserName = server.UserID;
+            job.Source.Password = server.Password;
+            job.Source.BackupDatabaseNames.AddRange(databases);
+        }
+
         public void Dispose()
         {
             SqlConnection.ClearAllPools();

@@ -52,13 +52,8 @@ namespace SQLBackupMaster.Tests.Views
             _sql.CreateDatabase("Shop");
             var dataFile = SQLServerHelper.GetDatabaseFiles(_sql.ConnectionString, "Shop").Single(f => f.DbFileType == DatabaseFileType.Data).Path;
             var content = Fill(dataFile, 3);
-            var server = new SqlConnectionStringBuilder(_sql.ConnectionString);
             var job = new BackupJob { Name = "Shop nightly" };
-            job.Source.ServerInstance = server.DataSource;
-            job.Source.UseWindowsAuth = false;
-            job.Source.UserName = server.UserID;
-            job.Source.Password = server.Password;
-            job.Source.BackupDatabaseNames.Add("Shop");
+            _sql.SetJobSource(job, "Shop");
             job.Settings.TempFolder = Path.Combine(_folder, "temp");
             var destination = new BackupDestination { ID = "FolderDestination", IsEnabled = true };
             destination.Settings["RemoteDir"] = Path.Combine(_folder, "destination");
