@@ -187,6 +187,14 @@ namespace Views
             return LicenseReportCreateEdit(new ScheduledReport(reportType, new ReportParameters()));
         }
 
+        /// <summary>
+        /// A Reports menu item asks for the report of its Tag, a ReportType.
+        /// </summary>
+        private void ReportMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            WeakReferenceMessenger.Default.Send(new ViewCommandMessage(TextTable.Lookup(-1222827993), ((FrameworkElement) sender).Tag));
+        }
+
         private void OpenReport(ViewCommandMessage message)
         {
             // A null Tag opens the job status report. An unlisted ReportType throws.

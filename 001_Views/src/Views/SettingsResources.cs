@@ -6,11 +6,11 @@ namespace Views {
     using System.Windows.Controls;
     using System.Windows.Input;
     using Telerik.Windows.Controls;
-    using Telerik.Windows.Controls.Primitives;
     
     public sealed partial class SettingsResources
     {
     	public SettingsResources() {
+    	    InitializeComponent();
     	}
 
         private void BackupSettingsMouseUp(object sender, MouseButtonEventArgs e)

@@ -1,6 +1,7 @@
 // Stand-in for Telerik UI for WPF (not the vendor's library): the RadGridView's rows and columns
 // (GridViewRow, GridViewColumn with a CellTemplate, GridViewDataColumn with DataMemberBinding), its
-// row and sorting events, and the search panel's names (the stand-in grid has no search panel).
+// row and sorting events, the search panel's names (the stand-in grid has no search panel), and
+// the tree helpers ChildrenOfType and ParentOfType.
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -75,6 +76,25 @@ namespace Telerik.Windows.Controls
                     yield return below;
             }
         }
+    }
+
+    public static class ParentOfTypeExtensions
+    {
+        /// <summary>
+        /// The nearest element of type T above the element in the logical (else visual) tree.
+        /// </summary>
+        public static T ParentOfType<T>(this DependencyObject element) where T : DependencyObject
+        {
+            for (var parent = GetParent(element); parent != null; parent = GetParent(parent))
+            {
+                if (parent is T found)
+                    return found;
+            }
+            return null;
+        }
+
+        private static DependencyObject GetParent(DependencyObject element) =>
+            LogicalTreeHelper.GetParent(element) ?? (element is Visual ? VisualTreeHelper.GetParent(element) : null);
     }
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for Telerik UI for WPF (not the vendor's library): a WPF Button that opens its
 // DropDownContent below itself when clicked; a context menu opens as itself, other content in a
-// popup.
+// popup (a logical child of the button, so ParentOfType finds the button from the content).
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -13,6 +13,18 @@ namespace Telerik.Windows.Controls
 
         public object DropDownContent { get; set; }
 
+        public bool IsOpen
+        {
+            get => (DropDownContent as ContextMenu)?.IsOpen ?? popup?.IsOpen ?? false;
+            set
+            {
+                if (DropDownContent is ContextMenu menu)
+                    menu.IsOpen = value;
+                else if (popup != null)
+                    popup.IsOpen = value;
+            }
+        }
+
         protected override void OnClick()
         {
             base.OnClick();
@@ -24,7 +36,8 @@ namespace Telerik.Windows.Controls
             }
             else if (DropDownContent != null)
             {
-                popup = popup ?? new Popup
+                if (popup == null)
+                    AddLogicalChild(popup = new Popup
                 {
                     PlacementTarget = this,
                     StaysOpen = false,
@@ -35,7 +48,7 @@ namespace Telerik.Windows.Controls
                         BorderThickness = new Thickness(1),
                         Child = new ContentPresenter { Content = DropDownContent }
                     }
-                };
+                });
                 popup.IsOpen = true;
             }
         }

@@ -46,6 +46,33 @@ namespace SQLBackupMaster.Tests.GUI
         }
 
         /// <summary>
+        /// A save the service fails (here its job file cannot be written) ends the job editor's
+        /// edit as Cancel does, so the row takes the service's notices again.
+        /// </summary>
+        [Fact]
+        public void AFailedSaveEndsTheEditAndPutsTheJobBack()
+        {
+            var job = new BackupJob { Name = "Nightly" };
+            ServiceManager.Instance.SaveBackupJob(job);
+            var row = new BackupJobViewModel(job);
+            row.StartJobEdit();
+            row.Name = "Renamed";
+            var blocked = GlobalStrings.BackupJobFile + ".temp";
+            Directory.CreateDirectory(blocked);
+            try
+            {
+                Assert.ThrowsAny<FaultException>(() => row.EndJobEdit());
+            }
+            finally
+            {
+                Directory.Delete(blocked);
+            }
+
+            Assert.False(row.IsEditing);
+            Assert.Equal("Nightly", row.Name);
+        }
+
+        /// <summary>
         /// What the job settings window's OK and the job editor's OK refuse: e-mail fields only
         /// while e-mail is on (the mail server only when the job has its own), the zip password only
         /// while encryption is on, and databases that the exclusions leave out.

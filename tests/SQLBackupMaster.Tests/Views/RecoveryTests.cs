@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 using nsoftware.IPWorksZip;
 using Rebex.IO;
 using Rebex.IO.Compression;
@@ -101,6 +102,21 @@ namespace SQLBackupMaster.Tests.Views
 
             Assert.Equal(content, File.ReadAllBytes(dataFile));
             Assert.True(SQLServerHelper.IsDatabaseOnline(master, "Shop"));
+        }
+
+        /// <summary>
+        /// The log window's first open: with no range saved, LogViewModel takes a range that its
+        /// list offers, which differs from its initial empty one, so that setting it loads the logs.
+        /// </summary>
+        [Fact]
+        public void WithNoSavedRangeTheLogWindowStartsOnANamedRangeItOffers()
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\" + GlobalStrings.CompanyAppPath))
+                key.DeleteValue(nameof(UserSettingsRegistry.LogViewSelectedDateRange), false);
+
+            var ranges = typeof(LogViewModel).Assembly.GetType("NamedDateRange");
+            var offered = (List<string>)ranges.GetMethod("GetDateRangeList").Invoke(null, null);
+            Assert.Contains(UserSettingsRegistry.LogViewSelectedDateRange, offered);
         }
 
         [Fact]

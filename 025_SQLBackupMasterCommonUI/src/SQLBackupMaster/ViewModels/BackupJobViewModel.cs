@@ -260,11 +260,20 @@ namespace SQLBackupMaster.ViewModels
 
         /// <summary>
         /// Ends the edit and saves the job, with the databases ticked in the editor, to the service.
+        /// A save that fails ends the edit as CancelJobEdit does, and its error is thrown on.
         /// </summary>
         public void EndJobEdit()
         {
             backupJob.Source.BackupDatabaseNames = AvailableDatabases.Where(database => database.Selected).Select(database => database.Name).ToList();
-            ServiceManager.Instance.SaveBackupJob(backupJob);
+            try
+            {
+                ServiceManager.Instance.SaveBackupJob(backupJob);
+            }
+            catch
+            {
+                CancelJobEdit();
+                throw;
+            }
             editSnapshot = null;
             Rebind();
         }

@@ -21,7 +21,10 @@ namespace SQLBackupMaster.Common.Utility
         public static bool RecoveryExplorerIncludeUnowned { get => GetBool(nameof(RecoveryExplorerIncludeUnowned), false); set => SetBool(nameof(RecoveryExplorerIncludeUnowned), value); }
 
         public static string MainViewJobSortString { get => GetString(nameof(MainViewJobSortString)); set => SetValue(nameof(MainViewJobSortString), value ?? string.Empty, RegistryValueKind.String); }
-        public static string LogViewSelectedDateRange { get => GetString(nameof(LogViewSelectedDateRange)); set => SetValue(nameof(LogViewSelectedDateRange), value ?? string.Empty, RegistryValueKind.String); }
+        /// <summary>
+        /// The log window's date range; "Last 7 Days", one the window offers, when none was saved.
+        /// </summary>
+        public static string LogViewSelectedDateRange { get => GetString(nameof(LogViewSelectedDateRange), "Last 7 Days"); set => SetValue(nameof(LogViewSelectedDateRange), value ?? string.Empty, RegistryValueKind.String); }
         public static string UnzipViewLastInputPath { get => GetString(nameof(UnzipViewLastInputPath)); set => SetValue(nameof(UnzipViewLastInputPath), value ?? string.Empty, RegistryValueKind.String); }
         public static string UnzipViewLastOutputPath { get => GetString(nameof(UnzipViewLastOutputPath)); set => SetValue(nameof(UnzipViewLastOutputPath), value ?? string.Empty, RegistryValueKind.String); }
 
@@ -61,9 +64,9 @@ namespace SQLBackupMaster.Common.Utility
             SetValue(name, value ? 1 : 0, RegistryValueKind.DWord);
         }
 
-        private static string GetString(string name)
+        private static string GetString(string name, string defaultValue = "")
         {
-            return GetValue(name) as string ?? string.Empty;
+            return GetValue(name) as string ?? defaultValue;
         }
 
         private static DateTime GetDate(string name)
