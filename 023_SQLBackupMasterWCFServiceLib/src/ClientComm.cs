@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
@@ -214,7 +215,9 @@ namespace SQLBackupMaster.WCFServiceLib
             }
             catch (Exception ex)
             {
-                var fault = new ServiceFault { Operation = nameof(TestDatabaseConnection), Reason = "Unable to connect to SQL Server", Message = ex.Message };
+                // A refused login is the access failure that the SQL Server dialog explains.
+                var accessDenied = ex is SqlException sqlException && sqlException.Errors.Cast<SqlError>().Any(error => error.Number == 18456);
+                var fault = new ServiceFault { Operation = nameof(TestDatabaseConnection), Reason = accessDenied ? "AccessDenied" : "Unable to connect to SQL Server", Message = ex.Message };
                 throw new FaultException<ServiceFault>(fault, ex.Message);
             }
         }

@@ -94,10 +94,12 @@ namespace SQLBackupMaster.WCFServiceLib
         
         /// <summary>
         /// Declaring ServiceFault lets clients catch FaultException&lt;ServiceFault&gt; with its
-        /// detail when the connection test fails.
+        /// detail when the connection test fails. The fault goes out under the reply's action: a duplex
+        /// client under Mono reads a fault only as the reply of its operation, and a client finds the
+        /// ServiceFault detail by its name.
         /// </summary>
         [OperationContract]
-        [FaultContract(typeof(ServiceFault))]
+        [FaultContract(typeof(ServiceFault), Action = "http://tempuri.org/IClientComm/TestDatabaseConnectionResponse")]
         void TestDatabaseConnection(string connString, BackupJob job);
 
         [OperationContract]

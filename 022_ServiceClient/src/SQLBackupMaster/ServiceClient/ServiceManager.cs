@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 
@@ -104,9 +105,9 @@ namespace SQLBackupMaster.ServiceClient
                         ApplyClientTimeouts(Client);
                         Client.RegisterClientCallback();
                     }
-                    catch (CommunicationException ex) when (ex.InnerException is PipeException)
+                    catch (Exception ex) when (IsConnectionFailure(ex))
                     {
-                        // Only pipe-level communication failures raise ConnectionFailure; other
+                        // Only connection failures (pipe or refused TCP) raise ConnectionFailure; other
                         // exceptions propagate without the event. The failed proxy stays in
                         // Client, and the next call aborts and replaces it because its state is
                         // not Opened.
@@ -185,13 +186,22 @@ namespace SQLBackupMaster.ServiceClient
         }
 
         /// <summary>
+        /// The service cannot be reached: a broken pipe, or a refused TCP connection (under Mono a
+        /// bare SocketException, under .NET one inside the CommunicationException).
+        /// </summary>
+        private static bool IsConnectionFailure(Exception ex)
+        {
+            return ex is SocketException || ex.InnerException is PipeException || ex.InnerException is SocketException;
+        }
+
+        /// <summary>
         /// Retry connection to the comm service repeately until limit is reached
         /// </summary>
         /// <typeparam name="T">return type of function</typeparam>
         /// <param name="func">the lambda</param>
         private static T InvokeWithRetry<T>(Func<T> func)
         {
-            // Retries only CommunicationException wrapping a PipeException; every other exception
+            // Retries only connection failures (IsConnectionFailure); every other exception
             // escapes on the first attempt. Each failed attempt runs GetSafeClient again, which
             // replaces the faulted proxy.
             Exception lastEx = null;
@@ -201,7 +211,7 @@ namespace SQLBackupMaster.ServiceClient
                 {
                     return func();
                 }
-                catch (CommunicationException ex) when (ex.InnerException is PipeException)
+                catch (Exception ex) when (IsConnectionFailure(ex))
                 {
                     lastEx = ex;
                     // Linear backoff: waits of 100, 200, 300, 400 and 500 ms, so about 1.5 seconds
@@ -209,7 +219,7 @@ namespace SQLBackupMaster.ServiceClient
                     Thread.Sleep(millsecondsSleepRetry * (attempt + 1));
                 }
             }
-            // The original exception and its PipeException are not kept as the inner exception;
+            // The original exception and its cause are not kept as the inner exception;
             // only the message survives. lastEx is never null here, because the loop runs at least
             // once and leaves only by returning or catching.
             throw new CommunicationException(lastEx?.Message ?? "Unknown failure");
@@ -231,7 +241,7 @@ namespace SQLBackupMaster.ServiceClient
                     func();
                     return;
                 }
-                catch (CommunicationException ex) when (ex.InnerException is PipeException)
+                catch (Exception ex) when (IsConnectionFailure(ex))
                 {
                     lastEx = ex;
                     Thread.Sleep(millsecondsSleepRetry * (attempt + 1));

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 
 namespace SQLBackupMaster.Common.Utility
 {
@@ -10,13 +12,24 @@ namespace SQLBackupMaster.Common.Utility
     /// </summary>
     public sealed class CmdLineParser
     {
-        public static CmdLineParser Instance { get; } = new CmdLineParser(Environment.GetCommandLineArgs().Skip(1).ToArray());
+        public static CmdLineParser Instance { get; } = new CmdLineParser(GetProgramArguments(Environment.GetCommandLineArgs()));
 
         private readonly string[] args;
 
         private CmdLineParser(string[] args)
         {
             this.args = args;
+        }
+
+        /// <summary>
+        /// The arguments after the program's own path: a host that runs the program, such as
+        /// mono-service, has its own arguments before it.
+        /// </summary>
+        private static string[] GetProgramArguments(string[] commandLine)
+        {
+            var program = Path.GetFileName(Assembly.GetEntryAssembly()?.Location ?? string.Empty);
+            var index = Array.FindIndex(commandLine, arg => arg.EndsWith(program, StringComparison.OrdinalIgnoreCase));
+            return commandLine.Skip(Math.Max(index, 0) + 1).ToArray();
         }
 
         /// <summary>

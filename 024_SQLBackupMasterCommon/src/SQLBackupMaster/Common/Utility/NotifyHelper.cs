@@ -28,6 +28,10 @@ namespace SQLBackupMaster.Common.Utility
         {
             var settings = job.Settings;
             var failed = job.IsFailedOrFinishedWithErrors;
+            // A failed run that the scheduler will retry warrants none while its schedule suppresses
+            // intermediate notifications.
+            if (failed && job.IsRetryState && job.BackupSchedule.RetrySuppressIntermediateNotifications)
+                return false;
             switch (backupType)
             {
                 case DatabaseBackupType.Full:
