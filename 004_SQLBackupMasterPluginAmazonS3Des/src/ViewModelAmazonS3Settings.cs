@@ -193,6 +193,18 @@ public class ViewModelAmazonS3Settings : ViewModelS3SettingsCommon
         return string.IsNullOrEmpty(sErrMsg);
     }
 
+    protected override bool ValidateAccessKey(out string? sErrMsg)
+    {
+        sErrMsg = null;
+        return UseEc2IamRoleCredentials || base.ValidateAccessKey(out sErrMsg);
+    }
+
+    protected override bool ValidateSecretKey(out string? sErrMsg)
+    {
+        sErrMsg = null;
+        return UseEc2IamRoleCredentials || base.ValidateSecretKey(out sErrMsg);
+    }
+
     public override void SyncSettingsToDestination(BackupDestination dest)
     {
         // The base call copies the shared settings first; the values below overwrite only the keys
