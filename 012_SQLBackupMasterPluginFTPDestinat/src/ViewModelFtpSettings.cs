@@ -361,6 +361,8 @@ namespace SQLBackupMaster.Plugin.FTPDestination
                     OnPropertyChanged(nameof(ExtendedPassiveModeOptionEnabled));
                     OnPropertyChanged(nameof(ExtendedPassiveMode));
                     OnPropertyChanged(nameof(MaxProxyType));
+                    OnPropertyChanged(nameof(FTPProxyTypes));
+                    OnPropertyChanged(nameof(IsNonSshConnectionType));
                     OnPropertyChanged(nameof(IsPrivateKeyFileAuthType));
                     OnPropertyChanged(nameof(AuthType));
                 }
