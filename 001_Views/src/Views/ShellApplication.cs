@@ -101,6 +101,9 @@ namespace Views {
 
             ToolTipService.InitialShowDelayProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(1500));
             ToolTipService.ShowDurationProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(int.MaxValue));
+            // A text box hands its text to the view model when it loses the focus; a button pressed from
+            // the keyboard (a default OK with Enter) takes the focus first, so its handler reads what was typed.
+            EventManager.RegisterClassHandler(typeof(System.Windows.Controls.Button), System.Windows.Controls.Button.ClickEvent, new RoutedEventHandler((button, args) => ((UIElement)button).Focus()));
 
             try {
                 ServiceManager.Instance.RegisterClientCallback(_clientCallbackHandler);
