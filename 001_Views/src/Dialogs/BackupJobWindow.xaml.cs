@@ -184,17 +184,17 @@ namespace Dialogs
 									                           else
 										                           throw new ArgumentOutOfRangeException();
 								                           };
-								// Choosing "change recovery model" opens the settings without
-								// saving. The second command link runs UseFullRecoveryModel and
-								// then saves. OK saves as is. Cancel or closing the dialog returns
+								// Choosing "back up without transaction logs" opens the settings
+								// without saving. "Change recovery model" runs UseFullRecoveryModel
+								// and then saves. OK saves as is. Cancel or closing the dialog returns
 								// without saving.
 								result = dialog.ShowDialog(this);
-								if (result == changeRecoveryModelButton)
+								if (result == backupWithoutTransLogButton)
 								{
 									ShowBackupJobSettingsWindow(BackupJobSettingsWindow.SettingsTab.General);
 									return;
 								}
-								else if (result == backupWithoutTransLogButton)
+								else if (result == changeRecoveryModelButton)
 								{
 									UseFullRecoveryModel(databasesWithSimpleRecoveryModel);
 								}
