@@ -283,8 +283,8 @@ public sealed partial class SqlConnectionWindow : Window, IComponentConnector
             _backupSource.EncryptionConnection = EncryptConnectionCheck.IsChecked == true;
             _backupSource.TrustServerCertificate = TrustCertificateCheck.IsChecked == true;
             _backupSource.UserName = UserNameBox.Text.Trim();
-            // The user name and password are both stored trimmed.
-            _backupSource.Password = PasswordBox.Password.Trim();
+            // The user name is stored trimmed; the password is stored as typed.
+            _backupSource.Password = PasswordBox.Password;
         }
 
         LanguageUtils.IgnoreErrors(() => DialogResult = true);
