@@ -184,14 +184,16 @@ public sealed class LogViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Only WindowTitle and SuccessCount are re-announced here; WarnCount and ErrorCount are not
-    /// raised on a filter change.
+    /// WindowTitle, SuccessCount, WarnCount and ErrorCount are re-announced here on a filter
+    /// change.
     /// </summary>
     private void RefreshView()
     {
         this.ViewSource.Refresh();
         this.OnPropertyChanged("WindowTitle");
         this.OnPropertyChanged("SuccessCount");
+        this.OnPropertyChanged("WarnCount");
+        this.OnPropertyChanged("ErrorCount");
     }
 
     public void LoadLogs(bool showWaitCursor)
