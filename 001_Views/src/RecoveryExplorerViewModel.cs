@@ -420,10 +420,10 @@ public sealed class RecoveryExplorerViewModel : ViewModelBase
         var toAdd = descending ? // order directories according to user order filter.
                 RemoteFiles.OrderBy(x => !x.IsNavUpName) // nav up
                 .ThenBy(x => !x.IsFolder) // folders
-                .ThenBy(filter)
+                .ThenByDescending(filter)
                 .ToList() : RemoteFiles.OrderByDescending(x => x.IsNavUpName)
                 .ThenByDescending(x => x.IsFolder)
-                .ThenByDescending(filter).ToList();
+                .ThenBy(filter).ToList();
 
         RemoteFiles.AddRange(toAdd.ToList(), true);
     }
