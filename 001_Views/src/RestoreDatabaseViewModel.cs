@@ -463,7 +463,7 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
                 zip.PasswordRequired += (sender, args) => zip.Password = CryptoHelper.DecryptString(_backupJob.Settings.ZipPassword);
                 zip.ProgressChanged += (sender, args) =>
                                        {
-                                           if (args.OperationStep is ArchiveOperationStep.ItemCompressStep)
+                                           if (args.OperationStep is ArchiveOperationStep.ItemDecompressStep)
                                            {
                                                if (_context.CancellationToken.IsCancellationRequested)
                                                {

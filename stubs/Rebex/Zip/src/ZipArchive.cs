@@ -21,9 +21,9 @@ namespace Rebex.IO.Compression
 
 	/// <summary>
 	/// Data: a chunk written while compressing; EntryContent: a chunk extracted (the restore view
-	/// model names the same step ItemCompressStep).
+	/// model names the same step ItemDecompressStep).
 	/// </summary>
-	public enum ArchiveOperationStep { Data, EntryContent, ItemCompressStep = EntryContent }
+	public enum ArchiveOperationStep { Data, EntryContent, ItemDecompressStep = EntryContent }
 
 	public enum ArchiveProblemType { None, ErrorWhileStreaming, IncorrectDataCheck, PasswordRequired }
 
