@@ -478,9 +478,9 @@ namespace SQLBackupMaster.ViewModels
 
         public void LoadDefaults()
         {
-            // A new schedule replaces the one passed to the constructor, which receives no further
-            // edits from this view model after this point.
-            this.Schedule = new BackupSchedule();
+            // Default values are copied into the schedule passed to the constructor, which keeps
+            // receiving edits from this view model.
+            LanguageUtils.CopyFields(new BackupSchedule(), this.Schedule);
             this.Rebind();
             RefreshSchedulePreview();
         }
