@@ -203,6 +203,9 @@ namespace SQLBackupMaster.ViewModels
 
 			RaisePropertyChanged(() => SelectedLogEventText);
 			RaisePropertyChanged(() => WindowTitle);
+			RaisePropertyChanged(() => SuccessCount);
+			RaisePropertyChanged(() => WarnCount);
+			RaisePropertyChanged(() => ErrorCount);
 		}
 
 		/// <summary>
