@@ -686,7 +686,7 @@ public class RecoverDatabaseViewModel : ViewModelBase
 							zipItem.ExtractToFile(text, ActionOnExistingFiles.OverwriteAll);
 						}
 					}
-					else if (ex.ProblemType != ArchiveProblemType.IncorrectDataCheck)
+					else
 					{
 						throw;
 					}
