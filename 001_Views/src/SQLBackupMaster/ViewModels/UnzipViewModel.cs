@@ -147,6 +147,7 @@ namespace SQLBackupMaster.ViewModels
 			this.ProgressReset();
 			// OutputPath is not checked here; EnableBeginButton requires both paths.
 			if (string.IsNullOrEmpty(this.InputPath)) return;
+			this.CancellationRequested = false;
 			this.IsWorking = true;
 			// Extract runs off the UI thread, so prompts and messages go through the dispatcher.
 			Task.Factory.StartNew(this.Extract);
