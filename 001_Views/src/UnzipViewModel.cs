@@ -167,6 +167,7 @@ public sealed class UnzipViewModel : ViewModelBase
             return;
         }
 
+        CancellationRequested = false;
         IsWorking = true;
 
         // Extraction runs off the UI thread, so property changes from the progress handlers are
