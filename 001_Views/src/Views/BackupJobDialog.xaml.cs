@@ -153,16 +153,16 @@ namespace Views
                                                                                  });
 
                             // The two branches key on the index of the command button pressed, not
-                            // on its label. Index 0 opens the General settings page and returns
-                            // without saving. Index 1 switches the listed databases to Full and
+                            // on its label. Index 1 opens the General settings page and returns
+                            // without saving. Index 0 switches the listed databases to Full and
                             // then saves. With no command button, OK carries on to save and
                             // anything else leaves the dialog open.
-                            if (dialogResult.CommandButtonResult == 0)
+                            if (dialogResult.CommandButtonResult == 1)
                             {
                                 OpenSettingsForm(BackupJobSettingsWindow.SettingsSection.General);
                                 return;
                             }
-                            else if (dialogResult.CommandButtonResult == 1)
+                            else if (dialogResult.CommandButtonResult == 0)
                             {
                                 SetVitalDatabasesToFullRecoveryModel(availableDatabases);
                             }
