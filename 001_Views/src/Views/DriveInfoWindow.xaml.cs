@@ -176,6 +176,8 @@ namespace Views
 
             // clear the cache to avoid memory leak
             StringCache.Instance.Clear();
+
+            base.OnClosed(e);
         }
 
         private void openSettingsLink_Click(object sender, RoutedEventArgs e)
