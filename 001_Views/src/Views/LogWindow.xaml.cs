@@ -167,6 +167,7 @@ namespace Views
         {
             // Strings cached while browsing logs are released once this window closes.
             StringCache.Instance.Clear();
+            base.OnClosed(e);
         }
 
         private void OnLogFolderStatsClick(object sender, RoutedEventArgs e)
