@@ -49,7 +49,7 @@ namespace Views
             switch (msg.CommandName)
             {
                 case "CloseView":
-                    EditBackupAdvancedOptions(JobSettingsWindow.SettingsTab.General);
+                    Close();
                     break;
                 case "LicenseLimitException":
                     // Only a LicenseException tag is handled; any other tag is ignored.
@@ -297,7 +297,7 @@ namespace Views
                             dlg.CenterParent = true;
                             dlg.WindowTitle = "SQL Server Backup Master";
                             dlg.MainInstruction = "User Access";
-                            dlg.Content = isCurUserSharedSysAdmin
+                            dlg.Content = !isCurUserSharedSysAdmin
                                 ? "The backup job setup requires SQL Server Backup Master service's user account for accessing SQL Server. \r\n\r\nOptionally, you can opt to use your current Windows identity (account) as an alternate user account to access SQL Server. If you select any alternate user account, the service's account will no longer be used to check out available SQL Server instances, databases and the status of the database as well as executing the backup/restore process."
                                 : "The backup job setup requires the service's Windows account to display available SQL Server instances, databases, and status of the database, and execute the backup/restore process. \r\n\r\nThe service's user account does not have the required sysadmin role/permissions to SQL Server. Since you are logged in using Windows credentials that have administrative permissions to SQL Server, you can use your current Windows identity (account) as an alternate user account to access SQL Server. If you select any alternate user account, the service's account will no longer be used.";
                             dlg.Footer =
