@@ -273,7 +273,7 @@ namespace Views
                 {
                     return;
                 }
-                if ((exception is InvalidOperationException) && ((sender != null) && (sender.GetType() == typeof(MainWindow2))))
+                if ((exception is InvalidOperationException) && ((exception.StackTrace != null) && exception.StackTrace.Contains(typeof(MainWindow2).FullName + ".")))
                 {
                     return;
                 }
