@@ -282,12 +282,16 @@ namespace Views
 
                         dialog.VerificationText = "Do not ask this again";
                         // The content link Href is the token "KB4052908" and opens a help topic;
-                        // any other Href throws.
+                        // the footer link opens the download page; any other Href throws.
                         dialog.HyperlinkClicked += (s, args) =>
                         {
                             if (args.Href == "KB4052908")
                             {
                                 HelpHelper.ShowTopic("Configure-remote-SQL-Server-instance");
+                            }
+                            else if (args.Href == developerUrl)
+                            {
+                                Utils.OpenWebLinkOrErrMsg(developerUrl);
                             }
                             else
                             {
@@ -314,9 +318,9 @@ namespace Views
                 backupSource.EncryptionConnection = encryptCheckBox.IsChecked == true;
                 backupSource.TrustServerCertificate = trustCertCheckBox.IsChecked == true;
                 backupSource.UserName = userNameBox.Text.Trim();
-                // Name and password are trimmed before saving, so leading or trailing spaces are
-                // lost in both.
-                backupSource.Password = passwordBox.Password.Trim();
+                // The name is trimmed before saving; the password is saved as typed, as the
+                // connection test used it.
+                backupSource.Password = passwordBox.Password;
             }
             // The dialog also closes with true when the text is null, and then the source is left
             // unchanged.
