@@ -145,7 +145,7 @@ namespace DesktopNotify
             {
                 try
                 {
-                    return global::SQLBackupMaster.Common.Utility.Utils.IsProcessAlreadyRunningForUser(System.AppDomain.CurrentDomain.FriendlyName);
+                    return global::SQLBackupMaster.Common.Utility.Utils.IsProcessAlreadyRunningForUser(global::SQLBackupMaster.Data.GlobalStrings.MainClientProcessName);
                 }
                 catch
                 {
