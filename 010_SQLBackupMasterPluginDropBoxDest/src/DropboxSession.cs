@@ -123,10 +123,12 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
                     while (true)
                     {
                         ExecContext.CancellationToken.ThrowIfCancellationRequested();
+                        // A retry sends the file again from its start.
+                        inputStream.Position = 0;
                         try
                         {
                             DropboxClient.Files.UploadAsync(this.CombinePath(this.RemoteDir, fileName), WriteMode.Overwrite.Instance, false, null, false, null, false, null, inputStream)
-                            .Wait(CancellationToken.None);
+                            .GetAwaiter().GetResult();
                             break;
                         }
                         catch (RateLimitException ex)
@@ -159,13 +161,13 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
                 // fully sent before the next read overwrites the buffer.
                 using (MemoryStream memStream = new MemoryStream(buffer, 0, byteRead))
                 {
-                    // A rate-limit retry resends the same chunk; the stream position must be back
-                    // at zero each time, or a retry would send nothing.
-                    memStream.Position = 0;
                     //every chunk upload can fails, so this loop will repeat unitil this chunk will be sent
                     while (true)
                     {
                         ExecContext.CancellationToken.ThrowIfCancellationRequested();
+                        // A rate-limit retry resends the same chunk; the stream position must be
+                        // back at zero each time, or a retry would send nothing.
+                        memStream.Position = 0;
                         try
                         {
                             if (idx == 0)
