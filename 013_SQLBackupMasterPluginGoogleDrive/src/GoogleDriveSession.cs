@@ -253,8 +253,7 @@ namespace SQLBackupMaster.Plugin.GoogleDriveDestination
          var files = new List<File>();
          do
          {
-            // A failed page ends paging without throwing, so callers can get a partial list with
-            // no error raised.
+            // A failed page ends paging and the error is passed on to the caller.
             try
             {
                var response = fileListRequest.Execute();
@@ -263,8 +262,9 @@ namespace SQLBackupMaster.Plugin.GoogleDriveDestination
             }
             catch (Exception)
             {
-               //Something went wrong - clear the page token so that the query stops and return all the files processed before the failure.
+               //Something went wrong - clear the page token so that the query stops and pass the failure on.
                fileListRequest.PageToken = null;
+               throw;
             }
          } while (!string.IsNullOrEmpty(fileListRequest.PageToken));
 
