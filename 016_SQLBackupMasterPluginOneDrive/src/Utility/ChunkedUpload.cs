@@ -1,6 +1,5 @@
 using SQLBackupMaster.Plugin.OneDrive.Utility;
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Threading;
@@ -42,11 +41,10 @@ namespace SQLBackupMaster.Plugin.OneDrive.Utility
 
         private static void SetStandardHeaders(WebRequest request)
         {
-            var headers = (NameValueCollection)request.Headers;
-            headers["User-Agent"] = "ISV|TordaFen Lab|SBM/11.0";  // This is necessary for Live Connect
-            // Sets the method to GET for every request; the real verb travels in the X-HTTP-Method
+            ((HttpWebRequest)request).UserAgent = "ISV|TordaFen Lab|SBM/11.0";  // This is necessary for Live Connect
+            // Sets the method to POST for every request; the real verb travels in the X-HTTP-Method
             // header.
-            request.Method = "GET";
+            request.Method = "POST";
             request.ContentLength = 0;
         }
 
