@@ -73,7 +73,7 @@ namespace SQLBackupMaster.Plugin.OneDriveBusinessDestination.Utility
 
 		private static string GetAuthorizationURL()
 		{
-			return "https://login.microsoftonline.com/common/oauth2/v2.0/authorize?client_id=" + GetClientID() + "&scope=" + GetClientSecret() + "&response_type=code&redirect_uri=http://localhost:9999";
+			return "https://login.microsoftonline.com/common/oauth2/v2.0/authorize?client_id=" + GetClientID() + "&scope=" + Uri.EscapeDataString(GetScopesList().Aggregate((a, b) => a + " " + b)) + "&response_type=code&redirect_uri=http://localhost:9999";
 		}
 
 		private static IEnumerable<string> GetScopesList()
