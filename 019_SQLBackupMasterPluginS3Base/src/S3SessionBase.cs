@@ -104,22 +104,23 @@ namespace SQLBackupMaster.Plugin.S3Base
                     
                     try
                     {
-                        // Waits with CancellationToken.None so the wait always returns after the
+                        // Waits without a token so the wait always returns after the
                         // task ends. Cancellation reaches the SDK only through the token passed to
                         // UploadAsync.
-                        uploadUtility.UploadAsync(request, ExecContext.CancellationToken).Wait(CancellationToken.None);
+                        uploadUtility.UploadAsync(request, ExecContext.CancellationToken).GetAwaiter().GetResult();
                     }
                     finally
                     {
                         // Clean up any abandoned multipart uploads if cancellation occurred
                         if (ExecContext.CancellationToken.IsCancellationRequested)
                         {
-                            // The cutoff is one month ahead, so this aborts every pending
-                            // multipart upload in the bucket, not only this session's.
+                            // Only pending multipart uploads for this file's key are aborted.
                             try
                             {
-                                // Abort all multipart uploads initiated before one month from now, including the cancelled one
-                                uploadUtility.AbortMultipartUploads(_bucket, DateTime.Now.AddMonths(1));
+                                // Abort the multipart uploads for this key, including the cancelled one
+                                var uploads = uploadUtility.S3Client.ListMultipartUploads(new ListMultipartUploadsRequest { BucketName = _bucket, Prefix = request.Key }).MultipartUploads;
+                                foreach (var upload in uploads.Where(u => u.Key == request.Key))
+                                    uploadUtility.S3Client.AbortMultipartUpload(new AbortMultipartUploadRequest { BucketName = _bucket, Key = request.Key, UploadId = upload.UploadId });
                             }
                             catch (Exception)
                             {
@@ -254,7 +255,7 @@ namespace SQLBackupMaster.Plugin.S3Base
                     {
                         ExecContext.FireTransferEvent(e.TotalBytes, e.TransferredBytes, fileName);
                     };
-                    fileTransferUtility.DownloadAsync(request, ExecContext.CancellationToken).Wait(CancellationToken.None);
+                    fileTransferUtility.DownloadAsync(request, ExecContext.CancellationToken).GetAwaiter().GetResult();
                 }
             }
             catch (AmazonS3Exception)
@@ -309,7 +310,7 @@ namespace SQLBackupMaster.Plugin.S3Base
             var result = string.Empty;
             if (!string.IsNullOrEmpty(serviceUrl))
             {
-                var builder = new UriBuilder(serviceUrl);
+                var builder = new UriBuilder(serviceUrl.Contains("://") ? serviceUrl : "https://" + serviceUrl);
 
                 // This is a prefix match, so a host that merely starts with the bucket text, such
                 // as "mybucket2.x", is also trimmed.
