@@ -104,7 +104,7 @@ namespace SQLBackupMaster.Plugin.UI
 
             // Written after the base sync so the account name travels with the other settings on
             // commit.
-            dest.Settings[nameof(ProfileName)] = ProfileName;
+            dest.Settings[nameof(ProfileName)] = _backupDestBuffer.GetSettingOrDefault(nameof(ProfileName), string.Empty);
         }
     }
 }
