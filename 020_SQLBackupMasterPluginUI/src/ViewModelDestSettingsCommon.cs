@@ -28,9 +28,9 @@ namespace SQLBackupMaster.Plugin.UI
             _backupDest = dest;
             _backupDestBuffer = dest.DeepCopy();
 
-            // Unlike the other settings this list is the destination's own, not the buffer's, so
-            // backup type changes reach the original at once, even without a commit.
-            _backupTypes = dest.BackupTypes;
+            // Like the other settings this list is a copy, so backup type changes reach the
+            // original only on commit.
+            _backupTypes = new List<DatabaseBackupType>(dest.BackupTypes);
         }
 
         public string WindowTitle
