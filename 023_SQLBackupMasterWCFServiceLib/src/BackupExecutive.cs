@@ -1110,7 +1110,18 @@ namespace SQLBackupMaster.WCFServiceLib
 						else
 						{
 							// on a background thread, which we watch for completion and cancellation
-							var compressTask = new Thread(() => LanguageUtils.IgnoreErrors(() => archive.Compress()));
+							Exception compressError = null;
+							var compressTask = new Thread(() =>
+							{
+								try
+								{
+									archive.Compress();
+								}
+								catch(Exception e)
+								{
+									compressError = e;
+								}
+							});
 
 							compressTask.Start();
 
@@ -1130,6 +1141,9 @@ namespace SQLBackupMaster.WCFServiceLib
 									}
 								}
 							}
+
+							if(compressError != null && !execContext.CancellationToken.IsCancellationRequested)
+								throw compressError;
 						}
 					}
 					catch(nsoftware.IPWorksZip.IPWorksZipException ex)
@@ -1213,9 +1227,6 @@ namespace SQLBackupMaster.WCFServiceLib
 						zip.Options.RaiseEventsFromCurrentThread = true;
 
 						zip.AddFile(backupFileName, Path.GetFileName(backupFileName), ActionOnExistingFiles.OverwriteAll);
-					}
-					catch(ZipException zx) when(zx.ProblemType == ArchiveProblemType.ErrorWhileStreaming)
-					{
 					}
 					finally
 					{
