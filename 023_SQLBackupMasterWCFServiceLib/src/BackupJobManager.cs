@@ -28,7 +28,8 @@ namespace SQLBackupMaster.WCFServiceLib
         private int previousMajorVersion = -1;
 
         /// <summary>
-        /// Load errors are swallowed so that Instance never fails. A file that cannot be parsed
+        /// Errors reading the job file propagate, so Instance fails and a later access loads again.
+        /// Other load errors are swallowed. A file that cannot be parsed
         /// leaves the initial empty list, because the field is only reassigned after ReadObject
         /// succeeds.
         /// </summary>
@@ -36,7 +37,11 @@ namespace SQLBackupMaster.WCFServiceLib
         {
             // loads xml and parses
             // Xml deserialization will throw exception on failure
-            LanguageUtils.IgnoreErrors(DeserializeBackupJobsImpl);
+            try
+            {
+                DeserializeBackupJobsImpl();
+            }
+            catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException) { /* Ignore */ }
         }
 
         public List<BackupJob> BackupJobList
