@@ -131,6 +131,27 @@ namespace SQLBackupMaster.Tests.Plugins
             Assert.Null(server.Get("custom", "Srv/Job/Sales/" + uploaded));
         }
 
+        [Fact]
+        public void ACancelledUploadAbortsOnlyItsOwnPendingUploads()
+        {
+            var dest = Destination("AmazonS3Destination", "cancelled", "Backups");
+            using (var http = new System.Net.Http.HttpClient())
+                http.PostAsync(server.Url + "/cancelled/Backups/other-job.zip?uploads", null).Result.EnsureSuccessStatusCode();
+            var context = Context();
+            context.TransferProgress += (sender, e) => context.CancellationTokenSource.Cancel();
+            string path = Path.Combine(job.Settings.TempFolderResolved, Archive(job.ID, 0));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, new byte[20 * 1024 * 1024]);
+            context.TempBackupFiles.Add(new FileInfo(path));
+
+            Record.Exception(() => Plugins.ExecuteDestinationBackup(dest, context));
+
+            Assert.True(context.CancellationToken.IsCancellationRequested);
+            string pending = server.List("cancelled?uploads");
+            Assert.Contains("<Key>Backups/other-job.zip</Key>", pending);
+            Assert.DoesNotContain(dest.UniqueID, pending);
+        }
+
         public static IEnumerable<object[]> ProfessionalPlugins => new[]
         {
             new object[] { "BackblazeS3Destination", new BackblazeS3DestinationPlugin() },
