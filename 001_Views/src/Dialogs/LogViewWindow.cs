@@ -202,6 +202,7 @@ namespace Dialogs
         {
             Messenger.Default.Unregister(this);
             StringCache.Instance.Clear();
+            base.OnClosed(e);
         }
 
 
