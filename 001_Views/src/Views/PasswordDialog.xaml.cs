@@ -1,66 +1,75 @@
-using SQLBackupMaster.Common.Utility;
 using System;
 using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
 using System.Windows;
+using Telerik.Windows.Controls;
+using SQLBackupMaster.Common.Utility;
 
 namespace Views
 {
-    public sealed partial class PasswordWindow : System.Windows.Window
-{
-    /// <summary>
-    /// The password.
-    /// </summary>
-    private string _password;
-
-    public PasswordWindow()
+    public sealed partial class PasswordDialog
     {
-        InitializeComponent();
+        #region Private fields
 
-        // The field starts empty, so a window closed without OK still returns a non-null value.
-        SetPassword(string.Empty);
-    }
+        /// <summary>
+        /// Holds the entered text; it is captured in the Closing handler, so it is read only after
+        /// the window has closed.
+        /// </summary>
+        private string password;
 
-    public string GetPassword()
-    {
-        return _password;
-    }
+        #endregion
 
-    public void SetPassword(string password)
-    {
-        _password = password;
-    }
+        #region Constructors
 
-    private void OnClosing(object sender, CancelEventArgs e)
-    {
-        bool isOK = true;
-
-        // The box is read only on an OK close. Closing any other way keeps the previous value.
-        if (DialogResult == isOK)
+        public PasswordDialog()
         {
-            SetPassword(PasswordBox.Password);
+            InitializeComponent();
+            // Starts as an empty string rather than null, so a caller that reads the password
+            // early still gets a string.
+            SetPassword(string.Empty);
         }
-    }
 
-    private void OnOK(object sender, RoutedEventArgs e)
-    {
-        // The wrapper ignores the error WPF raises when the window was not shown as a dialog.
-        LanguageUtils.IgnoreErrors(() =>
+        #endregion
+
+        #region Public methods
+
+        public string GetPassword()
         {
-            DialogResult = true;
-        });
-    }
+            return password;
+        }
 
-    private void OnInitialized(object sender, EventArgs e)
-    {
-        PasswordBox.Focus();
-        System.Media.SystemSounds.Exclamation.Play();
-    }
+        public void SetPassword(string value)
+        {
+            password = value;
+        }
 
-    private void OnClickWhatToKnowHyperlink(object sender, RoutedEventArgs e)
-    {
-        MessageBoxHelper.ShowGenericInfo("BackupRecoveryWindow.NeedServerCredentials", false);
-        PasswordBox.Focus();
+        #endregion
+
+        #region Events handling
+
+        private void PasswordDialog_OnClosing(object sender, CancelEventArgs e)
+        {
+            // Copied on every close, including a close from the title bar, so callers must check
+            // DialogResult before trusting it.
+            SetPassword(passwordBox.Password);
+        }
+
+        private void PasswordDialog_OnInitialized(object sender, EventArgs e)
+        {
+            // set focus on Password textbox
+            passwordBox.Focus();
+        }
+
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            // Setting DialogResult throws when the window was not shown modally; that error is
+            // suppressed here.
+            LanguageUtils.IgnoreErrors(
+                delegate
+                {
+                    DialogResult = true;
+                });
+        }
+
+        #endregion
     }
-}
 }
