@@ -38,9 +38,8 @@ namespace SQLBackupMaster.Plugin.GoogleStorageS3Destination {
             var secretKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(BackupDestinationSettings.S3_Common_SecretKey));
             int concurrentRequests = (int)BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_ConcurrentRequests, DefaultConcurrentRequests);
 
-            // The accelerate setting is read only to choose whether a custom service URL applies;
-            // S3 acceleration itself stays off below.
-            var useAccelerateEndpoint = BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_UseAccelerateEndpoint, false);
+            // S3 acceleration stays off below.
+            var specifyServiceUrl = BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_SpecifyServiceUrl, false);
             var awsEndpoint = new AmazonS3Config() { UseAccelerateEndpoint = false };
 
             awsEndpoint.Timeout = RemoteSessionBase.HttpClientTimeout;
@@ -51,7 +50,7 @@ namespace SQLBackupMaster.Plugin.GoogleStorageS3Destination {
             awsEndpoint.ServiceURL = DefaultServiceUrl;
 
             // Without the setting, or with a blank URL, the default Google endpoint is used.
-            if (useAccelerateEndpoint) {
+            if (specifyServiceUrl) {
                 var serviceUrl = BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_ServiceUrl, string.Empty);
                 if (!string.IsNullOrWhiteSpace(serviceUrl)) {
                     awsEndpoint.ServiceURL = NormalizeServiceUrl(serviceUrl);

@@ -61,7 +61,7 @@ namespace SQLBackupMaster.Plugin.S3Base
                 using (var uploadUtility = GetTransferUtility())
                 {
                     // Get MD5 checksum setting from destination configuration
-                    var md5Setting = BackupDestination.GetSettingOrDefault(StorageSettingName.DisableMD5Checksums, true);
+                    var md5Setting = BackupDestination.GetSettingOrDefault(StorageSettingName.EnableMD5Streams, true);
                     
                     var request = new TransferUtilityUploadRequest
                     {

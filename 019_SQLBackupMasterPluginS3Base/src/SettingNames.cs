@@ -9,9 +9,9 @@ namespace SQLBackupMaster.Plugin.S3Base
         public const string UseServerSideEncryption = "UseServerSideEncryption";
         public const string UseTransferAcceleration = "UseTransferAcceleration";
         /// <summary>
-        /// Read as "MD5 streams enabled" (default true), the screen's EnableMD5Streams.
+        /// Read as "MD5 streams enabled" (default true).
         /// </summary>
-        public const string DisableMD5Checksums = "EnableMD5Streams";
+        public const string EnableMD5Streams = "EnableMD5Streams";
     }
 
     /// <summary>
@@ -35,9 +35,8 @@ namespace SQLBackupMaster.Plugin.S3Base
         public const string S3_Common_ConcurrentRequests = "ConcurrentRequests";
         public const string S3_Common_ServiceUrl = "ServiceURL";
         /// <summary>
-        /// The session reads this flag only to decide whether ServiceUrl replaces the default
-        /// endpoint: the screen's "specify service URL" choice.
+        /// Whether ServiceUrl replaces the default endpoint: the screen's "specify service URL" choice.
         /// </summary>
-        public const string S3_Common_UseAccelerateEndpoint = "SpecifyServiceURL";
+        public const string S3_Common_SpecifyServiceUrl = "SpecifyServiceURL";
     }
 }
