@@ -185,7 +185,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         /// The TlsVerson(s) that are allowed. Bit flaged like other Rebex bit field enums do
         /// </summary>
         /// <returns>TlsVersion</returns>
-        private TlsVersion TlsVersionSetting() => _backupDestBuffer.GetSettingOrDefault("AllowedTlsVersions", TlsVersion.SSL30 | TlsVersion.SSL30 | TlsVersion.TLS10 | TlsVersion.TLS11 | TlsVersion.TLS12);
+        private TlsVersion TlsVersionSetting() => _backupDestBuffer.GetSettingOrDefault("AllowedTlsVersions", TlsVersion.SSL30 | TlsVersion.TLS10 | TlsVersion.TLS11 | TlsVersion.TLS12);
         private void TlsVersionSetting(TlsVersion desiredSetting)
         {
             if (desiredSetting != TlsVersionSetting())
