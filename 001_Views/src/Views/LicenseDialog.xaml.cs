@@ -10,7 +10,7 @@ using SQLBackupMaster.Common.UI.Messages;
 namespace Views
 {
     /// <summary>
-    /// Interaction logic for LicenseInformationForm.xaml
+    /// Interaction logic for LicenseDialog.xaml
     /// </summary>
     public sealed partial class LicenseDialog : Window
     {
