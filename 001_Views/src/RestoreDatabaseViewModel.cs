@@ -32,7 +32,7 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
     readonly BackupJob _backupJob;
     readonly BackupJobExecutionContext _context;
 
-    bool _pisInd;
+    bool _progressIsIndeterminate;
     bool _restoreWithNoRecovery;
     bool _restoreWithRecovery = true;
     string _targetDatabase;
@@ -157,10 +157,10 @@ public sealed class RestoreDatabaseViewModel : ViewModelBase
     [UsedImplicitly]
     public bool ProgressIsIndeterminate
     {
-        get { return _pisInd; }
+        get { return _progressIsIndeterminate; }
         set
         {
-            _pisInd = value;
+            _progressIsIndeterminate = value;
             OnPropertyChanged(nameof(ProgressIsIndeterminate));
         }
     }

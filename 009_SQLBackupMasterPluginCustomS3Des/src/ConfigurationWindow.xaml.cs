@@ -37,12 +37,9 @@ public partial class ConfigurationWindow : Window
 
     private void OnWindowClosing(object sender, CancelEventArgs e)
     {
-        var dn = true;
-        var dm = DialogResult;
-
         // Only a true DialogResult (OK) validates and commits; Cancel or the title-bar close
         // leaves the destination untouched.
-        if (dm.GetValueOrDefault() == dn & dm.HasValue)
+        if (DialogResult == true)
             if (!ValidateSettings())
             {
                 // Cancelling the close keeps the dialog open so the user can correct the listed

@@ -25,10 +25,7 @@ namespace SQLBackupMaster.Plugin.CustomS3Destination
         {
             var configurationWindow = new ConfigurationWindow(job, dest, globalSettings, testProvider)
                 { Owner = window };
-            var dm = true;
-            var dn = configurationWindow.ShowDialog();
-
-            return dn.GetValueOrDefault() == dm & dn.HasValue;
+            return configurationWindow.ShowDialog() == true;
         }
 
         public override void DeleteRemoteFiles(

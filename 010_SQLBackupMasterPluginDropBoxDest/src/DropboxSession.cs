@@ -26,7 +26,7 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
 
         private const int chunkSizeByte = 2097152;
 
-        private Dropbox.Api.DropboxClient dx;
+        private Dropbox.Api.DropboxClient dropboxClient;
 
         /// <summary>
         /// Constr.
@@ -51,14 +51,14 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
             {
                 // Every remote call goes through this property, so using the session before
                 // Connect fails with a clear message instead of a null reference.
-                if (this.dx == null)
+                if (this.dropboxClient == null)
                     throw new InvalidOperationException("DropBox session is not initialized.");
 
-                return this.dx;
+                return this.dropboxClient;
             }
             set
             {
-                this.dx = value;
+                this.dropboxClient = value;
             }
         }
 

@@ -352,7 +352,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         {
             ChangeDirEnsureExists(RemoteDir, false);
             FileSystemItemCollection dirList = FtpInterface.GetList();
-            remoteFiles.AddRange(dirList.Where(pkd => pkd.IsFile && (includeUnowned || pkd.Name.Contains(BackupDestination.UniqueID))).Select(pkg => new RemoteFileMetadata(pkg.Name, pkg.LastWriteTime, pkg.Length, false, false))); //-V3110
+            remoteFiles.AddRange(dirList.Where(item => item.IsFile && (includeUnowned || item.Name.Contains(BackupDestination.UniqueID))).Select(item => new RemoteFileMetadata(item.Name, item.LastWriteTime, item.Length, false, false))); //-V3110
         }
 
         // ******************************************************************
@@ -360,7 +360,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         {
             ChangeDirEnsureExists(RemoteDir, false);
             FileSystemItemCollection dirList = FtpInterface.GetList();
-            remoteFolders.AddRange(dirList.Where(pkd => pkd.IsDirectory).Select(pkg => new RemoteFileMetadata(pkg.Name, pkg.LastWriteTime, pkg.Length, true, false))); //-V3110
+            remoteFolders.AddRange(dirList.Where(item => item.IsDirectory).Select(item => new RemoteFileMetadata(item.Name, item.LastWriteTime, item.Length, true, false))); //-V3110
         }
 
         // ******************************************************************

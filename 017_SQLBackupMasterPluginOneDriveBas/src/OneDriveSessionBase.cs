@@ -150,16 +150,16 @@ namespace SQLBackupMaster.Plugin.OneDriveBase
                     requestConfiguration.QueryParameters.Select = [ "name", "lastModifiedDateTime", "size", "folder", "@microsoft.graph.downloadUrl"];
 				}).Result;
 
-                var obs = new List<DriveItem>();
+                var items = new List<DriveItem>();
 
-                obs.AddRange(files.Value);
+                items.AddRange(files.Value);
                 while (files.OdataNextLink != null)
                 {
                     files = new Microsoft.Graph.Drives.Item.Items.Item.Children.ChildrenRequestBuilder(files.OdataNextLink, graphClient.RequestAdapter).GetAsync().Result;
-                    obs.AddRange(files.Value);
+                    items.AddRange(files.Value);
                 }
 
-                foreach (var driveItem in obs.Where(dz => dz.Name != null && !string.IsNullOrEmpty(dz.Name)))
+                foreach (var driveItem in items.Where(item => item.Name != null && !string.IsNullOrEmpty(item.Name)))
                 {
                     var name = driveItem.Name;
                     if (fileMode)

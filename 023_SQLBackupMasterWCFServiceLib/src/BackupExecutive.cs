@@ -202,8 +202,8 @@ namespace SQLBackupMaster.WCFServiceLib
 		{
 			try
 			{
-				var sqldrive = FileUtils.GetDriveFreeBytes(backupJob.Settings.TempFolder);
-				LogInfo(execContext, "Backup staging drive free space: " + DataFormatHelper.GetFileSizeString((long) sqldrive));
+				var tempDriveFreeBytes = FileUtils.GetDriveFreeBytes(backupJob.Settings.TempFolder);
+				LogInfo(execContext, "Backup staging drive free space: " + DataFormatHelper.GetFileSizeString((long) tempDriveFreeBytes));
 			}
 			catch(Exception ex)
 			{
@@ -886,7 +886,7 @@ namespace SQLBackupMaster.WCFServiceLib
 			{
 				// Lookups run in parallel against the server; if any one throws (wrapped in an
 				// AggregateException), the catch below keeps every database in the list.
-				var simpleMode = finalDatabaseList.AsParallel().Where(pe => SQLServerHelper.GetDatabaseRecoveryModel(localConnectionString, pe).Equals("SIMPLE", StringComparison.OrdinalIgnoreCase)).ToList();
+				var simpleMode = finalDatabaseList.AsParallel().Where(databaseName => SQLServerHelper.GetDatabaseRecoveryModel(localConnectionString, databaseName).Equals("SIMPLE", StringComparison.OrdinalIgnoreCase)).ToList();
 
 				if(simpleMode.AnyAndNotNull())
 				{
@@ -923,7 +923,7 @@ namespace SQLBackupMaster.WCFServiceLib
 			{
 				// As with the recovery-model filter, one failed lookup leaves all databases in the
 				// list.
-				var offlineMode = finalDatabaseList.AsParallel().Where(pe => !SQLServerHelper.IsDatabaseOnline(localConnectionString, pe)).ToList();
+				var offlineMode = finalDatabaseList.AsParallel().Where(databaseName => !SQLServerHelper.IsDatabaseOnline(localConnectionString, databaseName)).ToList();
 
 				if(offlineMode.AnyAndNotNull())
 				{
@@ -959,7 +959,7 @@ namespace SQLBackupMaster.WCFServiceLib
 			try
 			{
 				// As with the other filters, one failed lookup leaves all databases in the list.
-				var readOnlyMode = finalDatabaseList.AsParallel().Where(pe => SQLServerHelper.GetDatabaseUpdateability(localConnectionString, pe, execContext.CancellationToken).Equals("READ_ONLY", StringComparison.OrdinalIgnoreCase)).ToList();
+				var readOnlyMode = finalDatabaseList.AsParallel().Where(databaseName => SQLServerHelper.GetDatabaseUpdateability(localConnectionString, databaseName, execContext.CancellationToken).Equals("READ_ONLY", StringComparison.OrdinalIgnoreCase)).ToList();
 
 				if(readOnlyMode.AnyAndNotNull())
 				{
