@@ -14,8 +14,8 @@ namespace SQLBackupMaster.Plugin.BackblazeS3Destination
         public static string Error_InvalidBucketNamePrefix => "Bucket name cannot start with \"xn--\".";
         public static string Error_InvalidBucketNameStart => "Bucket name must start with a letter or a digit.";
         public static string Error_InvalidBucketNameEnd => "Bucket name must end with a letter or a digit.";
-        public static string Error_InvalidBucketNameRepeatedDash => "Bucket name cannot contain two periods in a row.";
-        public static string Error_InvalidBucketNameConsecutiveDots => "Bucket name cannot contain a period followed by a hyphen.";
+        public static string Error_InvalidBucketNameConsecutiveDots => "Bucket name cannot contain two periods in a row.";
+        public static string Error_InvalidBucketNameDotHyphen => "Bucket name cannot contain a period followed by a hyphen.";
         public static string Error_InvalidBucketNameEndingDash => "Bucket name cannot end with a hyphen.";
     }
 }

@@ -65,11 +65,11 @@ namespace SQLBackupMaster.Plugin.BackblazeS3Destination
             }
             else if (Bucket.Contains(".."))
             {
-                sErrMsg = Resources.Error_InvalidBucketNameRepeatedDash;
+                sErrMsg = Resources.Error_InvalidBucketNameConsecutiveDots;
             }
             else if (Bucket.Contains(".-"))
             {
-                sErrMsg = Resources.Error_InvalidBucketNameConsecutiveDots;
+                sErrMsg = Resources.Error_InvalidBucketNameDotHyphen;
             }
             else if (Bucket.Last() == '-')
             {

@@ -45,7 +45,7 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
 				// Opens the browser at the authorize page; the user pastes the code shown there
 				// into the dialog below.
 				Process.Start(DropboxOAuth2Helper.GetAuthorizeUri(OAuthResponseType.Code, DropboxSession.DropBoxProviderKey,
-					new Uri(DropboxSession.BoxRedirectUri)).ToString());
+					new Uri(DropboxSession.DropboxRedirectUri)).ToString());
 
 				AuthCodeWindow codeWindow = new AuthCodeWindow { Owner = this };
 
@@ -90,7 +90,7 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
 			// ConfigureAwait(false) is fine only because this method touches no UI; the caller
 			// resumes on the UI thread to set ProfileName.
 			var response = await DropboxOAuth2Helper.ProcessCodeFlowAsync(code, DropboxSession.DropBoxProviderKey,
-                    DropboxSession.DropBoxProviderSecret, DropboxSession.BoxRedirectUri).ConfigureAwait(false);
+                    DropboxSession.DropBoxProviderSecret, DropboxSession.DropboxRedirectUri).ConfigureAwait(false);
 			
 			// The new token is kept encrypted, and any older "authToken" entry is dropped so only
 			// one credential remains.

@@ -22,7 +22,7 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
         
         public static String DropBoxProviderKey { get { return "YOUR_DROPBOX_APP_KEY"; ; } }
         public static string DropBoxProviderSecret { get { return "YOUR_DROPBOX_APP_SECRET"; } }
-        public static string BoxRedirectUri { get { return "https://redirect.example/oauth"; } }
+        public static string DropboxRedirectUri { get { return "https://redirect.example/oauth"; } }
 
         private const int chunkSizeByte = 2097152;
 

@@ -317,8 +317,8 @@ namespace SQLBackupMaster.Plugin.FTPDestination
 
             // is this file possibly half uploaded - check and resume
             bool hasResumed = false;
-            bool useOverwrite = BackupDestination.GetSettingOrDefault(FTPSettings.Overwrite, true);
-            if (useOverwrite && FtpInterface.FileExists(fileName))
+            bool useAutoResume = BackupDestination.GetSettingOrDefault(FTPSettings.AutoResume, true);
+            if (useAutoResume && FtpInterface.FileExists(fileName))
             {
                 long remoteFileSize = FtpInterface.GetFileLength(fileName);
                 long localFileSize = new FileInfo(sourcePath).Length;

@@ -21,7 +21,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         public const string UseLargeBuffers = "UseLargeBuffers";
         public const string UseKeepAlive = "KeepAliveDuringTransfer";
         /// <summary>Resume a partly uploaded file rather than send it again.</summary>
-        public const string Overwrite = "AutoResume";
+        public const string AutoResume = "AutoResume";
         /// <summary>The screen's one logging option turns on both the job log lines and the session log file.</summary>
         public const string EnableLogging = "LogFTPSession";
         public const string EnableFileLogging = "LogFTPSession";
