@@ -121,7 +121,7 @@ public sealed class LogViewModel : ViewModelBase
             LanguageUtils.IgnoreErrors(() => { Clipboard.SetText(SelectedLogEventText); });
     }
 
-    public string WindowTitle => string.Format(ResourceStrings.GetLocalizedText5(), this.ViewSource.Count);
+    public string WindowTitle => string.Format(ResourceStrings.MsgTitleLogView(), this.ViewSource.Count);
 
     public string UsedSpaceString => SQLBackupMaster.Data.Utility.DataFormatHelper.GetFileSizeString(this.UsedSpace);
 
@@ -426,7 +426,7 @@ public sealed class LogViewModel : ViewModelBase
     {
         // First item: empty SourceID, meaning all events; it is the default selection when no
         // initial ID matches.
-        this.EventSources.Add(new LogEventSource { SourceID = string.Empty, SourceName = ResourceStrings.GetLocalizedText1() });
+        this.EventSources.Add(new LogEventSource { SourceID = string.Empty, SourceName = ResourceStrings.MsgAllEvents() });
 
         IEnumerable<LogEventSource> sources =
             from j in ServiceManager.Instance.GetBackupJobs()

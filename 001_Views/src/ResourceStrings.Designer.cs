@@ -40,35 +40,35 @@ internal sealed class ResourceStrings {
     /// <summary>
     ///   Looks up a localized string similar to All Events.
     /// </summary>
-    internal static string GetLocalizedText1() {
+    internal static string MsgAllEvents() {
         return GetResourceManager().GetString("msgAllEvents", resourceCulture);
     }
     
     /// <summary>
     ///   Looks up a localized string similar to Are you sure you want to delete &apos;{0}&apos;?.
     /// </summary>
-    internal static string GetLocalizedText2() {
+    internal static string MsgDeleteListItemPrompt() {
         return GetResourceManager().GetString("msgDeleteListItemPrompt", resourceCulture);
     }
     
     /// <summary>
     ///   Looks up a localized string similar to Are you sure you want to run the &apos;{0}&apos; plug-in?{1}{2}{3}.
     /// </summary>
-    internal static string GetLocalizedText3() {
+    internal static string MsgRunPluginPrompt() {
         return GetResourceManager().GetString("msgRunPluginPrompt", resourceCulture);
     }
     
     /// <summary>
     ///   Looks up a localized string similar to Are you sure you want to run the &apos;{0}&apos; plug-in?{1}{2}{3}{4}.
     /// </summary>
-    internal static string GetLocalizedText4() {
+    internal static string MsgRunPluginPromptWithDatabase() {
         return GetResourceManager().GetString("msgRunPluginPromptWithDatabase", resourceCulture);
     }
     
     /// <summary>
     ///   Looks up a localized string similar to View Log - [{0:N0} Log Entries].
     /// </summary>
-    internal static string GetLocalizedText5() {
+    internal static string MsgTitleLogView() {
         return GetResourceManager().GetString("msgTitleLogView", resourceCulture);
     }
 }

@@ -26,8 +26,8 @@ public sealed partial class DestinationConfigWindow
     private readonly BackupJob _job;
 
     /// <summary>
-    /// Destination starts as a new, empty object and is filled in by LinkButton; callers read it
-    /// after an OK result.
+    /// Destination starts as a new, empty object and is filled in by ConfigureSelectedPlugin;
+    /// callers read it after an OK result.
     /// </summary>
     public DestinationConfigWindow(BackupJob job)
     {
@@ -63,7 +63,7 @@ public sealed partial class DestinationConfigWindow
         }
 
         // Runs with nothing selected, so the existing-settings combo starts empty and disabled.
-        UpdateRegistrations();
+        ListExistingDestinations();
         EnforceSupportDuration();
     }
 
@@ -81,7 +81,7 @@ public sealed partial class DestinationConfigWindow
     /// Lists every destination in every backup job that uses the selected plugin, so the user can
     /// copy an existing configuration.
     /// </summary>
-    private void UpdateRegistrations()
+    private void ListExistingDestinations()
     {
         DestinationComboBox.Items.Clear();
         var selectedPlugin = PluginListBox.SelectedItem as IQueryMetadata;
@@ -108,18 +108,18 @@ public sealed partial class DestinationConfigWindow
 
     private void PluginItem_MouseUp(object sender, MouseButtonEventArgs e)
     {
-        UpdateRegistrations();
+        ListExistingDestinations();
     }
 
     private void PluginItem_MouseDoubleClick(object sender,
         RoutedEventArgs e)
     {
-        LinkButton();
+        ConfigureSelectedPlugin();
     }
 
     private void ConfigureButton_Click(object sender, RoutedEventArgs e)
     {
-        LinkButton();
+        ConfigureSelectedPlugin();
     }
 
     private void UpgradeLink_Click(object sender, RoutedEventArgs e)
@@ -137,7 +137,7 @@ public sealed partial class DestinationConfigWindow
     /// <summary>
     /// Shared by double-click and the Configure button. Without a selected plugin it does nothing.
     /// </summary>
-    private void LinkButton()
+    private void ConfigureSelectedPlugin()
     {
         var selectedPlugin =
             PluginListBox.SelectedItem as IQueryMetadata;

@@ -162,7 +162,7 @@ namespace Views
         /// Recipient checks run whenever e-mail is on, global settings or not; the from address is
         /// optional and is checked only if filled in.
         /// </summary>
-        private static bool ValidateNotificationSettings2(BackupJobViewModel2 vm)
+        private static bool ValidateNotificationAddresses(BackupJobViewModel2 vm)
         {
             if (vm.NotifyViaEmail)
             {
@@ -225,7 +225,7 @@ namespace Views
                 windowsAccountTab.IsSelected = true;
                 return;
             }
-            if (!ValidateNotificationSettings2(vm))
+            if (!ValidateNotificationAddresses(vm))
             {
                 notificationsTab.IsSelected = true;
                 return;
@@ -525,16 +525,12 @@ namespace Views
         /// <returns>An empty string if the user didn't select a file, null on error, or the full filename of the selected file.</returns>
         private static string GetSqlScriptFileName()
         {
-            // Compared against the nullable ShowDialog result, so only a confirmed dialog returns
-            // a file name.
-            const bool DOSHOWDIALOG = true;
-
             try
             {
                 var ofd = new Microsoft.Win32.OpenFileDialog();
                 ofd.Filter = string.Format("{0}|*.sql", Strings.SQL_SCRIPT);
                 var result = ofd.ShowDialog();
-                return result == DOSHOWDIALOG ? ofd.FileName : string.Empty;
+                return result == true ? ofd.FileName : string.Empty;
             }
             catch (Exception ex)
             {
@@ -549,14 +545,12 @@ namespace Views
         /// <returns>An empty string if the user didn't select a file, null on error, or the full filename of the selected file.</returns>
         private static string GetBatchScriptFilename()
         {
-            const bool DOSHOWDIALOG = true;
-
             try
             {
                 var ofd = new Microsoft.Win32.OpenFileDialog();
                 ofd.Filter = string.Format("{0}|*.bat;*.cmd;*.ps1", Strings.BATCH_SCRIPT_FILES_);
                 var result = ofd.ShowDialog();
-                return result == DOSHOWDIALOG ? ofd.FileName : string.Empty;
+                return result == true ? ofd.FileName : string.Empty;
             }
             catch (Exception ex)
             {

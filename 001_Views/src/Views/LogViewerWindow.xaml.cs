@@ -23,11 +23,11 @@ namespace Views
     [Guid("4B67EECD-12C2-4FF3-891C-3ABA896B5BA7")]
     public sealed partial class LogViewerWindow
     {
-        public LogViewerWindow(string driveLetter, DateTime? logDate)
+        public LogViewerWindow(string initialEventSourceId, DateTime? logDate)
         {
             InitializeComponent();
 
-            this.DataContext = new LogViewModel(driveLetter, logDate);
+            this.DataContext = new LogViewModel(initialEventSourceId, logDate);
 
             // OnClosed unregisters this window, so it never handles Expand or Collapse commands
             // after it closes.

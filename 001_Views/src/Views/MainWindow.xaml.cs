@@ -145,7 +145,7 @@ namespace Views
             }
             else if (command == TextTable.Lookup(-1222824717))
             {
-                StopAllServices();
+                CancelAllRunningJobs();
             }
             else if (command == TextTable.Lookup(-1222824734))
             {
@@ -586,7 +586,7 @@ namespace Views
 
         private void button_StopService_Click(object sender, RoutedEventArgs e)
         {
-            StopAllServices();
+            CancelAllRunningJobs();
         }
 
         private void button_StartService_Click(object sender, RoutedEventArgs e)
@@ -957,7 +957,7 @@ namespace Views
             }
         }
 
-        private static void StopAllServices()
+        private static void CancelAllRunningJobs()
         {
             ServiceManager.Instance.CancelAllRunningBackupJobs();
         }

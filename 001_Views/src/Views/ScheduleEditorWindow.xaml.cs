@@ -23,7 +23,7 @@ public sealed partial class ScheduleEditorWindow
         DataContext = new ScheduleViewModel(schedule);
     }
 
-    private ScheduleViewModel ScheduleHelper()
+    private ScheduleViewModel GetViewModel()
     {
         return (ScheduleViewModel)DataContext;
     }
@@ -40,7 +40,7 @@ public sealed partial class ScheduleEditorWindow
 
         // An invalid differential or transaction-log interval is only a warning: answering Yes
         // saves anyway, and No leaves the window open.
-        if (!ScheduleHelper().IsDifferentialIntervalValid())
+        if (!GetViewModel().IsDifferentialIntervalValid())
         {
             var message = TextTable.Lookup(-1222822738);
 
@@ -51,7 +51,7 @@ public sealed partial class ScheduleEditorWindow
             }
         }
 
-        if (!ScheduleHelper().IsTransLogIntervalValid())
+        if (!GetViewModel().IsTransLogIntervalValid())
         {
             var message = TextTable.Lookup(-1222822627);
 
