@@ -26,7 +26,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
             dynamic accessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("AccessKey"));
             dynamic secretKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("SecretKey"));
             var useauth = BackupDestination.GetSettingOrDefault("UseEc2IamRoleCredentials", false);
-            var concurrentReqs = (int)BackupDestination.GetSettingOrDefault("ConcurrentRequests", DefaultConcurrentRequests);
+            var concurrentReqs = BackupDestination.GetSettingOrDefault("ConcurrentRequests", DefaultConcurrentRequests);
             var govCloud = BackupDestination.GetSettingOrDefault("GovCloudAccount", false);
             var forcePathStyle = BackupDestination.GetSettingOrDefault("ForcePathStyle", false);
             var s3ConfigV4 = BackupDestination.GetSettingOrDefault("S3_SIGNATURE_VERSION_4", false);
@@ -94,7 +94,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
         protected override S3StorageClass GetStorageClass()
         {
             // The stored name falls back to the standard class when unset.
-            return new S3StorageClass((string)BackupDestination.GetSettingOrDefault("StorageClass", S3StorageClass.Standard.ToString()));
+            return new S3StorageClass(BackupDestination.GetSettingOrDefault("StorageClass", S3StorageClass.Standard.ToString()));
         }
     }
 }

@@ -135,7 +135,7 @@ public class ViewModelAmazonS3Settings : ViewModelS3SettingsCommon
             // The class is stored as its string so the settings dictionary holds plain values; a
             // missing entry falls back to Standard.
             return new S3StorageClass(
-                (string)_backupDestBuffer.GetSettingOrDefault(nameof(StorageClass), S3StorageClass.Standard.ToString()));
+                _backupDestBuffer.GetSettingOrDefault(nameof(StorageClass), S3StorageClass.Standard.ToString()));
         }
 
         set

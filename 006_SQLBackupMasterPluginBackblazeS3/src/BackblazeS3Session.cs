@@ -51,7 +51,7 @@ namespace SQLBackupMaster.Plugin.BackblazeS3Destination
             // request is made.
             return new TransferUtility(new AmazonS3Client(new BasicAWSCredentials(CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(DestSettingName.AccessKeyId)), CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(DestSettingName.SecretKey))), awsS3Config), new TransferUtilityConfig
             {
-                ConcurrentServiceRequests = (int)BackupDestination.GetSettingOrDefault(DestSettingName.ConcurrentRequestCount, DefaultConcurrentRequests)
+                ConcurrentServiceRequests = BackupDestination.GetSettingOrDefault(DestSettingName.ConcurrentRequestCount, DefaultConcurrentRequests)
             });
         }
     }

@@ -28,12 +28,12 @@ namespace SQLBackupMaster.Plugin.CustomS3Destination
           // when a client is created.
           var accessKeyId = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("AccessKey"));
           var secretAccessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("SecretKey"));
-          var concurrentRequests = (int)BackupDestination.GetSettingOrDefault("S3ConcurrentRequests", 
+          var concurrentRequests = BackupDestination.GetSettingOrDefault("S3ConcurrentRequests", 
             DefaultConcurrentRequests);
           // Missing flags default to signature version 2 and path-style addressing, matching the
           // view model's defaults.
-          var isSignatureVersion2 = (bool)BackupDestination.GetSettingOrDefault("IsSignatureVersion2", true);
-          var forcePathStyle = (bool)BackupDestination.GetSettingOrDefault("ForcePathStyle", true);
+          var isSignatureVersion2 = BackupDestination.GetSettingOrDefault("IsSignatureVersion2", true);
+          var forcePathStyle = BackupDestination.GetSettingOrDefault("ForcePathStyle", true);
           
           string url = BackupDestination.TryGetRequiredSetting("ServiceURL").ToString();
 

@@ -43,7 +43,7 @@ namespace SQLBackupMaster.Plugin.CustomS3Destination
         {
             // Reads and writes go to the edit buffer, so the live destination changes only when
             // CommitChanges runs.
-            get => (bool)_backupDestBuffer.GetSettingOrDefault("ForcePathStyle", true);
+            get => _backupDestBuffer.GetSettingOrDefault("ForcePathStyle", true);
             set
             {
                 // Writes and notifications happen only on a real change, which stops the paired
@@ -58,7 +58,7 @@ namespace SQLBackupMaster.Plugin.CustomS3Destination
 
         public bool IsSignatureVersion2
         {
-            get => (bool)_backupDestBuffer.GetSettingOrDefault("IsSignatureVersion2", true);
+            get => _backupDestBuffer.GetSettingOrDefault("IsSignatureVersion2", true);
             set
             {
                 if (value != IsSignatureVersion2)

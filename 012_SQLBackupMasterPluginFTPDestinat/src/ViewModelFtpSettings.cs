@@ -65,7 +65,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
 
         public int Port
         {
-            get { return (int)_backupDestBuffer.GetSettingOrDefault("Port", 21); }
+            get { return _backupDestBuffer.GetSettingOrDefault("Port", 21); }
             set
             {
                 //if changing, not empty, valid (hopefully) then update and save
@@ -386,7 +386,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
 
         public FTPProxyType ProxyType
         {
-            get { return (FTPProxyType)_backupDestBuffer.GetSettingOrDefault("BackupProxyType", FTPProxyType.NONE); }
+            get { return _backupDestBuffer.GetSettingOrDefault("BackupProxyType", FTPProxyType.NONE); }
             set
             {
                 //if changing, not empty, valid (hopefully) then update and save

@@ -36,7 +36,7 @@ namespace SQLBackupMaster.Plugin.GoogleStorageS3Destination {
         protected override TransferUtility GetTransferUtility() {
             var accessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(BackupDestinationSettings.S3_Common_AccessKey));
             var secretKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting(BackupDestinationSettings.S3_Common_SecretKey));
-            int concurrentRequests = (int)BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_ConcurrentRequests, DefaultConcurrentRequests);
+            int concurrentRequests = BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_ConcurrentRequests, DefaultConcurrentRequests);
 
             // S3 acceleration stays off below.
             var specifyServiceUrl = BackupDestination.GetSettingOrDefault(BackupDestinationSettings.S3_Common_SpecifyServiceUrl, false);

@@ -29,7 +29,7 @@ public sealed class WasabiS3Session : S3SessionBase
         dynamic accessKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("AccessKey"));
         dynamic secretKey = CryptoHelper.DecryptString(BackupDestination.TryGetRequiredSetting("SecretKey"));
         // Concurrent request count falls back to the base default when the setting is absent.
-        int concurrentRequests = (int)BackupDestination.GetSettingOrDefault("ConcurrentRequests", DefaultConcurrentRequests);
+        int concurrentRequests = BackupDestination.GetSettingOrDefault("ConcurrentRequests", DefaultConcurrentRequests);
         dynamic settingOrDefault = BackupDestination.GetSettingOrDefault("SpecifyServiceURL", false);
         var awsConfig = new AmazonS3Config
         {

@@ -913,13 +913,13 @@ namespace Views
         private void menuItem_View_DifferentialOnly_Click(object sender, RadRoutedEventArgs e)
         {
             OperationExecute_Execute(sender, DatabaseBackupType.Diff);
-            ((RoutedEventArgs) e).Handled = true;
+            e.Handled = true;
         }
 
         private void menuItem_View_LogBackupOnly_Click(object sender, RadRoutedEventArgs e)
         {
             OperationExecute_Execute(sender, DatabaseBackupType.Log);
-            ((RoutedEventArgs) e).Handled = true;
+            e.Handled = true;
         }
 
         #endregion
@@ -929,7 +929,7 @@ namespace Views
         private void operation_Execute_Database_Default(object sender, RadRoutedEventArgs e)
         {
             OperationExecute_Execute(sender, DatabaseBackupType.Full);
-            ((RoutedEventArgs) e).Handled = true;
+            e.Handled = true;
         }
 
         #endregion
