@@ -603,9 +603,7 @@ public sealed class RecoveryExplorerViewModel : ViewModelBase
                                         ". Destination file may not exist anymore.");
                 }
 
-                var res = context.TempBackupFiles.First();
-
-                return res;
+                return context.TempBackupFiles.First();
             }
             finally
             {

@@ -69,8 +69,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
                 awsClient = EditClient(awsClient, clientConfig, accessKey, secretKey);
             }
 
-            var tu = new TransferUtility(awsClient, new TransferUtilityConfig { ConcurrentServiceRequests = concurrentReqs });
-            return tu;
+            return new TransferUtility(awsClient, new TransferUtilityConfig { ConcurrentServiceRequests = concurrentReqs });
         }
 
         private AmazonS3Client EditClient(AmazonS3Client awsClient,AmazonS3Config clientConfig, dynamic accessKey, dynamic secretKey)

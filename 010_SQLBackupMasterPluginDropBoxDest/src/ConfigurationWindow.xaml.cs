@@ -99,8 +99,7 @@ namespace SQLBackupMaster.Plugin.DropBoxDestination
 
 			DropboxClientConfig config = new DropboxClientConfig(GlobalStrings.ApplicationName);
 			DropboxClient client = new DropboxClient(response.AccessToken, config);
-            var full = await client.Users.GetCurrentAccountAsync();
-            return full;
+            return await client.Users.GetCurrentAccountAsync();
 		}
 
 		private void UserControlAuthorize_AuthButtonClick(object sender, RoutedEventArgs e)

@@ -80,9 +80,7 @@ namespace SQLBackupMaster.Plugin.BoxDestination.Utility
             {
                 var client = new BoxClient(config, null, false);
                 // Waits at most five minutes for the code exchange.
-                var oauthSession = await client.Auth.AuthenticateAsync(authCodeWindow.AuthCode).TimeoutAfter(TimeSpan.FromMinutes(5));
-
-                return oauthSession;
+                return await client.Auth.AuthenticateAsync(authCodeWindow.AuthCode).TimeoutAfter(TimeSpan.FromMinutes(5));
 
             }
 
