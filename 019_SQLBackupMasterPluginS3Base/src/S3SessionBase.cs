@@ -320,11 +320,6 @@ namespace SQLBackupMaster.Plugin.S3Base
                     builder.Host = builder.Host.TrimStart('.');
                 }
 
-                if (string.IsNullOrEmpty(builder.Scheme))
-                {
-                    builder.Scheme = "https";
-                }
-
                 result = builder.ToString();
             }
 
