@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using SQLBackupMaster.Common.UI.ViewModel;
 using SQLBackupMaster.Data.Reporting;
@@ -34,6 +35,11 @@ public sealed class ScheduleInfo : ViewModelBase
             OnPropertyChanged();
         }
     }
+
+    /// <summary>
+    /// The months (1 to 12) that the month check rows tick.
+    /// </summary>
+    public List<int> MonthsOfYear { get; } = new List<int>();
 
     public string SaveExportFilePath
     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using SQLBackupMaster.Common.UI.ViewModel;
 using SQLBackupMaster.Common.Utility;
@@ -489,7 +490,7 @@ namespace SQLBackupMaster.ViewModels
         {
             // Covers up to 20 runs counted from the current local time, so the same schedule can
             // give different entries on each call.
-            var schedules = this.Schedule.GetSchedulePreview(DateTime.Now, 20);
+            var schedules = this.Schedule.GetSchedulePreview(DateTime.Now).Take(20);
             this.SchedulePreviewEntries.AddRange(schedules, true);
             // Raised after the collection is filled because both visibility flags are derived from
             // its count.
