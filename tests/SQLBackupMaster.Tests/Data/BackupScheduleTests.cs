@@ -33,6 +33,14 @@ namespace SQLBackupMaster.Tests.Data
             var preview = schedule.GetSchedulePreview(new DateTime(2026, 1, 5, 7, 0, 0)).ToList();
 
             Assert.Equal(new[] { 5, 6, 7, 8 }, preview.Select(e => e.ExecutionDateTime.Day));
+
+            // Differentials and logs of the last full stop at End too.
+            schedule.DifferentialBackupsEnabled = true;
+            schedule.DifferentialBackupIntervalHours = 6;
+            schedule.TransLogBackupsEnabled = true;
+            schedule.TransLogBackupIntervalHours = 2;
+            var afterEnd = schedule.GetSchedulePreview(new DateTime(2026, 1, 7, 7, 0, 0)).Where(e => e.ExecutionDateTime > schedule.End);
+            Assert.Equal(new DateTime(2026, 1, 8, 8, 0, 0), Assert.Single(afterEnd).ExecutionDateTime);
         }
 
         [Fact]
@@ -74,6 +82,15 @@ namespace SQLBackupMaster.Tests.Data
             var preview = schedule.GetSchedulePreview(new DateTime(2026, 1, 5, 7, 0, 0)).ToList();
 
             Assert.NotEmpty(preview);
+            Assert.All(preview, e => Assert.Equal(DayOfWeek.Monday, e.ExecutionDateTime.DayOfWeek));
+
+            // A full pushed past the hour window's end moves to the next allowed day, not into Tuesday.
+            schedule.FullBackupIntervalHours = 36;
+            schedule.RunBetweenHours = true;
+            schedule.RunBetweenStartTime = new DateTime(2026, 1, 5, 8, 0, 0);
+            schedule.RunBetweenEndTime = new DateTime(2026, 1, 5, 17, 0, 0);
+            preview = schedule.GetSchedulePreview(new DateTime(2026, 1, 5, 7, 0, 0)).ToList();
+            Assert.Equal(new DateTime(2026, 1, 19, 8, 0, 0), preview[1].ExecutionDateTime);
             Assert.All(preview, e => Assert.Equal(DayOfWeek.Monday, e.ExecutionDateTime.DayOfWeek));
         }
 

@@ -229,10 +229,13 @@ namespace SQLBackupMaster.Data {
             while (timeIsNoValidWeekday(time)) {
                 time = time.AddDays(1);
             }
-            // Moving forward by minutes can cross midnight onto a day that is not allowed, since
-            // the weekday is not checked again here.
+            // Moving forward by minutes can cross midnight onto a day that is not allowed; that
+            // day is then normalized again.
             while (timeIsNoValidHours(time)) {
                 time = time.AddMinutes(1);
+            }
+            if (timeIsNoValidWeekday(time)) {
+                normalizeDateTime(ref time);
             }
 
         }
@@ -297,7 +300,7 @@ namespace SQLBackupMaster.Data {
                             while ((resultEntry < projectedFBDT) && (!this.End.HasValue || resultEntry <= this.End)) {
                                 resultEntry = resultEntry.AddHours(DifferentialBackupIntervalHours).AddMinutes(DifferentialBackupIntervalMins);
                                 normalizeDateTime(ref resultEntry); //Normalize date: Hours, DayOfWeek!
-                                if (resultEntry < projectedFBDT && resultEntry >= referenceDateTime)
+                                if (resultEntry < projectedFBDT && resultEntry >= referenceDateTime && (!this.End.HasValue || resultEntry <= this.End))
                                     resultsDict.Add(
                                         resultEntry,
                                         new SchedulePreviewEntry {
@@ -321,7 +324,7 @@ namespace SQLBackupMaster.Data {
                                 // Log entries that fall on the same minute as a full or diff entry
                                 // are skipped, because the dictionary is keyed by time and Add
                                 // throws on a duplicate key.
-                                if (resultEntry < projectedFBDT && resultEntry >= referenceDateTime && !resultsDict.ContainsKey(resultEntry))
+                                if (resultEntry < projectedFBDT && resultEntry >= referenceDateTime && (!this.End.HasValue || resultEntry <= this.End) && !resultsDict.ContainsKey(resultEntry))
                                     resultsDict.Add(
                                         resultEntry,
                                         new SchedulePreviewEntry {
