@@ -304,7 +304,7 @@ namespace SQLBackupMaster.WCFServiceLib
 			{
 				if(execContext.CancellationToken.IsCancellationRequested)
 					execContext.BackupJob.JobStatus = JobStatus.Cancelled;
-				else if(execContext.DestinationErrors.Count == execContext.BackupJob.EnabledDestinationCount)
+				else if(execContext.DestinationErrors.Count == execContext.BackupJob.EnabledDestinationCount * Math.Max(execContext.DestinationTransfers, 1))
 					execContext.BackupJob.JobStatus = JobStatus.Failed;
 				else // set the relevant non-fatal statuses
 					execContext.BackupJob.JobStatus = (execContext.HasExecutionErrors || execContext.HasDestinationErrors) ? JobStatus.FinishedWithErrors : JobStatus.Finished;
@@ -1306,6 +1306,8 @@ namespace SQLBackupMaster.WCFServiceLib
 			if(!sortedDestinations.Any(bd => bd.IsEnabled && bd.BackupTypes.Contains(execContext.BackupType)))
 				throw new Exception($"No enabled destinations for backup type {execContext.BackupType}");
 
+			execContext.DestinationTransfers++;
+
 			// primary destinations first, emergency destinations last
 			var total = 0;
 
@@ -1357,7 +1359,7 @@ namespace SQLBackupMaster.WCFServiceLib
 					ax = ax.Flatten();
 					// Only the first inner exception is counted so that one failed destination
 					// adds exactly one DestinationErrors entry, which the Fatal check compares
-					// with EnabledDestinationCount.
+					// with EnabledDestinationCount times the number of transfers.
 					execContext.DestinationErrors.Add(ax.InnerExceptions.First());
 
 					// now log each inner exception for more information

@@ -80,6 +80,20 @@ namespace SQLBackupMaster.Tests.Service
         }
 
         [Fact]
+        public async Task InlineUploadsThatOneOfTwoDestinationsRefusesFinishWithErrors()
+        {
+            var job = NewJob("North", "South");
+            job.Settings.UploadBackupFilesInline = true;
+            // The plugin manager refuses Azure below a Standard licence.
+            job.Destinations.Add(new BackupDestination { ID = "AzureStorageDestination", IsEnabled = true });
+
+            await Start(job);
+
+            Assert.Equal(JobStatus.FinishedWithErrors, job.JobStatus);
+            Assert.Equal(2, Directory.GetFiles(Destination).Length);
+        }
+
+        [Fact]
         public async Task ACancelledJobEndsCancelledWithoutAnArchive()
         {
             var job = NewJob("Orders");

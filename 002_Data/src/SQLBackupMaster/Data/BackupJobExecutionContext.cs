@@ -24,6 +24,7 @@ namespace SQLBackupMaster.Data
         private readonly bool initiatedByScheduler;
         private bool criticalFailureFlag = false;
         private bool allDatabaseBackupsFailed = false;
+        private int destinationTransfers;
         private bool isTest;
         private readonly GlobalSettings globalSettings;
 
@@ -126,6 +127,16 @@ namespace SQLBackupMaster.Data
         {
             get { return allDatabaseBackupsFailed; }
             set { allDatabaseBackupsFailed = value; }
+        }
+
+        /// <summary>
+        /// How many times the backup files were sent to the destinations: once a job, or once a
+        /// database when uploading inline.
+        /// </summary>
+        public int DestinationTransfers
+        {
+            get { return destinationTransfers; }
+            set { destinationTransfers = value; }
         }
 
         /// <summary>
