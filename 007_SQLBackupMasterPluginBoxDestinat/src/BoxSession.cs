@@ -272,11 +272,9 @@ public sealed class BoxSession : RemoteSessionBase
             return;
         }
 
-        var folder = BoxClient.FoldersManager.GetInformationAsync(remoteFolder).Result;
-
-        // Uses only the ItemCollection that comes back with the folder, without the paging
-        // GetFolderItems does.
-        foreach (var item in folder.ItemCollection.Entries)
+        // GetFolderItems pages through the whole folder; the ItemCollection that comes back with
+        // the folder's information holds only its first page.
+        foreach (var item in GetFolderItems(remoteFolder, null))
         {
             if (!item.Type.Equals(BoxType.file.ToString(), StringComparison.OrdinalIgnoreCase))
             {
@@ -319,8 +317,7 @@ public sealed class BoxSession : RemoteSessionBase
             return;
         }
 
-        var folder = BoxClient.FoldersManager.GetInformationAsync(remoteFolderId).Result;
-        foreach (var item in folder.ItemCollection.Entries)
+        foreach (var item in GetFolderItems(remoteFolderId, null))
         {
             if (!item.Type.Equals(BoxType.folder.ToString(), StringComparison.OrdinalIgnoreCase))
             {

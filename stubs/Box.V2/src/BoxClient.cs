@@ -206,11 +206,11 @@ namespace Box.V2
             return BoxClient.Item<BoxFolder>(path);
         }
 
-        /// <summary>The folder with all its items.</summary>
+        /// <summary>The folder with the first 100 of its items, as Box returns it.</summary>
         public async Task<BoxFolder> GetInformationAsync(string id)
         {
             var folder = BoxClient.Item<BoxFolder>(client.PathOf(id));
-            folder.ItemCollection = await GetFolderItemsAsync(id, int.MaxValue, 0, null);
+            folder.ItemCollection = await GetFolderItemsAsync(id, 100, 0, null);
             return folder;
         }
 

@@ -93,6 +93,9 @@ namespace SQLBackupMaster.Tests.Plugins
 
             dest.RemoteDir = "Backups/SQL/Sales";
             File.WriteAllText(Path.Combine(account, "Backups", "SQL", "Sales", "not-ours.zip"), "x");
+            // Box gives a folder's information with its first 100 items only; ours comes after these.
+            for (int i = 0; i < 100; i++)
+                File.WriteAllText(Path.Combine(account, "Backups", "SQL", "Sales", "A" + i + ".zip"), "x");
             var files = new List<RemoteFileMetadata>();
             Plugins.GetDestinationFileListing(dest, Context(), files, false);
             Assert.Equal((name, content.Length), (Assert.Single(files).Name, Assert.Single(files).Size));
