@@ -145,7 +145,8 @@ namespace Dialogs
             {
                 SaveFileDialog dialog = new SaveFileDialog {
                     DefaultExt = ".html",
-                    Filter = string.Format("Html File ({0})|{0}|Rtf File ({1})|{1}", GlobalStrings.FILE_FILTER_HTML, GlobalStrings.FILE_FILTER_RTF),
+                    // The export writes HTML only, so no other file type is offered.
+                    Filter = string.Format("Html File ({0})|{0}", GlobalStrings.FILE_FILTER_HTML),
                     FilterIndex = 1,
                     FileName = "log.html"
                 };

@@ -99,7 +99,7 @@ public sealed partial class RecoverDatabaseWindow : Window, IComponentConnector,
             return;
         if (ViewModel().IsPreparedToRestore)
         {
-            var res = false;
+            // Confirm does not block, so the recovery starts in Closed once the user confirms.
             RadWindow.Confirm(new DialogParameters
             {
                 Owner = this,
@@ -116,13 +116,12 @@ public sealed partial class RecoverDatabaseWindow : Window, IComponentConnector,
                 Opened = delegate { SystemSounds.Exclamation.Play(); },
                 Closed = (_, windowClosedEventArgs) =>
                 {
-                    // Any close other than OK, including closing the window, sets res and stops
-                    // the recovery from starting.
-                    if (windowClosedEventArgs.DialogResult != true) res = true;
+                    // Any close other than OK, including closing the window, stops the recovery
+                    // from starting.
+                    if (windowClosedEventArgs.DialogResult == true) ViewModel().RecoverDatabase();
                 }
             });
-            if (res)
-                return;
+            return;
         }
 
         if (DataContext is RecoverDatabaseViewModel viewModel)

@@ -456,9 +456,12 @@ namespace Views
                     // Set/Reset the switch to use PowerShell (instead of a CMD) to execute the batch file, when
                     // the file looks like a PowerShell script.
                     string ext = Path.GetExtension(fileName);
-                    // Loading any script resets this switch, SQL scripts included; only a .ps1
-                    // file turns it on.
-                    this.VM.BatchScriptUsePowerShell = ext.Equals(".ps1", StringComparison.OrdinalIgnoreCase);
+                    // Loading a batch script resets this switch; only a .ps1 file turns it on.
+                    // SQL scripts leave it alone.
+                    if (!isSql)
+                    {
+                        this.VM.BatchScriptUsePowerShell = ext.Equals(".ps1", StringComparison.OrdinalIgnoreCase);
+                    }
 
                     return true;
                 }

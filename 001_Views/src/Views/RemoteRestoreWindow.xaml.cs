@@ -63,7 +63,7 @@ public sealed partial class RemoteRestoreWindow : System.Windows.Window
                 // wrapper lets the window be shown either way.
                 LanguageUtils.IgnoreErrors((System.Action)(() =>
                 {
-                    DialogResult = false;
+                    DialogResult = true;
                 }));
             }));
             return;
@@ -76,7 +76,7 @@ public sealed partial class RemoteRestoreWindow : System.Windows.Window
                 MessageBoxHelper.ShowGenericInfo("BackupRecoveryWindow.RecoveryFailed", false);
                 LanguageUtils.IgnoreErrors((System.Action)(() =>
                 {
-                    DialogResult = true;
+                    DialogResult = false;
                 }));
             }));
         }
@@ -112,7 +112,7 @@ public sealed partial class RemoteRestoreWindow : System.Windows.Window
 
         if (ViewModel().IsPreparedToRestore)
         {
-            bool cancelled = false;
+            // Confirm does not block, so the restore starts in Closed once the user confirms.
             RadWindow.Confirm(new DialogParameters()
             {
                 Owner = this,
@@ -132,17 +132,14 @@ public sealed partial class RemoteRestoreWindow : System.Windows.Window
                 Closed = (o, a) =>
                 {
                     // Any result other than OK, including closing the prompt, counts as a refusal.
-                    if (a.DialogResult != true)
+                    if (a.DialogResult == true)
                     {
-                        cancelled = true;
+                        ViewModel().StartRestore();
                     }
                 }
             });
 
-            if (cancelled)
-            {
-                return;
-            }
+            return;
         }
 
         if (DataContext is RestoreDatabaseViewModel backupRecoveryWindowViewModel)
