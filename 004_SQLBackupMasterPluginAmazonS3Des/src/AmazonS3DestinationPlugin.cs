@@ -30,7 +30,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
 
         public override void ExecuteTest(BackupDestination dest, BackupJobExecutionContext execContext)
         {
-            // A test runs with isBackup false, so a connection check is not treated as a backup
+            // A test runs with loggingEnabled false, so a connection check is not treated as a backup
             // run.
             var session = new AmazonS3Session(dest, execContext, loggingEnabled: false);
             session.ExecuteTestSession();
@@ -44,7 +44,7 @@ namespace SQLBackupMaster.Plugin.AmazonS3Destination
 
         public override void ExecuteCleanup(BackupDestination dest, BackupJobExecutionContext execContext)
         {
-            // Cleanup runs with isBackup true, the same as a backup, even though it only removes
+            // Cleanup runs with loggingEnabled true, the same as a backup, even though it only removes
             // old files, so the session is set up as it would be for a backup job.
             var session = new AmazonS3Session(dest, execContext, loggingEnabled: true);
             session.ExecuteCleanupSession();

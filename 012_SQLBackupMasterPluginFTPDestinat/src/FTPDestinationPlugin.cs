@@ -22,7 +22,7 @@ namespace SQLBackupMaster.Plugin.FTPDestination
         }
 
         /// <summary>
-        /// Backup and cleanup construct the session with isBackup true; tests, listings, downloads,
+        /// Backup and cleanup construct the session with loggingEnabled true; tests, listings, downloads,
         /// deletes and metadata lookups use false.
         /// </summary>
         public override void ExecuteBackup(BackupDestination dest, BackupJobExecutionContext execContext)
